@@ -560,6 +560,97 @@ namespace BoneMenu
             }
         }
 
+        // Each hand's index fingertip is its cursor. A fingertip pushed through a button's plate
+        // from in front presses it, and so does a trigger pull while the cursor hovers one.
+        private void HandlePresses(RigManager rig)
+        {
+            Transform root = _root.transform;
+            // Tips 0 to 4 belong to the left hand and 5 to 9 to the right. Without
+            // TapWithAllFingers only each hand's index tip, its cursor, pokes.
+            int leftTips = 0, rightTips = 0;
+            for (int hand = 0; hand < 2; hand++)
+            {
+                bool left = hand == 0;
+                _hasCursor[hand] = Fingertips.GetIndexTip(rig, left, out _cursorWorld[hand]);
+                _cursorLocal[hand] = root.InverseTransformPoint(_cursorWorld[hand]);
+                _cursorHover[hand] = false;
+                int tips = _hasCursor[hand] ? 1 : 0;
+                if (Settings.TapWithAllFingers) tips = Fingertips.Get(rig, left, _tipsWorld, hand * 5);
+                else _tipsWorld[hand * 5] = _cursorWorld[hand];
+                if (left) leftTips = tips; else rightTips = tips;
+                // Edges are taken against last tick, so a trigger already held does not press.
+                bool down = AbilityHands.Trigger(AbilityHands.Pick(rig, left)) >= 0.55f;
+                _triggerEdge[hand] = down && !_triggerWasDown[hand];
+                _triggerHeld[hand] = down;
+                _triggerWasDown[hand] = down;
+            }
+            for (int t = 0; t < _local.Length; t++)
+            {
+                // A missing tip is parked far behind the panel, where it can neither press nor
+                // leave a PrevZ in front of a plate.
+                bool present = t % 5 < (t < 5 ? leftTips : rightTips);
+                _local[t] = present ? root.InverseTransformPoint(_tipsWorld[t]) : new Vector3(0f, 0f, float.MaxValue);
+            }
+            if (Time.time >= _nextTipLog)
+            {
+                // Throttled to every 4 s.
+                _nextTipLog = Time.time + 4f;
+                Melon<Main>.Logger.Msg("[debug] menu cursors (panel-local): left "
+                    + (_hasCursor[0] ? _cursorLocal[0].ToString("F2") : "none") + ", right "
+                    + (_hasCursor[1] ? _cursorLocal[1].ToString("F2") : "none")
+                    + ", poking tips " + (leftTips + rightTips));
+            }
+            // A pinned panel's drag takes the trigger first.
+            bool dragging = UpdatePanelDrag(rig, _triggerHeld, _hasCursor, _cursorLocal);
+            // Hover reaches as far as a trigger click can when trigger taps are on.
+            float reach = Settings.TapWithTrigger ? TriggerReach() : _reach;
+            MenuButton pressed = null, hoverLeft = null, hoverRight = null;
+            for (int i = 0; i < _buttons.Count; i++)
+            {
+                MenuButton b = _buttons[i];
+                b.Hover = false;
+                for (int t = 0; t < _local.Length; t++)
+                {
+                    // In front of the plate (z < 0) last tick, now on or behind it but no deeper
+                    // than PressDepth, inside its rectangle.
+                    float z = _local[t].z;
+                    if (pressed == null && b.Visible && b.Active && b.PrevZ[t] < 0f && z >= 0f
+                        && z <= Settings.PressDepth && Over(b, _local[t])) pressed = b;
+                    b.PrevZ[t] = z;
+                }
+                if (!b.Visible) continue;
+                for (int hand = 0; hand < 2; hand++)
+                {
+                    Vector3 lo = _cursorLocal[hand];
+                    if (!_hasCursor[hand] || !Over(b, lo) || lo.z < -reach || lo.z > Settings.PressDepth) continue;
+                    b.Hover = true;
+                    if (!b.Active) continue;
+                    _cursorHover[hand] = true;
+                    if (hand == 0) hoverLeft = b; else hoverRight = b;
+                }
+            }
+            if (pressed == null && Settings.TapWithTrigger && !dragging)
+            {
+                if (_triggerEdge[0] && hoverLeft != null) pressed = hoverLeft;
+                else if (_triggerEdge[1] && hoverRight != null) pressed = hoverRight;
+            }
+            // A press inside the button's cooldown is dropped, not delayed.
+            if (pressed != null && Time.time >= pressed.NextAllowedTime)
+            {
+                pressed.NextAllowedTime = Time.time + pressed.Cooldown;
+                pressed.Flash = 1f;
+                // About as long as the button's own flash (1/6 s).
+                _flashUntil = Time.time + 0.15f;
+            }
+            else pressed = null;
+            UpdateCursors(_cursorLocal, _hasCursor, _cursorHover);
+            // Last, since OnPress may rebuild or close this panel.
+            if (pressed != null && pressed.OnPress != null) pressed.OnPress();
+        }
+
+        private static bool Over(MenuButton b, Vector3 local)
+            => Mathf.Abs(local.x - b.X) <= b.W * 0.5f && Mathf.Abs(local.y - b.Y) <= b.H * 0.5f;
+
         private float TriggerReach()
         {
             // 0.5 world units expressed in panel-local units: at scale 0.8 that is 0.625. The

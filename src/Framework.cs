@@ -5,6 +5,8 @@ using MelonLoader;
 
 namespace BoneMenu
 {
+    public enum SyncKind { LocalOnly, LabFusionSynced }
+
     /// <summary>
     /// One toggleable gesture / item / perk: a toggle with per-frame ticks and
     /// enable / disable hooks. Abilities run on the local player only.

@@ -7,6 +7,8 @@ using LabFusion.SDK.Modules;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(BoneMenu.Main), "BoneMenu", "1.0.0", "BoneMenu")]
+
 namespace BoneMenu
 {
     public class Main : MelonMod

@@ -37,7 +37,7 @@ namespace BoneMenu
         /// Returns null rather than throwing when no shader was found. A queue of 0 or less keeps
         /// the shader's own render queue.
         /// </summary>
-        public static Material Make(Shader shader, Color color, int queue)
+        public static Material Make(Shader shader, Color color, int queue = 0)
         {
             if (shader == null) return null;
             var m = new Material(shader);

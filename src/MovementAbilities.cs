@@ -867,6 +867,7 @@ namespace BoneMenu
     /// </summary>
     public class LowGravityAbility : Ability
     {
+        private readonly List<Rigidbody> _body = new List<Rigidbody>();
         public override string Name => "Low gravity";
         public override SyncKind Sync => SyncKind.LocalOnly;
         public override void OnEnable(RigManager rig) { AbilityInput.CacheBody(rig, _body); }

@@ -8,6 +8,8 @@ using RaycastHit = UnityEngine.RaycastHit;
 
 namespace BoneMenu
 {
+    public enum QuickBinding { None = -1, LeftStick, RightStick, LeftX, RightA, LeftY, RightB }
+
     /// <summary>
     /// Static state for two controller-button quick actions, avatar and item, driven once per frame
     /// from Tick. It shares the raycast buffers below, so it is only usable from Unity's main

@@ -58,11 +58,11 @@ namespace BoneMenu
         public static int SkinIndex = -1;
 
         public static readonly Color RenzoAccent = new Color(1.00f, 0.38f, 0.15f, 1f);
-        public static readonly Color RenzoButton = new Color(1f, 1f, 1f, 0.96f);
-        public static readonly Color RenzoButtonHover = new Color(0.84f, 0.84f, 0.84f, 1f);
-        public static readonly Color RenzoButtonDisabled = new Color(0.96f, 0.96f, 0.96f, 0.46f);
-        public static readonly Color RenzoText = new Color(0.045f, 0.045f, 0.045f, 1f);
-        public static bool IsRenzo => SkinIndex == RenzoSkin;
+        public static readonly Color VelrinexButton = new Color(1f, 1f, 1f, 0.96f);
+        public static readonly Color VelrinexButtonHover = new Color(0.84f, 0.84f, 0.84f, 1f);
+        public static readonly Color VelrinexButtonDisabled = new Color(0.96f, 0.96f, 0.96f, 0.46f);
+        public static readonly Color VelrinexText = new Color(0.045f, 0.045f, 0.045f, 1f);
+        public static bool IsVelrinex => SkinIndex == RenzoSkin;
         public static readonly Color SoloDreadAccent = new Color(0.64f, 0.24f, 1.00f, 1f);
         public static readonly Color SoloDreadTip = new Color(0.92f, 0.38f, 1.00f, 1f);
         public static readonly Color SoloDreadBackground = new Color(0.018f, 0.006f, 0.032f, 0.34f);
@@ -106,7 +106,7 @@ namespace BoneMenu
         /// </summary>
         public static Color Background => SkinIndex == 0 ? new Color(0.14f, 0.14f, 0.17f, 0.30f) : SkinIndex == SoloDreadSkin ? SoloDreadBackground : SkinIndex == RenzoSkin ? new Color(1f, 1f, 1f, 0f) : SkinIndex == BubbleGumSkin ? BubbleGumBackground : SkinIndex == LightYellowSkin ? LightYellowBackground : new Color(0.025f, 0.040f, 0.065f, 0.30f);
         public static Color Panel      => SkinIndex == 0 ? new Color(0.22f, 0.22f, 0.26f, 0.22f) : SkinIndex == SoloDreadSkin ? SoloDreadPanel : SkinIndex == RenzoSkin ? new Color(1f, 1f, 1f, 0.035f) : SkinIndex == BubbleGumSkin ? BubbleGumPanel : SkinIndex == LightYellowSkin ? LightYellowPanel : new Color(0.040f, 0.075f, 0.105f, 0.22f);
-        public static Color Accent     => IsSoloDread ? SoloDreadAccent : IsRenzo ? RenzoAccent : IsBubbleGum ? BubbleGumAccent : IsLightYellow ? LightYellowAccent : Colors[Index];
+        public static Color Accent     => IsSoloDread ? SoloDreadAccent : IsVelrinex ? RenzoAccent : IsBubbleGum ? BubbleGumAccent : IsLightYellow ? LightYellowAccent : Colors[Index];
         public static Color ChestBallCore
         {
             // For Purple (0.6, 0.3, 0.65), 28% towards white gives (0.712, 0.496, 0.748), with
@@ -190,7 +190,7 @@ namespace BoneMenu
             Melon<Main>.Logger.Msg("Menu skin selected: " + name);
         }
 
-        public static Texture2D YoshiTexture
+        public static Texture2D QualezaTexture
         {
             get
             {
@@ -207,7 +207,7 @@ namespace BoneMenu
 
         // RENZO does not use a fixed internal image. It reads RENZO.png (or .jpg/.jpeg) at runtime from the
         // folder of telvania.dll or a few fallback folders. Replace the picture instead of recompiling.
-        public static Texture2D RenzoTexture
+        public static Texture2D VelrinexTexture
         {
             get
             {
