@@ -1,5 +1,4 @@
 // Stands in for Unity's engine objects (Object, GameObject, Component, Transform) so BoneMenu builds and runs outside the game.
-using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine.SceneManagement;
