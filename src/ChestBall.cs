@@ -24,11 +24,13 @@ namespace BoneMenu
         private Material _haloMat;
 
         /// <summary>
-        /// Only the references are dropped. Build makes new objects on the next tick.
+        /// The old ball survives the load (DontDestroyOnLoad), so it is destroyed here. Build makes
+        /// new objects on the next tick.
         /// </summary>
         public void OnSceneChanged()
         {
-            // Forget the old objects; they are rebuilt on the next tick.
+            // Drop the old objects; they are rebuilt on the next tick.
+            if (_root != null) Object.Destroy(_root);
             _root = null;
             _halo = null;
             _coreMat = null;

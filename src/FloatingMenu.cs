@@ -306,11 +306,12 @@ namespace BoneMenu
             _texts.Clear();
         }
 
-        // Objects under _root are gone after a scene reload; drop the references so Build() runs again.
+        // _root is kept across loads (DontDestroyOnLoad), so it is destroyed here; Build() runs again.
         public void OnSceneChanged()
         {
             _loadoutConfirmSlot = -1;
             DestroySpawnPointer();
+            if (_root != null) GameObject.Destroy(_root);
             _root = null;
             _buttons.Clear();
             _visuals.Clear();

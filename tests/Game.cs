@@ -100,11 +100,12 @@ namespace BoneMenu.Tests
         public static void Press(string label, bool left = false, int after = 20)
         {
             var (menu, button) = Button(label);
-            TipTo(left, OnButton(menu, button, -0.05f));
+            Vector3 front = OnButton(menu, button, -0.05f);
+            TipTo(left, front);
             Frames(1);
             TipTo(left, OnButton(menu, button, 0.02f));
             Frames(1);
-            TipTo(left, OnButton(menu, button, -0.05f));
+            TipTo(left, front);
             Frames(after);
         }
 
