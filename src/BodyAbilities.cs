@@ -63,8 +63,9 @@ namespace BoneMenu
             PaintRing(_right);
             Hand leftHand = rig.physicsRig.leftHand;
             Hand rightHand = rig.physicsRig.rightHand;
-            TickSlot(_left, leftHand, _right, leftHand, rightHand, leftWrist);
-            TickSlot(_right, rightHand, _left, leftHand, rightHand, rightWrist);
+            // A wrist takes items brought to it by the other hand.
+            TickSlot(_left, rightHand, _right, leftHand, rightHand, leftWrist);
+            TickSlot(_right, leftHand, _left, leftHand, rightHand, rightWrist);
         }
 
         private void TickSlot(
