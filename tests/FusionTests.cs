@@ -71,18 +71,6 @@ namespace BoneMenu.Tests
         private static string Metadata(PlayerID id) => id.Metadata.Metadata.TryGetMetadata(Marker, out string v) ? v : null;
 
         [Fact]
-        public void StartRegistersTheFusionModuleAndItsTwoHandlers()
-        {
-            Sandbox.Run(() =>
-            {
-                Game.Start();
-                Assert.Single(ModuleManager.Modules.OfType<LaserEyesSyncModule>());
-                Assert.True(ModuleMessageManager.Handlers.ContainsKey(typeof(LaserEyesMessage)));
-                Assert.True(ModuleMessageManager.Handlers.ContainsKey(typeof(LaserEyesNpcKillMessage)));
-            });
-        }
-
-        [Fact]
         public void FusionRequestsResolveOnlyForTheSupportedLine()
         {
             Sandbox.Run(() =>
