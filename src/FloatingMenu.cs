@@ -2672,9 +2672,14 @@ namespace BoneMenu
 
         private GameObject MakeShape(string name, float x, float y, float w, float h, float radius,
                                      float z, Material mat)
+            => MakeShape(_root.transform, name, x, y, w, h, radius, z, mat);
+
+        // A rounded plate under parent; the wrist quick menu builds its plates with it too.
+        internal static GameObject MakeShape(Transform parent, string name, float x, float y, float w, float h,
+                                             float radius, float z, Material mat)
         {
             GameObject go = new GameObject(name);
-            go.transform.SetParent(_root.transform, false);
+            go.transform.SetParent(parent, false);
             go.transform.localPosition = new Vector3(x, y, z);
             go.AddComponent<MeshFilter>().sharedMesh = RoundedRect.Get(w, h, radius);
             MeshRenderer mr = go.AddComponent<MeshRenderer>();

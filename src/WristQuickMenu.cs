@@ -90,13 +90,14 @@ namespace BoneMenu
                 // Frame behind the buttons, then plates, then labels on top.
                 Color frame = Theme.Shade(0.32f);
                 frame.a = 0.76f;
-                MakePlate("Frame", 0f, 0f, ButtonWidth + 0.04f, RowStep * 2f + ButtonHeight + 0.04f,
-                    0.04f, 0.006f, MenuShaders.Make(MenuShaders.Blend, frame, 3000));
+                FloatingMenu.MakeShape(_root.transform, "Frame", 0f, 0f, ButtonWidth + 0.04f,
+                    RowStep * 2f + ButtonHeight + 0.04f, 0.04f, 0.006f, MenuShaders.Make(MenuShaders.Blend, frame, 3000));
                 for (int i = 0; i < Labels.Length; i++)
                 {
                     float y = RowY(i);
                     _buttonMats[i] = MenuShaders.Make(MenuShaders.Solid, ButtonColor(), 3004);
-                    MakePlate("Button_" + Labels[i], 0f, y, ButtonWidth, ButtonHeight, 0.012f, 0f, _buttonMats[i]);
+                    FloatingMenu.MakeShape(_root.transform, "Button_" + Labels[i], 0f, y, ButtonWidth, ButtonHeight,
+                        0.012f, 0f, _buttonMats[i]);
                     UiText.Create(_root.transform, Labels[i], 0f, y, ButtonWidth, ButtonHeight, -0.012f,
                         3010, Color.white);
                 }
@@ -110,19 +111,6 @@ namespace BoneMenu
         }
 
         private static float RowY(int i) => RowStep - i * RowStep;
-
-        private void MakePlate(string name, float x, float y, float w, float h, float radius, float z,
-            Material mat)
-        {
-            GameObject go = new GameObject(name);
-            go.transform.SetParent(_root.transform, false);
-            go.transform.localPosition = new Vector3(x, y, z);
-            go.AddComponent<MeshFilter>().sharedMesh = RoundedRect.Get(w, h, radius);
-            MeshRenderer mr = go.AddComponent<MeshRenderer>();
-            if (mat != null) mr.sharedMaterial = mat;
-            mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            mr.receiveShadows = false;
-        }
 
         private void Place(PhysicsRig phys, Hand hand)
         {
