@@ -314,7 +314,7 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                JetpackAbility jet = Get<JetpackAbility>();
+                JetpackAbility jet = Game.Ability<JetpackAbility>();
                 Abilities.Toggle(jet, null);
                 Assert.True(jet.Enabled);
                 Game.AssertLogged("Ability Jetpack (A) ON");
@@ -388,14 +388,14 @@ namespace BoneMenu.Tests
 
                 // Menu open: lasers off and buttons ignored.
                 GameObject near = Spawn(Melon, Ahead(false, 1f));
-                Select("Open / close menu now");
+                Game.Select("Open / close menu now");
                 Game.Frames(1);
                 Press(GameHost.RightController);
                 Assert.False(near == null);
                 Assert.False(Laser(1).enabled);
 
                 // Disabled: lasers hidden.
-                Select("Open / close menu now");
+                Game.Select("Open / close menu now");
                 PointDeleteTool.Enabled = false;
                 Game.Frames(1);
                 Assert.False(Laser(0).enabled || Laser(1).enabled);
@@ -544,12 +544,12 @@ namespace BoneMenu.Tests
                 GameHost.LeftController.trigger = 1f;
                 Game.Frames(10);
                 Assert.True(Line("MelteRel_SpiderManRope").enabled);
-                Select("Open / close menu now");
+                Game.Select("Open / close menu now");
                 Game.Frames(1);
                 Assert.False(Line("MelteRel_SpiderManRope").enabled);
                 GameHost.LeftController.bButton = true;   // Y while the menu is open
                 Game.Frames(2);
-                Select("Open / close menu now");
+                Game.Select("Open / close menu now");
                 Game.Frames(3);                            // closed with Y still held: no flip
                 Assert.False(Game.Rig.physicsRig.ragdolled);
                 Assert.False(Line("MelteRel_SpiderManRope").enabled);   // a held trigger is no fresh pull
@@ -571,7 +571,7 @@ namespace BoneMenu.Tests
                 MoveHands(-0.1f, 4);                       // a sweep without a raise first
                 Game.Frames(2);
                 Assert.Equal(0f, Pelvis().velocity.y);
-                Abilities.Toggle(Get<HandFlapFlightAbility>(), Game.Rig);
+                Abilities.Toggle(Game.Ability<HandFlapFlightAbility>(), Game.Rig);
 
                 On<JetpackAbility>();
                 SetBodyVelocity(new Vector3(0f, 3f, 0f));   // above the 2.5 m/s cap: hover
@@ -596,12 +596,9 @@ namespace BoneMenu.Tests
             public override void LateTick(RigManager rig) { if (_stage == "late") throw new InvalidOperationException("x"); }
         }
 
-        private static T Get<T>() where T : Ability => Abilities.All.OfType<T>().Single();
-
         private static T On<T>() where T : Ability
         {
-            T a = Get<T>();
-            Abilities.Toggle(a, Game.Rig);
+            T a = Game.Toggle<T>();
             Assert.True(a.Enabled);
             return a;
         }
@@ -665,11 +662,5 @@ namespace BoneMenu.Tests
         private static Gun[] Guns() => UnityEngine.Object.FindObjectsOfType<Gun>();
 
         private static int Count(string text) => MelonLogger.Lines.Count(l => l.Contains(text));
-
-        private static void Select(string name)
-        {
-            Page page = Page.Root.Elements.OfType<PageLinkElement>().Select(p => p.LinkedPage).First(p => p.Name == "telvania");
-            page.Elements.First(e => e.ElementName == name).OnElementSelected();
-        }
     }
 }

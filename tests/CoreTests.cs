@@ -39,12 +39,12 @@ namespace BoneMenu.Tests
                 Assert.Equal("Status: READY - touch your chest twice", Status.ElementName);
                 Color ready = Status.ElementColor;
 
-                Press("Open / close menu now");
+                Game.Select("Open / close menu now");
                 Game.Frames(1);
                 Assert.Equal("Status: menu OPEN (touch chest twice to close)", Status.ElementName);
                 Assert.Equal(ready, Status.ElementColor);
 
-                Press("Menu enabled");
+                Game.Select("Menu enabled");
                 Game.Frames(1);
                 Assert.Equal("Status: menu DISABLED - enable it in the BoneLib menu", Status.ElementName);
                 Assert.NotEqual(ready, Status.ElementColor);
@@ -52,7 +52,7 @@ namespace BoneMenu.Tests
                 UnityEngine.Object.Destroy(Game.Rig.gameObject);
                 Game.Frames(1);
                 Assert.Equal("Status: menu DISABLED", Status.ElementName);
-                Press("Menu enabled");
+                Game.Select("Menu enabled");
                 Game.Frames(1);
                 Assert.Equal("Status: loaded, waiting for a level", Status.ElementName);
             });
@@ -64,50 +64,50 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                GameObject ball = Find("BoneMenuChestBall");
-                Press("Chest ball");
+                GameObject ball = Game.Find("BoneMenuChestBall");
+                Game.Select("Chest ball");
                 Game.Frames(1);
                 Assert.False(ball.activeSelf);
-                Press("Chest ball");
+                Game.Select("Chest ball");
                 Game.Frames(1);
                 Assert.True(ball.activeSelf);
 
-                Press("Open / close menu now");
+                Game.Select("Open / close menu now");
                 Game.Frames(1);
                 Assert.True(MenuSet.IsAnyOpen);
-                GameObject label = Find("MenuBattery");
-                Press("Reset Font");
+                GameObject label = Game.Find("MenuBattery");
+                Game.Select("Reset Font");
                 Game.Frames(1);
                 Game.AssertLogged("Menu font reset; menu labels rebuilt.");
                 Assert.True(label == null);
-                Assert.NotNull(Find("MenuBattery"));
+                Assert.NotNull(Game.Find("MenuBattery"));
                 Assert.True(MenuSet.IsAnyOpen);
 
-                Press("Menu enabled");
+                Game.Select("Menu enabled");
                 Game.Frames(1);
                 Assert.False(MenuSet.IsAnyOpen);
-                Touch(); Touch();
+                Game.TouchChest(true); Game.TouchChest(true);
                 Assert.False(MenuSet.IsAnyOpen);
-                Press("Open / close menu now");
+                Game.Select("Open / close menu now");
                 Game.Frames(1);
                 Assert.False(MenuSet.IsAnyOpen);
                 Game.AssertLogged("The main menu is disabled.");
 
-                Press("Spawn gun stick scroll");
+                Game.Select("Spawn gun stick scroll");
                 Assert.True(Prefs.SpawnGunThumbstickScroll);
                 // What the menu's Stick button runs.
                 Prefs.SpawnGunThumbstickScroll = !Prefs.SpawnGunThumbstickScroll;
                 Prefs.Save();
                 BoneLibPage.SyncSpawnGunStickScroll(Prefs.SpawnGunThumbstickScroll);
-                Assert.False(((BoolElement)El("Spawn gun stick scroll")).Value);
-                Press("Spawn gun stick scroll");
+                Assert.False(((BoolElement)Game.Element("Spawn gun stick scroll")).Value);
+                Game.Select("Spawn gun stick scroll");
             }, () =>
             {
                 Game.Start();
                 Assert.False(Prefs.MenuEnabled);
-                Assert.False(((BoolElement)El("Menu enabled")).Value);
-                Assert.True(((BoolElement)El("Spawn gun stick scroll")).Value);
-                Touch(); Touch();
+                Assert.False(((BoolElement)Game.Element("Menu enabled")).Value);
+                Assert.True(((BoolElement)Game.Element("Spawn gun stick scroll")).Value);
+                Game.TouchChest(true); Game.TouchChest(true);
                 Assert.False(MenuSet.IsAnyOpen);
             });
         }
@@ -118,7 +118,7 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Host.Start();
-                AddPallet("Bulk", Enumerable.Range(0, 40).Select(i => (Crate)new SpawnableCrate
+                Game.AddPallet("Bulk", Enumerable.Range(0, 40).Select(i => (Crate)new SpawnableCrate
                 { Barcode = new Barcode("Bulk.Spawnable.Item" + i.ToString("00")), Title = "item " + i.ToString("00") }).ToArray());
                 Game.Frames(1);
                 Assert.Empty(Catalog.Avatars);
@@ -144,10 +144,10 @@ namespace BoneMenu.Tests
                 Assert.NotNull(crowbar.Crate);
                 Assert.True(Catalog.Spawnables.Single(e => e.Title == "Null Body").Redacted);
 
-                AddPallet("Late", new AvatarCrate { Barcode = new Barcode("Late.Avatar.Zed"), Title = "Zed" });
-                Press("Open / close menu now");
+                Game.AddPallet("Late", new AvatarCrate { Barcode = new Barcode("Late.Avatar.Zed"), Title = "Zed" });
+                Game.Select("Open / close menu now");
                 Game.Frames(1);
-                PressMenuButton("Rescan");
+                Game.Press("Rescan");
                 Game.Frames(3);
                 Assert.Equal("Zed", Catalog.Avatars.Last().Title);
                 Assert.Equal("Barcodes: 7 avatars, 48 spawnables", Barcodes);
@@ -177,7 +177,7 @@ namespace BoneMenu.Tests
                 Prefs.QuickSpawnEnabled = !Prefs.QuickSpawnEnabled; Prefs.Save();
                 Prefs.SetPanelYaw(1, 25f);
                 Holster(GameHost.Pistol, 1);
-                Assert.True((bool)Loadouts("SaveSlot", 2, Game.Rig));
+                Assert.True((bool)Game.Loadouts("SaveSlot", 2, Game.Rig));
             }, () =>
             {
                 Game.Start();
@@ -194,8 +194,8 @@ namespace BoneMenu.Tests
                 Assert.Equal(GameHost.DefaultAvatar, Prefs.QuickAvatarBarcode);
                 Assert.False(Prefs.QuickSpawnEnabled);
                 Assert.Equal(25f, Prefs.SpawnerPanelYaw);
-                Assert.Equal(1, (int)Loadouts("Count", 2));
-                Assert.True((bool)Loadouts("ApplySlot", 2, Game.Rig));
+                Assert.Equal(1, (int)Game.Loadouts("Count", 2));
+                Assert.True((bool)Game.Loadouts("ApplySlot", 2, Game.Rig));
                 Game.Frames(1);
                 Assert.Equal(GameHost.Pistol, Barcode(Game.Rig.inventory.bodySlots[1].inventorySlotReceiver.GetHost()));
             });
@@ -226,16 +226,16 @@ namespace BoneMenu.Tests
             {
                 Game.Start();
                 Abilities.Toggle(Ability("Backpack holster"), Game.Rig);
-                Press("Open / close menu now");
+                Game.Select("Open / close menu now");
                 Game.Frames(5);
-                Assert.Equal(0.8f, Find("BoneMenuRoot").transform.localScale.x, 3);
-                Assert.Equal(1f, Find("AlphaClip_Tablet").transform.localScale.x, 3);
+                Assert.Equal(0.8f, Game.Find("BoneMenuRoot").transform.localScale.x, 3);
+                Assert.Equal(1f, Game.Find("AlphaClip_Tablet").transform.localScale.x, 3);
                 Actions.SwapAvatar(Tall);
                 Game.Frames(150);
                 float k = 2.4f / 1.76f;
-                Assert.Equal(0.8f * k, Find("BoneMenuRoot").transform.localScale.x, 3);
-                Assert.Equal(k, Find("AlphaClip_Tablet").transform.localScale.x, 3);
-                Assert.Equal(k, Find("AlphaClip_Backpack").transform.localScale.x, 3);
+                Assert.Equal(0.8f * k, Game.Find("BoneMenuRoot").transform.localScale.x, 3);
+                Assert.Equal(k, Game.Find("AlphaClip_Tablet").transform.localScale.x, 3);
+                Assert.Equal(k, Game.Find("AlphaClip_Backpack").transform.localScale.x, 3);
             });
         }
 
@@ -250,7 +250,7 @@ namespace BoneMenu.Tests
                 OVRManager.batteryStatus = 1;
                 Game.Frames(5);
                 Assert.Equal("BATTERY --", HeadsetBattery.Text);
-                Press("Open / close menu now");
+                Game.Select("Open / close menu now");
                 Game.Frames(2);
                 Assert.Equal("BATTERY 87%", Label("MenuBattery"));
                 OVRManager.batteryStatus = 0;
@@ -270,7 +270,7 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                GameObject ball = Find("BoneMenuChestBall");
+                GameObject ball = Game.Find("BoneMenuChestBall");
                 float[] sizes = Enumerable.Range(0, 20).Select(_ => { Game.Frames(1); return ball.transform.localScale.x; }).ToArray();
                 Assert.True(sizes.Min() >= 0.081f - 1e-4f && sizes.Max() <= 0.099f + 1e-4f);
                 Assert.True(sizes.Max() - sizes.Min() > 0.005f);
@@ -286,11 +286,11 @@ namespace BoneMenu.Tests
                 Assert.True(ball.transform.localScale.x < 0.1f);
                 Assert.Equal(idle, CoreColor(ball));
 
-                Press("Chest ball");
+                Game.Select("Chest ball");
                 Game.Frames(1);
                 Assert.False(ball.activeSelf);
-                Press("Chest ball");
-                Press("Menu enabled");
+                Game.Select("Chest ball");
+                Game.Select("Menu enabled");
                 Game.Frames(1);
                 Assert.False(ball.activeSelf);
             });
@@ -304,21 +304,21 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Press("Menu enabled");
-                Press("Open / close menu now");
+                Game.Select("Menu enabled");
+                Game.Select("Open / close menu now");
                 Game.Frames(1);
                 Assert.False(MenuSet.IsAnyOpen);
                 Game.AssertLogged("The main menu is disabled.");
-                Press("Menu enabled");
+                Game.Select("Menu enabled");
                 Game.AssertLogged("Main menu enabled; touch your chest twice to open it.");
                 UnityEngine.Object.Destroy(Game.Rig.gameObject);
                 Game.Frames(1);
-                Press("Open / close menu now");
+                Game.Select("Open / close menu now");
                 Game.AssertLogged("No player body yet: cannot open the menu.");
                 Game.AssertLogged("[debug] no player body yet");
                 GameHost.LoadLevel();
                 Game.Frames(1);
-                Press("Open / close menu now");
+                Game.Select("Open / close menu now");
                 Game.Frames(1);
                 Assert.True(MenuSet.IsAnyOpen);
                 Assert.Equal(2, MelonLogger.Lines.Count(l => l.Contains("player body found")));
@@ -346,7 +346,7 @@ namespace BoneMenu.Tests
                 var (barcode, title, pallet, expectTitle, expectCategory) = c;
                 Host.Start();
                 var crate = new SpawnableCrate { Barcode = new Barcode(barcode), Title = title };
-                AddPallet(pallet ?? "x", crate);
+                Game.AddPallet(pallet ?? "x", crate);
                 if (pallet == null) crate.Pallet = null;
                 Game.Frames(3);
                 CatalogEntry entry = Catalog.Spawnables.SingleOrDefault(e => e.Barcode == barcode);
@@ -368,7 +368,7 @@ namespace BoneMenu.Tests
                 Assert.False(Catalog.Scanning);
                 Assert.True(Catalog.Dirty);
                 AssetWarehouse.Instance = full;
-                AddPallet("Bulk", Enumerable.Range(0, 45).Select(i => i == 0 ? new Crate { Barcode = new Barcode("Bulk.Plain") }
+                Game.AddPallet("Bulk", Enumerable.Range(0, 45).Select(i => i == 0 ? new Crate { Barcode = new Barcode("Bulk.Plain") }
                     : (Crate)new AvatarCrate { Barcode = new Barcode("Bulk.Avatar." + i), Title = "A" + i }).ToArray());
                 Game.Frames(2);
                 Assert.True(Catalog.Scanning);
@@ -395,12 +395,12 @@ namespace BoneMenu.Tests
                     "[telvania]",
                     "MenuColor = 99", "MenuSkin = 2", "MenuScaleFactor = 3.0", "SpawnMode = 7",
                     "QuickAvatarBinding = 5", "QuickSpawnBinding = 9", "SpawnerPanelYaw = -100.0", "AbilityPanelYaw = 12.5",
-                    "FavoriteAvatars = \"!!bad;" + B64(Tall) + ";" + B64(Tall) + ";" + B64("a;b|c") + "\"",
-                    "CustomSpawnableCategories = \":" + B64("x") + "|" + B64("   ") + ":|" + B64(" Guns ") + ":" + B64(GameHost.Pistol) + "|%%:\"",
+                    "FavoriteAvatars = \"!!bad;" + Game.B64(Tall) + ";" + Game.B64(Tall) + ";" + Game.B64("a;b|c") + "\"",
+                    "CustomSpawnableCategories = \":" + Game.B64("x") + "|" + Game.B64("   ") + ":|" + Game.B64(" Guns ") + ":" + Game.B64(GameHost.Pistol) + "|%%:\"",
                     "", "[telvania_loadouts]",
-                    "SavedLoadouts = \"1:" + B64("SideRt") + ":" + B64(GameHost.Pistol) + ";x:" + B64("Hip") + ":QQ==;0:" + B64("Hip") + ":!!;0:"
-                        + B64("Hip") + ":;2::QQ==|3:" + B64("BackRt") + ":" + B64("Gone.Item") + "|0:" + B64("SideRt") + ":" + B64(GameHost.Sword)
-                        + "||0:" + B64("Hip") + ":QQ==\"", ""));
+                    "SavedLoadouts = \"1:" + Game.B64("SideRt") + ":" + Game.B64(GameHost.Pistol) + ";x:" + Game.B64("Hip") + ":QQ==;0:" + Game.B64("Hip") + ":!!;0:"
+                        + Game.B64("Hip") + ":;2::QQ==|3:" + Game.B64("BackRt") + ":" + Game.B64("Gone.Item") + "|0:" + Game.B64("SideRt") + ":" + Game.B64(GameHost.Sword)
+                        + "||0:" + Game.B64("Hip") + ":QQ==\"", ""));
                 Game.Start();
                 Assert.Equal(-1, Theme.SkinIndex);
                 Assert.Equal(12, Theme.Index);
@@ -414,12 +414,12 @@ namespace BoneMenu.Tests
                 Assert.Equal(new[] { "★ Guns" }, Prefs.CustomCategoryNames(1));
                 Assert.True(Prefs.IsInCustomCategory(1, "★ guns", GameHost.Pistol));
 
-                Assert.Equal(new[] { 1, 1, 1, 0 }, Enumerable.Range(0, 4).Select(i => (int)Loadouts("Count", i)));
-                Assert.False((bool)Loadouts("ApplySlot", 1, Game.Rig));
+                Assert.Equal(new[] { 1, 1, 1, 0 }, Enumerable.Range(0, 4).Select(i => (int)Game.Loadouts("Count", i)));
+                Assert.False((bool)Game.Loadouts("ApplySlot", 1, Game.Rig));
                 Game.AssertLogged("Loadout 2 skipped missing item: Gone.Item");
-                Assert.False((bool)Loadouts("ApplySlot", 3, Game.Rig));
+                Assert.False((bool)Game.Loadouts("ApplySlot", 3, Game.Rig));
                 Game.AssertLogged("Loadout 4 is empty.");
-                Assert.True((bool)Loadouts("ApplySlot", 2, Game.Rig));
+                Assert.True((bool)Game.Loadouts("ApplySlot", 2, Game.Rig));
                 Game.Frames(1);
                 Assert.Equal(GameHost.Sword, Barcode(Game.Rig.inventory.bodySlots[1].inventorySlotReceiver.GetHost()));
             });
@@ -492,17 +492,17 @@ namespace BoneMenu.Tests
             {
                 Game.Start();
                 Holster(GameHost.Pistol, 0);
-                Assert.True((bool)Loadouts("SaveSlot", 0, Game.Rig));
+                Assert.True((bool)Game.Loadouts("SaveSlot", 0, Game.Rig));
                 Game.Rig.inventory.bodySlots[0].inventorySlotReceiver.DropWeapon();
-                Assert.True((bool)Loadouts("SaveSlot", 0, Game.Rig));
+                Assert.True((bool)Game.Loadouts("SaveSlot", 0, Game.Rig));
                 Game.AssertLogged("Loadout 1 saved with 0 native holster item(s).");
-                Assert.False((bool)Loadouts("SaveSlot", 4, Game.Rig));
-                Assert.False((bool)Loadouts("ApplySlot", 0, Game.Rig));
+                Assert.False((bool)Game.Loadouts("SaveSlot", 4, Game.Rig));
+                Assert.False((bool)Game.Loadouts("ApplySlot", 0, Game.Rig));
                 Game.AssertLogged("Loadout 1 is empty.");
             }, () =>
             {
                 Game.Start();
-                Assert.Equal(0, (int)Loadouts("Count", 0));
+                Assert.Equal(0, (int)Game.Loadouts("Count", 0));
             });
         }
 
@@ -592,7 +592,7 @@ namespace BoneMenu.Tests
                 OVRManager.isHmdPresent = hmd;
                 OVRManager.batteryLevel = level;
                 OVRManager.batteryStatus = status;
-                Press("Open / close menu now");
+                Game.Select("Open / close menu now");
                 Game.Frames(2);
                 Assert.Equal(text, Label("MenuBattery"));
                 Assert.Equal(text == "BATTERY --" ? 1 : 0, MelonLogger.Lines.Count(l => l.Contains("Headset battery: not exposed")));
@@ -608,9 +608,9 @@ namespace BoneMenu.Tests
             Sandbox.Run(Each(new[] { (45, true), (60, false) }, c =>
             {
                 Game.Start();
-                Touch();
+                Game.TouchChest(true);
                 Game.Frames(c.Item1 - 2);
-                Touch();
+                Game.TouchChest(true);
                 Assert.Equal(c.Item2, MenuSet.IsAnyOpen);
             }));
         }
@@ -652,11 +652,11 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Touch(); Touch();
+                Game.TouchChest(true); Game.TouchChest(true);
                 Assert.True(MenuSet.IsAnyOpen);
-                Touch();
+                Game.TouchChest(true);
                 Assert.True(MenuSet.IsAnyOpen);
-                Touch();
+                Game.TouchChest(true);
                 Assert.False(MenuSet.IsAnyOpen);
             });
         }
@@ -684,7 +684,7 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Press("Open / close menu now");
+                Game.Select("Open / close menu now");
                 Game.Frames(1);
                 Host.LoadLevel();
                 Game.Rig.transform.position = new Vector3(3f, 0f, 0f);
@@ -693,31 +693,21 @@ namespace BoneMenu.Tests
                 GameObject[] balls = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == "BoneMenuChestBall").Select(t => t.gameObject).ToArray();
                 Assert.Single(balls);
                 Assert.Equal(ChestTrigger.UpperBodyPoint(Game.Rig.physicsRig), balls[0].transform.position);
-                Touch(); Touch();
+                Game.TouchChest(true); Game.TouchChest(true);
                 Assert.Single(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name == "BoneMenuRoot");
             });
         }
 
         // ---------------------------------------------------------------- helpers --
 
-        // One start of the game per case, each in a fresh load context (Sandbox runs no [Theory]).
+        // One start of the game per case, each in a fresh load context, all in the test's one folder.
         private static Action[] Each<T>(T[] cases, Action<T> body) => cases.Select(c => (Action)(() => body(c))).ToArray();
 
-        private static Page ModPage() =>
-            Page.Root.Elements.OfType<PageLinkElement>().Last(e => e.ElementName == "telvania").LinkedPage;
+        private static Element Status => Game.Page.Elements[0];
 
-        private static Element El(string name) => ModPage().Elements.First(e => e.ElementName == name);
+        private static string Barcodes => Game.Page.Elements[1].ElementName;
 
-        private static Element Status => ModPage().Elements[0];
-
-        private static string Barcodes => ModPage().Elements[1].ElementName;
-
-        private static void Press(string name) => El(name).OnElementSelected();
-
-        private static GameObject Find(string name) =>
-            UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == name).Select(t => t.gameObject).FirstOrDefault();
-
-        private static string Label(string name) => Text(Find(name));
+        private static string Label(string name) => Text(Game.Find(name));
 
         private static string Text(GameObject go)
         {
@@ -734,15 +724,6 @@ namespace BoneMenu.Tests
         private static void MoveLeftPalm(float away) =>
             GameHost.MoveHand(true, ChestTrigger.UpperBodyPoint(Game.Rig.physicsRig) + new Vector3(-away, -away * 0.3f, away * 0.4f));
 
-        // One chest touch: a palm on the chest for a frame, then well away for a frame.
-        private static void Touch()
-        {
-            MoveLeftPalm(0f);
-            Game.Frames(1);
-            MoveLeftPalm(0.5f);
-            Game.Frames(1);
-        }
-
         // The left palm at a distance in front of the chest point (negative: behind it), for a frame.
         private static void PalmAt(float distance)
         {
@@ -751,22 +732,10 @@ namespace BoneMenu.Tests
             Game.Frames(1);
         }
 
-        private static string B64(string text) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(text));
-
-        private static void AddPallet(string title, params Crate[] crates)
-        {
-            var pallet = new Pallet { Title = title };
-            pallet.Crates.AddRange(crates);
-            GameHost.Warehouse.AddPallet(pallet);
-        }
-
-        private static object Loadouts(string method, params object[] args) =>
-            typeof(Main).Assembly.GetType("BoneMenu.Loadouts").GetMethod(method).Invoke(null, args);
-
         private static Ability Ability(string name) => Abilities.All.Single(a => a.Name == name);
 
         private static string Barcode(InteractableHost host) =>
-            host != null ? (string)Loadouts("BarcodeOf", host.gameObject) : null;
+            host != null ? (string)Game.Loadouts("BarcodeOf", host.gameObject) : null;
 
         private static void Holster(string barcode, int slot)
         {
@@ -776,19 +745,5 @@ namespace BoneMenu.Tests
         }
 
         // Runs what a press on the open menu's button with that label runs.
-        private static void PressMenuButton(string label)
-        {
-            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
-            var menus = (System.Collections.IList)typeof(MenuSet).GetField("_menus", flags).GetValue(MenuSet.Current);
-            foreach (object menu in menus)
-                foreach (object button in (System.Collections.IList)menu.GetType().GetField("_buttons", flags).GetValue(menu))
-                {
-                    var text = (UiText)button.GetType().GetField("Text").GetValue(button);
-                    if (text == null || text.Go == null || Text(text.Go) != label) continue;
-                    ((Action)button.GetType().GetField("OnPress").GetValue(button))();
-                    return;
-                }
-            throw new Xunit.Sdk.XunitException("no menu button " + label);
-        }
     }
 }

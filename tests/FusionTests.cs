@@ -21,10 +21,6 @@ namespace BoneMenu.Tests
         private const string Marker = "telvania.presence";
         private const string Melon = "SLZ.BONELAB.Content.Spawnable.Watermelon";
 
-        private static LaserEyesAbility Laser => Abilities.All.OfType<LaserEyesAbility>().Single();
-
-        private static GameObject Named(string name) => UnityEngine.Object.FindObjectsOfType<GameObject>().FirstOrDefault(g => g.name == name);
-
         // Both triggers pulled for two frames, then released past the 0.85 s fire cooldown.
         private static void Fire()
         {
@@ -94,7 +90,7 @@ namespace BoneMenu.Tests
                 RigManager body = GameHost.SpawnRig(new Vector3(0f, 0f, 4f), 180f);
                 StandInLobby.AddRemotePlayer(1, "Remote", body);
                 GameHost.Npc.transform.position = new Vector3(-4f, 0f, 5f);
-                Abilities.Toggle(Laser, Game.Rig);
+                Abilities.Toggle(Game.Ability<LaserEyesAbility>(), Game.Rig);
                 Fire();
                 var damage = Assert.Single(StandInLobby.Sent, m => m.Kind == "PlayerDamage");
                 Assert.Equal((byte)1, damage.Route.Target);
@@ -135,10 +131,10 @@ namespace BoneMenu.Tests
                 StandInLobby.AddRemotePlayer(2, "Plain", GameHost.SpawnRig(new Vector3(-2f, 0f, 3f), 180f));
                 Game.Frames(2);
                 Assert.Equal("1", Metadata(PlayerIDManager.LocalID));
-                GameObject label = Named("AlphaClipPresence_1");
+                GameObject label = Game.Find("AlphaClipPresence_1");
                 Assert.NotNull(label);
                 Assert.True(Vector3.Distance(body.physicsRig.m_head.position + Vector3.up * 0.28f, label.transform.position) < 0.001f);
-                Assert.Null(Named("AlphaClipPresence_2"));
+                Assert.Null(Game.Find("AlphaClipPresence_2"));
 
                 Game.OpenMenu();
                 Game.Press("Settings");
@@ -147,7 +143,7 @@ namespace BoneMenu.Tests
                 Game.Frames(2);
                 Assert.Null(Metadata(PlayerIDManager.LocalID));
                 Assert.True(label == null);
-                Assert.Null(Named("AlphaClipPresence_1"));
+                Assert.Null(Game.Find("AlphaClipPresence_1"));
             });
         }
 
@@ -164,11 +160,11 @@ namespace BoneMenu.Tests
                 Game.Press("Watermelon");
                 var spawn = Assert.Single(StandInLobby.Sent, m => m.Kind == "Spawn");
                 Assert.Equal(Melon, spawn.Barcode);
-                Assert.NotNull(Named("Watermelon"));
+                Assert.NotNull(Game.Find("Watermelon"));
                 Game.Press("Delete: OFF");
                 Game.Select("Open / close menu now");
                 Game.Frames(2);
-                UnityEngine.Object.Destroy(Named("Watermelon"));
+                UnityEngine.Object.Destroy(Game.Find("Watermelon"));
 
                 NetworkEntity entity = ForeignProp(1, out GameObject prop);
                 StandInLobby.OwnershipDelay = 0.5f;
@@ -284,7 +280,7 @@ namespace BoneMenu.Tests
                 StandInLobby.FriendlyFire = false;
                 StandInLobby.AddRemotePlayer(1, "Remote", GameHost.SpawnRig(new Vector3(0f, 0f, 3f), 180f));
                 GameHost.Npc.transform.position = new Vector3(-4f, 0f, 5f);
-                Abilities.Toggle(Laser, Game.Rig);
+                Abilities.Toggle(Game.Ability<LaserEyesAbility>(), Game.Rig);
                 Fire();
                 Assert.Empty(StandInLobby.Sent);
                 Assert.Empty(Beams());
@@ -298,7 +294,7 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Abilities.Toggle(Laser, Game.Rig);
+                Abilities.Toggle(Game.Ability<LaserEyesAbility>(), Game.Rig);
                 AIBrain npc = GameHost.Npc;
                 Fire();
                 Assert.True(npc.isDead);
@@ -333,24 +329,24 @@ namespace BoneMenu.Tests
                 var ghost = StandInLobby.AddRemotePlayer(3, "Ghost");
                 foreach (var p in new[] { a, b, ghost }) p.PlayerID.Metadata.Metadata.TrySetMetadata(Marker, "1");
                 Game.Frames(1);
-                Assert.NotNull(Named("AlphaClipPresence_2"));
-                Assert.Null(Named("AlphaClipPresence_3"));
-                UnityEngine.Object.Destroy(Named("AlphaClipPresence_1"));
+                Assert.NotNull(Game.Find("AlphaClipPresence_2"));
+                Assert.Null(Game.Find("AlphaClipPresence_3"));
+                UnityEngine.Object.Destroy(Game.Find("AlphaClipPresence_1"));
                 Game.Frames(1);
-                Assert.NotNull(Named("AlphaClipPresence_1"));
+                Assert.NotNull(Game.Find("AlphaClipPresence_1"));
 
                 b.PlayerID.Metadata.Metadata.TrySetMetadata(Marker, "0");
                 StandInLobby.RemovePlayer(1);
                 Game.Frames(1);
-                Assert.Null(Named("AlphaClipPresence_1"));
-                Assert.Null(Named("AlphaClipPresence_2"));
+                Assert.Null(Game.Find("AlphaClipPresence_1"));
+                Assert.Null(Game.Find("AlphaClipPresence_2"));
 
                 b.PlayerID.Metadata.Metadata.TrySetMetadata(Marker, "1");
                 Game.Frames(1);
-                Assert.NotNull(Named("AlphaClipPresence_2"));
+                Assert.NotNull(Game.Find("AlphaClipPresence_2"));
                 StandInLobby.Close();
                 Game.Frames(1);
-                Assert.Null(Named("AlphaClipPresence_2"));
+                Assert.Null(Game.Find("AlphaClipPresence_2"));
             });
         }
 

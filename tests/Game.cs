@@ -7,6 +7,7 @@ using BoneLib.BoneMenu;
 using Example;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.StandIn;
+using Il2CppSLZ.Marrow.Warehouse;
 using MelonLoader;
 using UnityEngine;
 using Xunit;
@@ -16,14 +17,12 @@ namespace BoneMenu.Tests
     // Drives the mod as a player would, through the example's loader and the stand-in level.
     public static class Game
     {
-        public static Main Mod;
-
         public static Main Start()
         {
             MelonLogger.ClearLines();
-            Mod = (Main)Host.Start();
+            var main = (Main)Host.Start();
             Host.Frames(3);
-            return Mod;
+            return main;
         }
 
         public static void Frames(int count = 1) => Host.Frames(count);
@@ -34,7 +33,7 @@ namespace BoneMenu.Tests
 
         public static RigManager Rig => GameHost.Rig;
 
-        public static MenuSet Menu => (MenuSet)Get(Mod, "_menu");
+        public static MenuSet Menu => MenuSet.Current;
 
         // The mod's BoneLib page and a user's press on one of its elements.
         public static Page Page => Page.Root.Elements.OfType<PageLinkElement>().Single().LinkedPage;
@@ -43,13 +42,40 @@ namespace BoneMenu.Tests
 
         public static void Select(string prefix) => Element(prefix).OnElementSelected();
 
+        // One chest touch: a palm on the chest for a frame, then well away for a frame.
         public static void TouchChest(bool left = false)
         {
             GameHost.MoveHand(left, ChestTrigger.UpperBodyPoint(Rig.physicsRig));
             Frames(1);
-            GameHost.MoveHand(left, ChestTrigger.UpperBodyPoint(Rig.physicsRig) + Vector3.forward * 0.4f);
+            GameHost.MoveHand(left, ChestTrigger.UpperBodyPoint(Rig.physicsRig) + new Vector3(left ? -0.5f : 0.5f, -0.15f, 0.2f));
             Frames(1);
         }
+
+        public static T Ability<T>() where T : Ability => Abilities.All.OfType<T>().Single();
+
+        public static T Toggle<T>() where T : Ability
+        {
+            T ability = Ability<T>();
+            Abilities.Toggle(ability, Rig);
+            return ability;
+        }
+
+        // A live, active object by name.
+        public static GameObject Find(string name) =>
+            UnityEngine.Object.FindObjectsOfType<GameObject>().FirstOrDefault(g => g.name == name);
+
+        public static void AddPallet(string title, params Crate[] crates)
+        {
+            var pallet = new Pallet { Title = title };
+            pallet.Crates.AddRange(crates);
+            GameHost.Warehouse.AddPallet(pallet);
+        }
+
+        // The mod's internal Loadouts, as its menu calls it.
+        public static object Loadouts(string method, params object[] args) =>
+            typeof(Main).Assembly.GetType("BoneMenu.Loadouts").GetMethod(method).Invoke(null, args);
+
+        public static string B64(string text) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(text));
 
         public static object Get(object target, string field)
         {
@@ -68,7 +94,12 @@ namespace BoneMenu.Tests
             return menus.Where(m => m.IsOpen);
         }
 
-        public static string Label(object button) => (string)Get(Get(button, "Text") ?? new object(), "_current");
+        // The text a UiText field of the mod's menu shows.
+        public static string Text(object owner, string field) => (string)Get(Get(owner, field) ?? new object(), "_current");
+
+        public static string Label(object button) => Text(button, "Text");
+
+        public static FloatingMenu FirstOpen => OpenMenus().First();
 
         // The visible, active menu button whose label is the text (else starts with it).
         public static (FloatingMenu menu, object button) Button(string label)
@@ -96,10 +127,10 @@ namespace BoneMenu.Tests
             hand.transform.position += world - tip;
         }
 
-        // A fingertip poke through a menu button: in front of its plate, then through it.
-        public static void Press(string label, bool left = false, int after = 20)
+        // A fingertip poke through a menu button: in front of its plate, then through it, then
+        // back to where it started (worked out first, since a press may rebuild the panel).
+        public static void Poke(FloatingMenu menu, object button, bool left = false, int after = 20)
         {
-            var (menu, button) = Button(label);
             Vector3 front = OnButton(menu, button, -0.05f);
             TipTo(left, front);
             Frames(1);
@@ -107,6 +138,12 @@ namespace BoneMenu.Tests
             Frames(1);
             TipTo(left, front);
             Frames(after);
+        }
+
+        public static void Press(string label, bool left = false, int after = 20)
+        {
+            var (menu, button) = Button(label);
+            Poke(menu, button, left, after);
         }
 
         public static string Avatar => Rig.AvatarCrate.Barcode.ID;

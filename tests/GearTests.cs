@@ -26,12 +26,12 @@ namespace BoneMenu.Tests
                 Game.Start();
                 Camera cam = HeadCamera();
                 int mask = cam.cullingMask;
-                Toggle<VrHeadsetAbility>();
+                Game.Toggle<VrHeadsetAbility>();
                 Chord(true);
                 Game.Frames(2);
-                GameObject overlay = Live("MelteRel_VRHeadset_Overlay");
+                GameObject overlay = Game.Find("MelteRel_VRHeadset_Overlay");
                 Assert.NotNull(overlay);
-                Assert.NotNull(Live("MelteRel_ScenePanorama"));
+                Assert.NotNull(Game.Find("MelteRel_ScenePanorama"));
                 Assert.Equal(CameraClearFlags.SolidColor, cam.clearFlags);
                 Assert.NotEqual(mask, cam.cullingMask);
                 Game.AssertLogged("overlay on");
@@ -39,7 +39,7 @@ namespace BoneMenu.Tests
                 Game.Frames(2);
                 Chord(true);
                 Game.Frames(2);
-                Assert.Null(Live("MelteRel_VRHeadset_Overlay"));
+                Assert.Null(Game.Find("MelteRel_VRHeadset_Overlay"));
                 Assert.Equal(mask, cam.cullingMask);
                 Assert.Equal(CameraClearFlags.Skybox, cam.clearFlags);
                 Game.AssertLogged("VR headset: overlay off.");
@@ -53,7 +53,7 @@ namespace BoneMenu.Tests
             {
                 Game.Start();
                 Gun gun = Prop(GameHost.Pistol, new Vector3(1f, 1f, 1f)).GetComponent<Gun>();
-                Toggle<FullAutoGunsAbility>();
+                Game.Toggle<FullAutoGunsAbility>();
                 Hold(false, gun.gameObject);
                 Game.Frames(10);
                 Assert.Equal(Gun.FireMode.AUTOMATIC, gun.fireMode);
@@ -69,11 +69,11 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Toggle<SwordfistAbility>();
+                Game.Toggle<SwordfistAbility>();
                 Transform palm = GameHost.RightHand.palmPositionTransform;
                 GameHost.RightController.gripForce = 1f;
                 Game.Frames(1);
-                GameObject sword = Live("Longsword");
+                GameObject sword = Game.Find("Longsword");
                 Assert.NotNull(sword);
                 AssertNear(palm.position + palm.forward * 0.18f, sword.transform.position);
                 AssertNear(palm.forward * 24f, sword.GetComponent<Rigidbody>().velocity);
@@ -88,7 +88,7 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Toggle<WristHolstersAbility>();
+                Game.Toggle<WristHolstersAbility>();
                 GameObject pistol = Prop(GameHost.Pistol, new Vector3(1f, 1f, 1f));
                 Hold(false, pistol);
                 GameHost.RightController.gripForce = 1f;
@@ -114,14 +114,14 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Toggle<BackpackHolsterAbility>();
+                Game.Toggle<BackpackHolsterAbility>();
                 Game.Frames(1);
                 Assert.Equal(6, Alive<LineRenderer>().Count(l => l.name.StartsWith("AlphaClip_BackpackHolster_")));
-                GameObject pack = Live("AlphaClip_Backpack");
+                GameObject pack = Game.Find("AlphaClip_Backpack");
                 Vector3 worn = pack.transform.position;
                 GameObject pistol = Prop(GameHost.Pistol, new Vector3(1f, 1f, 1f));
                 Hold(false, pistol);
-                Vector3 ring = Live("AlphaClip_BackpackHolster_5").transform.position;
+                Vector3 ring = Game.Find("AlphaClip_BackpackHolster_5").transform.position;
                 GameHost.MoveHand(false, ring);
                 Game.Frames(2);
                 LetGo(false);
@@ -130,7 +130,7 @@ namespace BoneMenu.Tests
                 AssertNear(ring, pistol.transform.position);
 
                 // Take it off by the handle behind the back and drop it out front.
-                GameHost.MoveHand(false, Ability<BackpackHolsterAbility>().WornHandleWorld);
+                GameHost.MoveHand(false, Game.Ability<BackpackHolsterAbility>().WornHandleWorld);
                 GameHost.RightController.gripForce = 1f;
                 Game.Frames(2);
                 Game.AssertLogged("Backpack: detached into the right hand.");
@@ -140,10 +140,10 @@ namespace BoneMenu.Tests
                 Game.Frames(2);
                 Game.AssertLogged("Backpack: dropped.");
                 Assert.True(pack.GetComponent<BoxCollider>().enabled);
-                AssertNear(Live("AlphaClip_BackpackHolster_5").transform.position, pistol.transform.position);
+                AssertNear(Game.Find("AlphaClip_BackpackHolster_5").transform.position, pistol.transform.position);
 
                 // Pick it up again and let go at the back.
-                GameHost.MoveHand(false, Ability<BackpackHolsterAbility>().WornHandleWorld);
+                GameHost.MoveHand(false, Game.Ability<BackpackHolsterAbility>().WornHandleWorld);
                 GameHost.RightController.gripForce = 1f;
                 Game.Frames(2);
                 GameHost.MoveHand(false, new Vector3(0f, 1.45f, -0.2f));
@@ -151,7 +151,7 @@ namespace BoneMenu.Tests
                 GameHost.RightController.gripForce = 0f;
                 Game.Frames(2);
                 Game.AssertLogged("Backpack: re-attached to your back.");
-                Assert.True(Ability<BackpackHolsterAbility>().IsWorn);
+                Assert.True(Game.Ability<BackpackHolsterAbility>().IsWorn);
                 AssertNear(worn, pack.transform.position);
             });
         }
@@ -162,7 +162,7 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Toggle<ThighSpawnGunAbility>();
+                Game.Toggle<ThighSpawnGunAbility>();
                 GameHost.LeftController.bButton = true;
                 Game.Frames(25);
                 Game.AssertLogged("panel opened by Y hold");
@@ -172,10 +172,10 @@ namespace BoneMenu.Tests
                 Game.Frames(1);
                 GameHost.RightController.trigger = 1f;
                 Game.Frames(3);
-                Assert.Null(Live("Watermelon"));
+                Assert.Null(Game.Find("Watermelon"));
                 GameHost.RightController.trigger = 0f;
                 Game.Frames(2);
-                GameObject melon = Live("Watermelon");
+                GameObject melon = Game.Find("Watermelon");
                 Assert.NotNull(melon);
                 AssertNear(new Vector3(0.5f, 0.1f, 2.5f), melon.transform.position, 0.02f);
                 Assert.Contains("SPAWNED: Watermelon", PanelTexts());
@@ -188,16 +188,16 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Toggle<LaserEyesAbility>();
+                Game.Toggle<LaserEyesAbility>();
                 GameHost.LeftController.trigger = 1f;
                 GameHost.RightController.trigger = 1f;
                 Game.Frames(1);
                 Assert.True(GameHost.Npc.isDead);
                 Assert.True(GameHost.Npc.puppetMaster.isDead);
-                Assert.NotNull(Live("AlphaClip_LaserEyes"));
+                Assert.NotNull(Game.Find("AlphaClip_LaserEyes"));
                 Game.AssertLogged("Laser eyes: fired at NPC Ford.");
                 Game.Frames(20);
-                Assert.Null(Live("AlphaClip_LaserEyes"));
+                Assert.Null(Game.Find("AlphaClip_LaserEyes"));
             });
         }
 
@@ -214,14 +214,14 @@ namespace BoneMenu.Tests
                 cam.farClipPlane = 80f;
                 RenderSettings.fog = true;
                 Chord(true);
-                Toggle<VrHeadsetAbility>();
+                Game.Toggle<VrHeadsetAbility>();
                 Game.Frames(3);
-                Assert.Null(Live("MelteRel_VRHeadset_Overlay"));   // a chord held while enabling is no press
+                Assert.Null(Game.Find("MelteRel_VRHeadset_Overlay"));   // a chord held while enabling is no press
                 Chord(false);
                 Game.Frames(1);
                 Chord(true);
                 Game.Frames(1);
-                Assert.NotNull(Live("MelteRel_VRHeadset_Overlay"));
+                Assert.NotNull(Game.Find("MelteRel_VRHeadset_Overlay"));
                 Assert.False(RenderSettings.fog);
                 Assert.Equal(125f, cam.farClipPlane);
                 int overlayMask = cam.cullingMask;
@@ -230,8 +230,8 @@ namespace BoneMenu.Tests
                 Game.Frames(40);
                 Assert.Equal(overlayMask, cam.cullingMask);
                 Assert.False(RenderSettings.fog);
-                Toggle<VrHeadsetAbility>();
-                Assert.Null(Live("MelteRel_VRHeadset_Overlay"));
+                Game.Toggle<VrHeadsetAbility>();
+                Assert.Null(Game.Find("MelteRel_VRHeadset_Overlay"));
                 Assert.Equal(0x55, cam.cullingMask);
                 Assert.Equal(80f, cam.farClipPlane);
                 Assert.True(RenderSettings.fog);
@@ -244,7 +244,7 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Toggle<VrHeadsetAbility>();
+                Game.Toggle<VrHeadsetAbility>();
                 string last = null;
                 for (int i = 0; i < 12; i++)
                 {
@@ -255,15 +255,15 @@ namespace BoneMenu.Tests
                     string scene = line.Substring(line.IndexOf("VR headset: ") + 12).Replace(" overlay on. Press B + Y again to return.", "");
                     Assert.NotEqual(last, scene);
                     last = scene;
-                    Assert.Equal(scene == "moon", Live("MelteRel_MoonGround") != null);
-                    Assert.Equal(scene == "hot coco", Live("MelteRel_HotCocoPoster") != null);
+                    Assert.Equal(scene == "moon", Game.Find("MelteRel_MoonGround") != null);
+                    Assert.Equal(scene == "hot coco", Game.Find("MelteRel_HotCocoPoster") != null);
                     Chord(false);
                     Game.Frames(1);
                     Chord(true);
                     Game.Frames(1);
                     Chord(false);
                     Game.Frames(1);
-                    Assert.Null(Live("MelteRel_ScenePanorama"));
+                    Assert.Null(Game.Find("MelteRel_ScenePanorama"));
                 }
             });
         }
@@ -322,16 +322,16 @@ namespace BoneMenu.Tests
                 Gun other = Prop(GameHost.Pistol, new Vector3(3f, 1f, 3f)).GetComponent<Gun>();
                 RigManager stranger = GameHost.SpawnRig(new Vector3(3f, 0f, 3f), 0f);
                 other.GetComponent<Grip>().Snatch(stranger.physicsRig.rightHand);
-                Toggle<FullAutoGunsAbility>();
+                Game.Toggle<FullAutoGunsAbility>();
                 Game.Frames(5);
                 Assert.Equal(Gun.FireMode.MANUAL, manual.fireMode);          // never held
                 Assert.Equal(Gun.FireMode.SEMIAUTOMATIC, other.fireMode);    // another player's hand
                 Hold(true, manual.gameObject);
                 Game.Frames(10);
                 Assert.Equal(Gun.FireMode.AUTOMATIC, manual.fireMode);
-                Toggle<FullAutoGunsAbility>();                               // off while held
+                Game.Toggle<FullAutoGunsAbility>();                               // off while held
                 Assert.Equal(Gun.FireMode.MANUAL, manual.fireMode);
-                Toggle<FullAutoGunsAbility>();
+                Game.Toggle<FullAutoGunsAbility>();
                 Game.Frames(2);
                 Assert.Equal(Gun.FireMode.AUTOMATIC, manual.fireMode);
                 Gun late = Prop(GameHost.Pistol, new Vector3(1f, 1f, 2f)).GetComponent<Gun>();
@@ -352,7 +352,7 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Toggle<SwordfistAbility>();
+                Game.Toggle<SwordfistAbility>();
                 GameHost.LeftController.gripForce = 0.72f;   // exactly the threshold: no clench
                 Game.Frames(3);
                 Assert.Empty(Alive<Poolee>());
@@ -373,7 +373,7 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Toggle<WristHolstersAbility>();
+                Game.Toggle<WristHolstersAbility>();
                 GameObject pistol = Prop(GameHost.Pistol, new Vector3(1f, 1f, 1f));
                 BoxCollider grip = pistol.GetComponent<BoxCollider>();
                 BoxCollider solid = Part(pistol, "Sight", false, true);
@@ -420,9 +420,9 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Toggle<BackpackHolsterAbility>();
+                Game.Toggle<BackpackHolsterAbility>();
                 Game.Frames(1);
-                Vector3 centre = Live("AlphaClip_Backpack").transform.position;
+                Vector3 centre = Game.Find("AlphaClip_Backpack").transform.position;
                 var items = new System.Collections.Generic.List<GameObject>();
                 for (int i = 0; i < 3; i++)
                 {
@@ -448,10 +448,10 @@ namespace BoneMenu.Tests
                 Game.Frames(1);
                 Assert.Equal(6, MelonLogger.Lines.Count(l => l.Contains("Backpack holster: stored")));
                 Assert.All(items, g => Assert.False(g.GetComponent<Rigidbody>().useGravity));
-                Toggle<BackpackHolsterAbility>();
+                Game.Toggle<BackpackHolsterAbility>();
                 Assert.All(items, g => Assert.True(g.GetComponent<Rigidbody>().useGravity && !g.GetComponent<BoxCollider>().isTrigger));
                 Game.Frames(1);
-                Assert.Null(Live("AlphaClip_Backpack"));
+                Assert.Null(Game.Find("AlphaClip_Backpack"));
             });
         }
 
@@ -461,10 +461,10 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                var pack = Ability<BackpackHolsterAbility>();
-                Toggle<BackpackHolsterAbility>();
+                var pack = Game.Ability<BackpackHolsterAbility>();
+                Game.Toggle<BackpackHolsterAbility>();
                 Game.Frames(1);
-                GameObject root = Live("AlphaClip_Backpack");
+                GameObject root = Game.Find("AlphaClip_Backpack");
                 Vector3 worn = root.transform.position;
                 GameHost.MoveHand(true, pack.WornHandleWorld);
                 GameHost.LeftController.gripForce = 1f;
@@ -488,9 +488,9 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Toggle<ThighSpawnGunAbility>();
+                Game.Toggle<ThighSpawnGunAbility>();
                 Game.Frames(1);
-                Transform weapon = Child(Live("MelteRel_ThighSpawnGun"), "Weapon");
+                Transform weapon = Child(Game.Find("MelteRel_ThighSpawnGun"), "Weapon");
                 Vector3 onThigh = weapon.position;
                 GameHost.MoveHand(true, weapon.TransformPoint(new Vector3(0f, 0.105f, 0.012f)));
                 GameHost.LeftController.gripForce = 1f;
@@ -520,7 +520,7 @@ namespace BoneMenu.Tests
             {
                 Game.Start();
                 GameObject cone = Prop("Modder.PropPack.Spawnable.TrafficCone", new Vector3(0.5f, 0.25f, 2.5f));
-                Toggle<ThighSpawnGunAbility>();
+                Game.Toggle<ThighSpawnGunAbility>();
                 GameHost.LeftController.bButton = true;
                 Game.Frames(25);
                 Aim(false, new Vector3(-0.5f, 0f, 2.5f));
@@ -533,15 +533,15 @@ namespace BoneMenu.Tests
                 Assert.Contains("NOT A SPAWNED PROP", PanelTexts());
                 Aim(false, cone.transform.position);
                 Pull();
-                Assert.Null(Live("Traffic Cone"));
+                Assert.Null(Game.Find("Traffic Cone"));
                 Click("DESPAWN");
                 Click("Barrel");
                 Aim(false, new Vector3(-0.5f, 0f, 2.5f));
                 Pull();
-                Assert.NotNull(Live("Barrel"));
+                Assert.NotNull(Game.Find("Barrel"));
                 Click("UNDO");
                 Game.Frames(1);
-                Assert.Null(Live("Barrel"));
+                Assert.Null(Game.Find("Barrel"));
             });
         }
 
@@ -551,7 +551,7 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Toggle<ThighSpawnGunAbility>();
+                Game.Toggle<ThighSpawnGunAbility>();
                 GameHost.LeftController.bButton = true;
                 Game.Frames(25);
                 Assert.Contains("Watermelon", PanelTexts());
@@ -578,7 +578,7 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Toggle<ThighSpawnGunAbility>();
+                Game.Toggle<ThighSpawnGunAbility>();
                 GameHost.LeftController.bButton = true;
                 Game.Frames(25);
                 GameHost.RightController.thumbstickAxis = new Vector2(1f, 0f);
@@ -614,7 +614,7 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Toggle<ThighSpawnGunAbility>();
+                Game.Toggle<ThighSpawnGunAbility>();
                 GameHost.LeftController.bButton = true;
                 Game.Frames(2);
                 GameHost.RightController.bButton = withB;
@@ -635,9 +635,9 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Toggle<ThighSpawnGunAbility>();
+                Game.Toggle<ThighSpawnGunAbility>();
                 Game.Frames(1);
-                GameObject model = Live("MelteRel_SpawnGunModel");
+                GameObject model = Game.Find("MelteRel_SpawnGunModel");
                 Assert.NotNull(model);
                 Assert.Equal(new[] { 3, 3, 3 }, new[] { "Body", "Detail", "Glow" }
                     .Select(n => Child(model, "MelteRel_SpawnGun_" + n).GetComponent<MeshFilter>().sharedMesh.vertices.Length));
@@ -678,7 +678,7 @@ namespace BoneMenu.Tests
                 Assert.Equal(new Vector3(0.12f, 0.49f, 0.19f), ((Bounds)args[4]).size);
                 Game.AssertLogged("Spawn gun model failed; keeping the procedural gun: " + reason);
                 Game.Frames(1);
-                Assert.Null(Live("MelteRel_SpawnGunModel"));
+                Assert.Null(Game.Find("MelteRel_SpawnGunModel"));
             });
         }
 
@@ -693,7 +693,7 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Toggle<LaserEyesAbility>();
+                Game.Toggle<LaserEyesAbility>();
                 if (blocker == "menu") MenuSet.Current.Toggle(GameHost.Rig);
                 if (blocker == "held") Hold(true, Prop("SLZ.BONELAB.Content.Spawnable.Watermelon", new Vector3(1f, 1f, 1f)));
                 if (blocker == "wall") new GameObject("Cover").AddComponent<BoxCollider>().transform.position = new Vector3(0f, 1.7f, 2.5f);
@@ -702,7 +702,7 @@ namespace BoneMenu.Tests
                 GameHost.RightController.trigger = 1f;
                 Game.Frames(60);
                 Assert.False(GameHost.Npc.isDead);
-                Assert.Null(Live("AlphaClip_LaserEyes"));
+                Assert.Null(Game.Find("AlphaClip_LaserEyes"));
                 int noTarget = MelonLogger.Lines.Count(l => l.Contains("no player or NPC target was found"));
                 Assert.Equal(blocker == "wall" || blocker == "look away" ? 1 : 0, noTarget);
             });
@@ -717,7 +717,7 @@ namespace BoneMenu.Tests
                 var near = GameHost.SpawnNpc(new Vector3(0.6f, 0f, 8f), 180f);   // ~4 degrees off the gaze
                 var far = GameHost.SpawnNpc(new Vector3(2.5f, 0f, 8f), 180f);    // ~17 degrees off: outside the cone
                 GameHost.Rig.physicsRig.m_head.rotation = Quaternion.LookRotation(new Vector3(0.6f, -0.1f, 8f), Vector3.up);
-                Toggle<LaserEyesAbility>();
+                Game.Toggle<LaserEyesAbility>();
                 GameHost.LeftController.trigger = 1f;
                 GameHost.RightController.trigger = 1f;
                 Game.Frames(1);
@@ -774,10 +774,6 @@ namespace BoneMenu.Tests
             throw new InvalidOperationException("pattern not found");
         }
 
-        private static T Ability<T>() where T : Ability => Abilities.All.OfType<T>().First();
-
-        private static void Toggle<T>() where T : Ability => Abilities.Toggle(Ability<T>(), GameHost.Rig);
-
         private static Camera HeadCamera() => GameHost.Rig.physicsRig.m_head.GetComponentInChildren<Camera>();
 
         private static void Chord(bool down)
@@ -787,9 +783,6 @@ namespace BoneMenu.Tests
         }
 
         private static T[] Alive<T>() where T : Component => UnityEngine.Object.FindObjectsOfType<T>().Where(c => c != null).ToArray();
-
-        private static GameObject Live(string name) =>
-            UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t != null && t.name == name).Select(t => t.gameObject).FirstOrDefault();
 
         private static GameObject Prop(string barcode, Vector3 at)
         {

@@ -117,8 +117,8 @@ namespace BoneMenu.Tests
                 Assert.Equal(2, Prefs.SpawnMode);
                 GameHost.RightHand.transform.rotation = Quaternion.Euler(50f, 0f, 0f);
                 Game.Frames(5);
-                var pointer = (LineRenderer)Game.Get(Menu(), "_spawnPointerLine");
-                var dot = (GameObject)Game.Get(Menu(), "_spawnPointerDot");
+                var pointer = (LineRenderer)Game.Get(Game.FirstOpen, "_spawnPointerLine");
+                var dot = (GameObject)Game.Get(Game.FirstOpen, "_spawnPointerDot");
                 Assert.True(pointer.enabled && dot.activeSelf);
                 Assert.Equal(0.01f, dot.transform.position.y, 3);
                 Vector3 aimed = dot.transform.position;
@@ -164,14 +164,14 @@ namespace BoneMenu.Tests
                 AddPallet("Bulk", 30);
                 Game.Press("Rescan");
                 Game.Frames(5);
-                Assert.Equal("Page 1/3  -  37 found", PageText());
+                Assert.Equal("Page 1/3  -  37 found", Game.Text(Game.FirstOpen, "_pageText"));
                 Game.Press(">");
-                Assert.Equal("Page 2/3  -  37 found", PageText());
+                Assert.Equal("Page 2/3  -  37 found", Game.Text(Game.FirstOpen, "_pageText"));
                 Assert.Equal("Bulk 15", Tiles()[0]);
                 Game.Press("+10");
-                Assert.Equal("Page 3/3  -  37 found", PageText());
+                Assert.Equal("Page 3/3  -  37 found", Game.Text(Game.FirstOpen, "_pageText"));
                 Game.Press("-10");
-                Assert.Equal("Page 1/3  -  37 found", PageText());
+                Assert.Equal("Page 1/3  -  37 found", Game.Text(Game.FirstOpen, "_pageText"));
             });
         }
 
@@ -218,13 +218,13 @@ namespace BoneMenu.Tests
                 Game.Press("SPAWN");
                 Game.Press("Search items...");
                 Type("pack cone");
-                Assert.Equal("Page 1/1  -  1 found", PageText());
+                Assert.Equal("Page 1/1  -  1 found", Game.Text(Game.FirstOpen, "_pageText"));
                 Game.Press("CLEAR");
                 Type("spawnable");
-                Assert.Equal("Page 1/1  -  7 found", PageText());
+                Assert.Equal("Page 1/1  -  7 found", Game.Text(Game.FirstOpen, "_pageText"));
                 Game.Press("CLEAR");
                 Type("null");
-                Assert.Equal("Page 1/1  -  0 found", PageText());
+                Assert.Equal("Page 1/1  -  0 found", Game.Text(Game.FirstOpen, "_pageText"));
                 Game.Press("CLEAR");
                 Game.Press("CAPS");
                 Type("LONGSWORDABCDEFGHIJKLM");
@@ -258,7 +258,7 @@ namespace BoneMenu.Tests
                 Assert.Equal(5, Tiles().Length);
                 Game.Press("SPAWN");
                 Game.Press("SORT: RECENTS");
-                Assert.Equal("Page 1/1  -  0 found", PageText());
+                Assert.Equal("Page 1/1  -  0 found", Game.Text(Game.FirstOpen, "_pageText"));
                 Game.Press("SORT: FAVS");
                 PressStar("Longsword");
                 PressStar("Barrel");
@@ -283,30 +283,30 @@ namespace BoneMenu.Tests
                 Game.Press("SPAWN");
                 Game.Press("Rescan");
                 Game.Frames(5);
-                Assert.Equal("Page 1/4  -  53 found", PageText());
+                Assert.Equal("Page 1/4  -  53 found", Game.Text(Game.FirstOpen, "_pageText"));
                 Game.Press("+10");
                 Game.Press("<");
-                Assert.Equal("Page 3/4  -  53 found", PageText());
+                Assert.Equal("Page 3/4  -  53 found", Game.Text(Game.FirstOpen, "_pageText"));
                 Game.Press("Search items...");
                 Type("bulk");
                 Game.Press("DONE");
-                Assert.Equal("Page 1/2  -  30 found", PageText());
+                Assert.Equal("Page 1/2  -  30 found", Game.Text(Game.FirstOpen, "_pageText"));
                 Game.Press(">");
                 Game.Press(">");
-                Assert.Equal("Page 2/2  -  30 found", PageText());
+                Assert.Equal("Page 2/2  -  30 found", Game.Text(Game.FirstOpen, "_pageText"));
 
                 Game.Press("CAT: ALL");
-                Assert.Equal("Categories 1/2  -  22 found", PageText());
+                Assert.Equal("Categories 1/2  -  22 found", Game.Text(Game.FirstOpen, "_pageText"));
                 Game.Press("+10");
-                Assert.Equal("Categories 2/2  -  22 found", PageText());
+                Assert.Equal("Categories 2/2  -  22 found", Game.Text(Game.FirstOpen, "_pageText"));
                 Assert.Equal("+ NEW CATEGORY", CategoryTiles().Last());
                 Game.Press("Find a category...");
                 Type("pallet 1");
                 Game.Press("DONE");
-                Assert.Equal("Categories 1/1  -  8 found", PageText());
+                Assert.Equal("Categories 1/1  -  8 found", Game.Text(Game.FirstOpen, "_pageText"));
                 Assert.DoesNotContain("+ NEW CATEGORY", CategoryTiles());
                 Game.Press("Pallet 12");
-                Assert.Equal("Page 1/1  -  0 found", PageText());
+                Assert.Equal("Page 1/1  -  0 found", Game.Text(Game.FirstOpen, "_pageText"));
                 Game.Press("Search: bulk");
                 Game.Press("CLEAR");
                 Game.Press("DONE");
@@ -368,7 +368,7 @@ namespace BoneMenu.Tests
                 Game.Press("Search items...");
                 Type("cone");
                 Game.Press("DONE");
-                Assert.StartsWith("ADD ITEMS  -  Page 1/1  -  1 found", PageText());
+                Assert.StartsWith("ADD ITEMS  -  Page 1/1  -  1 found", Game.Text(Game.FirstOpen, "_pageText"));
                 PressStar("Traffic Cone");
                 Game.Press("DONE");
                 Assert.Equal(new[] { "Traffic Cone" }, Tiles());
@@ -383,7 +383,7 @@ namespace BoneMenu.Tests
                 Game.Button("CAT: ★ fun");
                 PressStar("Traffic Cone");
                 Game.Press("DONE");
-                Assert.Equal("Page 1/1  -  0 found", PageText());
+                Assert.Equal("Page 1/1  -  0 found", Game.Text(Game.FirstOpen, "_pageText"));
                 Game.Button("ADD ITEMS");
 
                 Game.Press("AVATARS");
@@ -417,7 +417,7 @@ namespace BoneMenu.Tests
                 GameHost.RightHand.transform.rotation = Quaternion.Euler(-60f, 0f, 0f);
                 GameHost.RightHand.transform.position += Vector3.right * 0.8f;
                 Game.Frames(5);
-                var dot = (GameObject)Game.Get(Menu(), "_spawnPointerDot");
+                var dot = (GameObject)Game.Get(Game.FirstOpen, "_spawnPointerDot");
                 Assert.True(dot == null || !dot.activeSelf);
                 Game.Press("Watermelon", left: true);
                 Game.AssertLogged("AIM spawn found no surface within 10.0 m; spawning in front instead.");
@@ -428,7 +428,7 @@ namespace BoneMenu.Tests
                 Game.Press("Back", left: true);
                 GameHost.LeftHand.transform.rotation = Quaternion.Euler(50f, 0f, 0f);
                 Game.Frames(5);
-                dot = (GameObject)Game.Get(Menu(), "_spawnPointerDot");
+                dot = (GameObject)Game.Get(Game.FirstOpen, "_spawnPointerDot");
                 Assert.True(dot.activeSelf);
                 Assert.Equal(0.01f, dot.transform.position.y, 3);
                 Assert.Equal(GameHost.LeftHand.palmPositionTransform.position.x, dot.transform.position.x, 2);
@@ -492,35 +492,21 @@ namespace BoneMenu.Tests
 
         // ---------------------------------------------------------------- helpers --
 
-        private static FloatingMenu Menu() => Game.OpenMenus().First();
-
         private static IEnumerable<object> Buttons(FloatingMenu menu, string field) => ((IEnumerable)Game.Get(menu, field)).Cast<object>();
 
         private static bool Shown(object b) => b != null && (bool)Game.Get(b, "Visible") && (bool)Game.Get(b, "Active");
 
         // The labels of the shown item tiles, in slot order.
-        private static string[] Tiles() => Buttons(Menu(), "_slots").Where(Shown).Select(Game.Label).ToArray();
+        private static string[] Tiles() => Buttons(Game.FirstOpen, "_slots").Where(Shown).Select(Game.Label).ToArray();
 
-        private static string[] CategoryTiles() => Buttons(Menu(), "_categorySlots").Where(Shown).Select(Game.Label).ToArray();
-
-        private static string PageText() => (string)Game.Get(Game.Get(Menu(), "_pageText"), "_current");
+        private static string[] CategoryTiles() => Buttons(Game.FirstOpen, "_categorySlots").Where(Shown).Select(Game.Label).ToArray();
 
         private static void PressStar(string tile, bool left = false)
         {
-            FloatingMenu menu = Menu();
+            FloatingMenu menu = Game.FirstOpen;
             int slot = Buttons(menu, "_slots").ToList().FindIndex(b => Shown(b) && Game.Label(b) == tile);
             Assert.True(slot >= 0, "no tile " + tile);
-            Poke(menu, Buttons(menu, "_favoriteSlots").ElementAt(slot), left);
-        }
-
-        private static void Poke(FloatingMenu menu, object button, bool left = false)
-        {
-            Game.TipTo(left, Game.OnButton(menu, button, -0.05f));
-            Game.Frames(1);
-            Game.TipTo(left, Game.OnButton(menu, button, 0.02f));
-            Game.Frames(1);
-            Game.TipTo(left, Game.OnButton(menu, button, -0.05f));
-            Game.Frames(20);
+            Game.Poke(menu, Buttons(menu, "_favoriteSlots").ElementAt(slot), left);
         }
 
         private static void Type(string text)
@@ -530,13 +516,13 @@ namespace BoneMenu.Tests
 
         private static void AddPallet(string title, int count)
         {
-            var pallet = new Pallet { Title = title };
+            var crates = new Crate[count];
             for (int i = 0; i < count; i++)
             {
                 string name = title == "Bulk" ? "Bulk " + i.ToString("00") : "Extra " + title.Substring(7);
-                pallet.Crates.Add(new SpawnableCrate { Barcode = new Barcode("Test." + title.Replace(" ", "") + ".Spawnable.Item" + i), Title = name, size = Vector3.one * 0.2f });
+                crates[i] = new SpawnableCrate { Barcode = new Barcode("Test." + title.Replace(" ", "") + ".Spawnable.Item" + i), Title = name, size = Vector3.one * 0.2f };
             }
-            GameHost.Warehouse.AddPallet(pallet);
+            Game.AddPallet(title, crates);
         }
 
         private static GameObject Spawned(string name) =>

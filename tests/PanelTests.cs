@@ -25,13 +25,13 @@ namespace BoneMenu.Tests
                 Game.Press("TOOLS");
                 Game.Press("Low gravity");
                 Assert.True(Abilities.All.Single(a => a.Name == "Low gravity").Enabled);
-                Assert.Equal("ABILITIES  1/20 ON", Text(Menu0(), "_abilityHeaderText"));
-                Assert.Equal(Game.Get(Menu0(), "AbilityOn"), Game.Get(Game.Button("Low gravity").button, "Normal"));
-                Assert.Equal(Game.Get(Menu0(), "AbilityOff"), Game.Get(Game.Button("Super speed").button, "Normal"));
+                Assert.Equal("ABILITIES  1/20 ON", Game.Text(Game.FirstOpen, "_abilityHeaderText"));
+                Assert.Equal(Game.Get(Game.FirstOpen, "AbilityOn"), Game.Get(Game.Button("Low gravity").button, "Normal"));
+                Assert.Equal(Game.Get(Game.FirstOpen, "AbilityOff"), Game.Get(Game.Button("Super speed").button, "Normal"));
                 Game.Press("+0.5");
                 Game.Press("-0.1");
                 Game.AssertLogged("Height override set to 2.16 m (was 2.26)");
-                Assert.StartsWith("2.16 m  (changed)", Text(Menu0(), "_sizeText"));
+                Assert.StartsWith("2.16 m  (changed)", Game.Text(Game.FirstOpen, "_sizeText"));
                 Game.Press("RESET");
                 Assert.Null(LabFusion.Player.LocalAvatar.HeightOverride);
 
@@ -41,9 +41,9 @@ namespace BoneMenu.Tests
                 Assert.Equal(1, LoadoutCount(1));
                 Game.Press("2:1");
                 Game.Press("LOAD");
-                Assert.Equal("LOAD SLOT 2?", Text(Menu0(), "_loadoutTitle"));
+                Assert.Equal("LOAD SLOT 2?", Game.Text(Game.FirstOpen, "_loadoutTitle"));
                 Game.Press("CANCEL");
-                Assert.Equal("LOADOUT", Text(Menu0(), "_loadoutTitle"));
+                Assert.Equal("LOADOUT", Game.Text(Game.FirstOpen, "_loadoutTitle"));
                 Game.Press("LOAD");
                 Game.Press("CONFIRM");
                 Game.AssertLogged("Loadout 2 loaded: 1 native holster item(s) requested.");
@@ -72,7 +72,7 @@ namespace BoneMenu.Tests
                 Game.Press("Settings");
                 Game.Press("+");
                 Assert.Equal(1.05f, Prefs.MenuScaleFactor, 3);
-                Assert.Equal("UI SIZE: 105%", Text(Menu0(), "_menuScaleText"));
+                Assert.Equal("UI SIZE: 105%", Game.Text(Game.FirstOpen, "_menuScaleText"));
                 Game.Press("Stick: OFF");
                 Assert.True(Prefs.SpawnGunThumbstickScroll);
                 Assert.True(((BoneLib.BoneMenu.BoolElement)Game.Element("Spawn gun stick scroll")).Value);
@@ -110,22 +110,22 @@ namespace BoneMenu.Tests
                 Assert.False(GameHost.LeftHand.HasAttachedObject());
 
                 Game.Press("CREDITS");
-                Assert.Equal("CREDITS", Text(Menu0(), "_settingsTitle"));
+                Assert.Equal("CREDITS", Game.Text(Game.FirstOpen, "_settingsTitle"));
                 Game.Press("HOTKEYS");
-                Assert.Equal("HOTKEYS", Text(Menu0(), "_settingsTitle"));
+                Assert.Equal("HOTKEYS", Game.Text(Game.FirstOpen, "_settingsTitle"));
                 Game.Press("Back");
-                Assert.Equal(0, (int)Game.Get(Menu0(), "_tab"));
+                Assert.Equal(0, (int)Game.Get(Game.FirstOpen, "_tab"));
 
                 Game.Press("Settings");
-                PressRebuilding("Layout: ONE");
+                Game.Press("Layout: ONE");
                 Assert.True(Prefs.ThreeMenus);
                 Assert.Equal(3, Game.OpenMenus().Count());
                 Game.Press("Settings");
                 Game.Press("+15");
                 Game.Press("+15");
                 Assert.Equal(30f, Prefs.SpawnerPanelYaw);
-                Assert.Equal("30°", Text(Menu0(), "_rotationText"));
-                Vector3 facing = Root(Menu0()).transform.forward;
+                Assert.Equal("30°", Game.Text(Game.FirstOpen, "_rotationText"));
+                Vector3 facing = Root(Game.FirstOpen).transform.forward;
                 Assert.Equal(-15f, MathF.Atan2(facing.x, facing.z) * 180f / MathF.PI, 0);   // fanned out at -45, turned +30
             },
             () =>
@@ -272,12 +272,12 @@ namespace BoneMenu.Tests
                 Game.OpenMenu();
                 Game.Press("Settings");
                 Game.Press("HOTKEYS");
-                Assert.Equal("SAVED: Strong", Text(Menu0(), "_avatarSavedText"));
+                Assert.Equal("SAVED: Strong", Game.Text(Game.FirstOpen, "_avatarSavedText"));
                 Game.Press("LEFT STICK");
                 Assert.Equal((int)QuickBinding.LeftX, Prefs.QuickAvatarBinding);
-                Assert.Equal("LEFT X", Game.Label(Game.Get(Menu0(), "_avatarKeyButton")));
+                Assert.Equal("LEFT X", Game.Label(Game.Get(Game.FirstOpen, "_avatarKeyButton")));
                 Game.Press("CLEAR");
-                Assert.Equal("NOT SAVED - HOLD TO SAVE CURRENT", Text(Menu0(), "_avatarSavedText"));
+                Assert.Equal("NOT SAVED - HOLD TO SAVE CURRENT", Game.Text(Game.FirstOpen, "_avatarSavedText"));
                 Game.Press("AVATAR: ON");
                 Assert.False(Prefs.QuickAvatarEnabled);
                 Game.Press("Back");
@@ -408,16 +408,16 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 Game.Start();
-                Assert.False((bool)Loadout("SaveSlot", 4, Game.Rig));
-                Assert.False((bool)Loadout("ApplySlot", 2, Game.Rig));
+                Assert.False((bool)Game.Loadouts("SaveSlot", 4, Game.Rig));
+                Assert.False((bool)Game.Loadouts("ApplySlot", 2, Game.Rig));
                 Game.AssertLogged("Loadout 3 is empty.");
                 Holster(0, GameHost.Pistol);
                 Holster(3, GameHost.Sword);
                 Game.Rig.inventory.bodySlots[3].gameObject.SetActive(false);
-                Assert.True((bool)Loadout("SaveSlot", 0, Game.Rig));
+                Assert.True((bool)Game.Loadouts("SaveSlot", 0, Game.Rig));
                 Assert.Equal(1, LoadoutCount(0));
                 Game.Rig.inventory.bodySlots[3].gameObject.SetActive(true);
-                Assert.True((bool)Loadout("SaveSlot", 1, Game.Rig));
+                Assert.True((bool)Game.Loadouts("SaveSlot", 1, Game.Rig));
                 Assert.Equal(2, LoadoutCount(1));
             },
             () =>
@@ -425,7 +425,7 @@ namespace BoneMenu.Tests
                 Game.Start();
                 Assert.Equal((1, 2), (LoadoutCount(0), LoadoutCount(1)));
                 GameObject crowbar = Holster(0, "Modder.PropPack.Spawnable.Crowbar");
-                Assert.True((bool)Loadout("ApplySlot", 1, Game.Rig));
+                Assert.True((bool)Game.Loadouts("ApplySlot", 1, Game.Rig));
                 Game.Frames(2);
                 Assert.False(crowbar.GetComponent<Rigidbody>().isKinematic);     // dropped from its holster
                 Assert.Equal(GameHost.Pistol, Slotted(0));
@@ -444,12 +444,12 @@ namespace BoneMenu.Tests
             Sandbox.Run(() =>
             {
                 string barcode = warning.Contains("Missing") ? "Missing.Item" : GameHost.Pistol;
-                string entry = index + ":" + B64(name) + ":" + B64(barcode);
+                string entry = index + ":" + Game.B64(name) + ":" + Game.B64(barcode);
                 System.IO.Directory.CreateDirectory("UserData");
                 System.IO.File.WriteAllText("UserData/MelonPreferences.cfg", "[telvania_loadouts]\nSavedLoadouts = \"" + entry + "||||\"\n");
                 Game.Start();
                 Assert.Equal(1, LoadoutCount(0));
-                Assert.Equal(placed >= 0, (bool)Loadout("ApplySlot", 0, Game.Rig));
+                Assert.Equal(placed >= 0, (bool)Game.Loadouts("ApplySlot", 0, Game.Rig));
                 Game.Frames(2);
                 for (int i = 0; i < 4; i++) Assert.Equal(i == placed ? GameHost.Pistol : "", Slotted(i));
                 if (warning != "")
@@ -546,14 +546,10 @@ namespace BoneMenu.Tests
             });
         }
 
-        private static readonly Type LoadoutsType = typeof(Main).Assembly.GetType("BoneMenu.Loadouts");
-
-        private static object Loadout(string method, params object[] args) => LoadoutsType.GetMethod(method).Invoke(null, args);
-
-        private static int LoadoutCount(int slot) => (int)Loadout("Count", slot);
+        private static int LoadoutCount(int slot) => (int)Game.Loadouts("Count", slot);
 
         private static GameObject Part(string name) =>
-            ((GameObject)Game.Get(Menu0(), "_root")).GetComponentsInChildren<Transform>(true).First(t => t.name.StartsWith(name)).gameObject;
+            ((GameObject)Game.Get(Game.FirstOpen, "_root")).GetComponentsInChildren<Transform>(true).First(t => t.name.StartsWith(name)).gameObject;
 
         private static GameObject Hold(bool left, string barcode)
         {
@@ -563,19 +559,6 @@ namespace BoneMenu.Tests
             Game.Frames(1);
             hand.AttachObject(item.GetComponentInChildren<Grip>());
             return item;
-        }
-
-        // A poke whose press rebuilds the panels (Game.Press pulls back against the old panel).
-        private static void PressRebuilding(string label)
-        {
-            var (menu, button) = Game.Button(label);
-            Vector3 through = Game.OnButton(menu, button, 0.02f);
-            Game.TipTo(false, Game.OnButton(menu, button, -0.05f));
-            Game.Frames(1);
-            Game.TipTo(false, through);
-            Game.Frames(1);
-            Game.TipTo(false, through + Vector3.down * 0.8f);
-            Game.Frames(20);
         }
 
         private static void GrabTablet(Transform tablet)
@@ -606,19 +589,13 @@ namespace BoneMenu.Tests
             Game.Frames(2);
         }
 
-        private static string B64(string text) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(text));
-
         private static string Slotted(int slot)
         {
             var host = Game.Rig.inventory.bodySlots[slot].inventorySlotReceiver.GetHost();
-            return host == null ? "" : (string)Loadout("BarcodeOf", host.gameObject);
+            return host == null ? "" : (string)Game.Loadouts("BarcodeOf", host.gameObject);
         }
 
         private static GameObject Root(FloatingMenu menu) => (GameObject)Game.Get(menu, "_root");
-
-        private static FloatingMenu Menu0() => Game.OpenMenus().First();
-
-        private static string Text(object owner, string field) => (string)Game.Get(Game.Get(owner, field), "_current");
 
         private static GameObject Holster(int slot, string barcode)
         {
