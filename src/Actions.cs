@@ -318,6 +318,8 @@ namespace BoneMenu {
               DespawnEffect = true
             });
           _pendingNetworkDeletes.Remove(entity.ID);
+          // The ID leaves the list so that DespawnLast does not despawn it again.
+          _spawnedIds.Remove(entity.ID);
           Melon<Main>.Logger.Msg("Point delete requested for Fusion entity " + entity.ID + ".");
           return true;
         }
@@ -328,6 +330,8 @@ namespace BoneMenu {
           return false;
         }
         Il2CppSLZ.Marrow.Pool.AssetSpawner.Despawn(poolee);
+        // The pooled clone leaves the list so that DespawnLast does not despawn it again.
+        _localSpawned.Remove(poolee.gameObject);
         Melon<Main>.Logger.Msg("Point delete removed a local spawned prop.");
         return true;
       } catch (Exception e) {
@@ -363,6 +367,7 @@ namespace BoneMenu {
               EntityID = pair.Key,
               DespawnEffect = true
             });
+          _spawnedIds.Remove(pair.Key);
           completed.Add(pair.Key);
         } catch (Exception e) {
           Melon<Main>.Logger.Warning("Pending Fusion prop deletion failed: " + e.Message);

@@ -413,6 +413,16 @@ namespace BoneMenu.Tests
                 Assert.Equal(1, Count("Despawn", own.ID));
                 Assert.True(mine == null);
 
+                // A spawn of this menu deleted by pointing leaves Undo last to the one before it.
+                GameObject older = null, newer = null;
+                Transform palm = GameHost.RightHand.palmPositionTransform;
+                Actions.Spawn(Melon, palm.position + Vector3.up * 3f, Quaternion.identity, null, go => older = go);
+                Actions.Spawn(Melon, palm.position + palm.forward * 1.5f, Quaternion.identity, null, go => newer = go);
+                PressB(20);
+                Assert.True(newer == null);
+                Actions.DespawnLast();
+                Assert.True(older == null);
+
                 ForeignProp(0, out GameObject loose);
                 StandInLobby.Close();
                 StandInLobby.Open(0);
