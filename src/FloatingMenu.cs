@@ -1596,8 +1596,9 @@ namespace BoneMenu
             {
                 RaycastHit candidate = hits[i];
                 // Keeps the nearest hit that is not excluded. best is written only when something
-                // qualifies, so on failure the caller's previous value is left as it was.
-                if (candidate.collider == null || candidate.distance < 0f
+                // qualifies, so on failure the caller's previous value is left as it was. A sphere
+                // that starts inside a collider reports it at distance 0 with a zero point; skipped.
+                if (candidate.collider == null || candidate.distance <= 0f
                     || candidate.distance >= nearest || !IsSpawnHit(rig, held, candidate)) continue;
                 best = candidate;
                 nearest = candidate.distance;

@@ -159,6 +159,8 @@ namespace BoneMenu
                 if (burst > 0f)
                 {
                     AbilityHands.AddVelocity(_body, direction * burst, true);
+                    // The pull below starts from the speed after the burst, so it stays under the cap.
+                    current += burst;
                 }
             }
 
@@ -484,8 +486,9 @@ namespace BoneMenu
             {
                 RaycastHit hit = hits[i];
                 // Distance enters as float.MaxValue and then shrinks, so the nearest valid hit
-                // wins.
-                if (hit.collider == null || hit.distance < 0f || hit.distance >= distance) { continue; }
+                // wins. A sphere that starts inside a collider reports it at distance 0 with a
+                // zero point, which is no surface to hook, so those hits are skipped.
+                if (hit.collider == null || hit.distance <= 0f || hit.distance >= distance) { continue; }
                 if (IsPlayerPart(rig, hit.collider)) { continue; }
                 // The stored distance is floored at 0.02 m, and later hits are compared against
                 // this floored value.

@@ -174,7 +174,7 @@ namespace UnityEngine
             => Physics.Fill(Physics.Cast(origin, 0f, direction, maxDistance, layerMask, q), results);
 
         public int SphereCast(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = Physics.DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Physics.Fill(Physics.Cast(origin, radius, direction, maxDistance, layerMask, q), results);
+            => Physics.Fill(Physics.Cast(origin, radius, direction, maxDistance, layerMask, q, true), results);
     }
 
     public static class PhysicsSceneExtensions
@@ -199,7 +199,9 @@ namespace UnityEngine
             return list;
         }
 
-        internal static List<RaycastHit> Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
+        // overlaps: the multi-hit sphere casts report a collider the sphere starts in at distance 0
+        // with a zero point, as Unity's do; the single-hit cast and rays skip it.
+        internal static List<RaycastHit> Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q, bool overlaps = false)
         {
             var hits = new List<RaycastHit>();
             Vector3 d = direction.normalized;
@@ -207,8 +209,11 @@ namespace UnityEngine
             radius = MathF.Max(0f, radius);
             foreach (Collider c in Candidates(layerMask, q))
             {
-                if (!c.GetShape(out Shape s) || !CastShape(s, origin, d, radius, out float t, out Vector3 n) || t > maxDistance) continue;
-                hits.Add(new RaycastHit { collider = c, distance = t, normal = n, point = origin + d * t - n * radius });
+                if (!c.GetShape(out Shape s)) continue;
+                if (overlaps && radius > 0f && (Closest(s, origin) - origin).sqrMagnitude <= radius * radius)
+                    hits.Add(new RaycastHit { collider = c, distance = 0f, normal = -d });
+                else if (CastShape(s, origin, d, radius, out float t, out Vector3 n) && t <= maxDistance)
+                    hits.Add(new RaycastHit { collider = c, distance = t, normal = n, point = origin + d * t - n * radius });
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits;
@@ -244,10 +249,10 @@ namespace UnityEngine
             => First(Cast(origin, radius, direction, maxDistance, layerMask, q), out hitInfo);
 
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Cast(origin, radius, direction, maxDistance, layerMask, q).ToArray();
+            => Cast(origin, radius, direction, maxDistance, layerMask, q, true).ToArray();
 
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Fill(Cast(origin, radius, direction, maxDistance, layerMask, q), results);
+            => Fill(Cast(origin, radius, direction, maxDistance, layerMask, q, true), results);
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
