@@ -74,8 +74,9 @@ public static class AvatarMemory
         var current = Current();
         if (string.IsNullOrEmpty(current)) return;
         if (_original == null) _original = current;
-        // Skipping the fix's own swap keeps _last on avatars chosen elsewhere.
-        if (current != _appliedByUs) _last = current;
+        // Skipping the fix's own swap keeps _last on avatars chosen elsewhere. Once another avatar
+        // is worn the marker is cleared, so picking the restored one again by hand is recorded.
+        if (current != _appliedByUs) { _last = current; _appliedByUs = null; }
     }
 
     private static void Restore()

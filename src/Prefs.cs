@@ -251,10 +251,10 @@ namespace BoneMenu
         }
 
         /// <summary>
-        /// Contains uses exact, case-sensitive matching.
+        /// Matching ignores case, as ToggleFavorite's does.
         /// </summary>
         public static bool IsFavorite(int tab, string barcode) =>
-            BarcodeList(tab, true).Contains(barcode);
+            BarcodeList(tab, true).Exists(x => string.Equals(x, barcode, StringComparison.OrdinalIgnoreCase));
 
         public static void ToggleFavorite(int tab, string barcode)
         {

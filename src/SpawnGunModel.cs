@@ -108,6 +108,8 @@ namespace BoneMenu
                     // Destroying root does not free Mesh objects.
                     meshes[part] = mesh;
                     mesh.name = "MelteRel_SpawnGun_" + name;
+                    // 16-bit indices reach only 65535 vertices; larger parts need 32-bit ones.
+                    if (vertexCount > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
                     mesh.vertices = vertices;
                     mesh.triangles = indices;
                     mesh.RecalculateBounds();

@@ -223,7 +223,7 @@ namespace BoneMenu
         {
             // Only position follows the eye; rotation stays fixed in the world, so the panorama
             // turns as the head turns. Moves under 1 mm (squared 0.000001) are skipped.
-            if (_overlayRoot == null) return;
+            if (_overlayRoot == null || rig.physicsRig.m_head == null) return;
             Vector3 eyePosition = rig.physicsRig.m_head.position;
             if (_savedCamera != null)
             {

@@ -6,6 +6,7 @@ using UnityEngine.Rendering;
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
@@ -213,6 +214,7 @@ namespace UnityEngine
         private Vector2[] _uv = new Vector2[0];
         private int[] _triangles = new int[0];
         public Bounds bounds { get; set; }
+        public IndexFormat indexFormat { get; set; }
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])value?.Clone() ?? new Vector3[0]; }
         public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = (Vector3[])value?.Clone() ?? new Vector3[0]; }
         public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = (Vector2[])value?.Clone() ?? new Vector2[0]; }
