@@ -114,11 +114,8 @@ namespace BoneMenu.Tests
                 // no surface, so the rope goes on to the hand's forward and hooks the wall.
                 GameHost.RightController.trigger = 0f;
                 Game.Frames(1);
-                Transform palm = GameHost.RightHand.palmPositionTransform;
-                palm.rotation = Quaternion.LookRotation(Vector3.up, Vector3.back);
-                GameObject box = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                box.transform.localScale = Vector3.one * 0.1f;
-                box.transform.position = palm.position + Vector3.right * 0.08f;
+                GameHost.RightHand.palmPositionTransform.rotation = Quaternion.LookRotation(Vector3.up, Vector3.back);
+                Game.BoxBesideRightPalm();
                 GameHost.RightController.trigger = 1f;
                 Game.Frames(15);
                 Assert.Equal(14.5f, rope.GetPosition(1).z, 3);

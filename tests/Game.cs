@@ -154,5 +154,13 @@ namespace BoneMenu.Tests
             Frames(2);
             Assert.True(Menu.IsOpen);
         }
+
+        // A 10 cm box 3 cm to the right of the right palm: a sphere cast from the palm starts in it.
+        public static void BoxBesideRightPalm()
+        {
+            GameObject box = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            box.transform.localScale = Vector3.one * 0.1f;
+            box.transform.position = GameHost.RightHand.palmPositionTransform.position + Vector3.right * 0.08f;
+        }
     }
 }

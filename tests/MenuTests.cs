@@ -417,9 +417,7 @@ namespace BoneMenu.Tests
                 GameHost.RightHand.transform.rotation = Quaternion.Euler(-60f, 0f, 0f);
                 GameHost.RightHand.transform.position += Vector3.right * 0.8f;
                 // A box beside the palm is no surface to aim at, though the sphere cast starts in it.
-                GameObject box = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                box.transform.localScale = Vector3.one * 0.1f;
-                box.transform.position = GameHost.RightHand.palmPositionTransform.position + Vector3.right * 0.08f;
+                Game.BoxBesideRightPalm();
                 Game.Frames(5);
                 var dot = (GameObject)Game.Get(Game.FirstOpen, "_spawnPointerDot");
                 Assert.True(dot == null || !dot.activeSelf);
