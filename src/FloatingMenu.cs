@@ -98,7 +98,7 @@ namespace BoneMenu
         /// Tabs 0 to 2 have buttons. Tab 3 is settings, which has none.
         /// </summary>
         private readonly MenuButton[] _tabButtons = new MenuButton[3];
-        private readonly MenuButton[] _loadoutSlots = new MenuButton[4];
+        private readonly MenuButton[] _loadoutSlots = new MenuButton[Loadouts.SlotCount];
         private readonly List<MenuButton> _letterKeys = new List<MenuButton>();
         private readonly List<char> _letterChars = new List<char>();
         private int _tab;
@@ -1886,7 +1886,7 @@ namespace BoneMenu
             if (_skinButtons[0] != null && _skinButtons[0].Text != null)
                 _skinButtons[0].Text.Text = Theme.SkinIndex == 0 ? "[QUALEZA]" : "QUALEZA";
             if (_skinButtons[1] != null && _skinButtons[1].Text != null)
-                _skinButtons[1].Text.Text = Theme.SkinIndex == 1 ? "[SOLO DREAD]" : "SOLO DREAD";
+                _skinButtons[1].Text.Text = Theme.SkinIndex == Theme.SoloDreadSkin ? "[SOLO DREAD]" : "SOLO DREAD";
             // The Velrinex button is tested through IsVelrinex and sets skin 3; the other two test
             // SkinIndex directly.
             if (_skinButtons[2] != null && _skinButtons[2].Text != null)
@@ -1961,7 +1961,7 @@ namespace BoneMenu
                 Paint(b);
             }
             // Only slots 0 to 3 count as a pending confirmation; -1 means none.
-            bool confirming = _loadoutConfirmSlot >= 0 && _loadoutConfirmSlot < 4;
+            bool confirming = _loadoutConfirmSlot >= 0 && _loadoutConfirmSlot < Loadouts.SlotCount;
             if (_loadoutTitle != null)
                 _loadoutTitle.Text = confirming
                     ? "LOAD SLOT " + (_loadoutConfirmSlot + 1) + "?" : "LOADOUT";
@@ -2277,8 +2277,8 @@ namespace BoneMenu
             float skinLeft = -RowWidth(skinWidth) * 0.5f;
             MakeLabelOnly("SKINS", RowCenter(skinLeft, skinWidth, 0), -0.040f, skinWidth[0], 0.048f, settingsOnly);
             _skinButtons[0] = MakeButton("QUALEZA", RowCenter(skinLeft, skinWidth, 1), -0.040f, skinWidth[1], 0.048f, new Color(0.60f, 0.30f, 0.65f), () => Theme.SetSkin(0), settingsOnly);
-            _skinButtons[1] = MakeButton("SOLO DREAD", RowCenter(skinLeft, skinWidth, 2), -0.040f, skinWidth[2], 0.048f, new Color(0.16f, 0.06f, 0.28f), () => Theme.SetSkin(1), settingsOnly);
-            _skinButtons[2] = MakeButton("VELRINEX", RowCenter(skinLeft, skinWidth, 3), -0.040f, skinWidth[3], 0.048f, new Color(0.96f, 0.44f, 0.18f), () => Theme.SetSkin(3), settingsOnly);
+            _skinButtons[1] = MakeButton("SOLO DREAD", RowCenter(skinLeft, skinWidth, 2), -0.040f, skinWidth[2], 0.048f, new Color(0.16f, 0.06f, 0.28f), () => Theme.SetSkin(Theme.SoloDreadSkin), settingsOnly);
+            _skinButtons[2] = MakeButton("VELRINEX", RowCenter(skinLeft, skinWidth, 3), -0.040f, skinWidth[3], 0.048f, new Color(0.96f, 0.44f, 0.18f), () => Theme.SetSkin(Theme.RenzoSkin), settingsOnly);
             float[] presenceWidth = { 0.360f, 0.378f };
             float presenceLeft = -0.375f;
             _privacyButton = MakeButton("Mod tags: ON", RowCenter(presenceLeft, presenceWidth, 0), -0.094f, presenceWidth[0], 0.048f, NavColor, () =>
@@ -2440,7 +2440,7 @@ namespace BoneMenu
             _loadoutTitle = MakeSectionHeader("LOADOUT", 0.074f, show);
             float[] loadoutWidth = { 0.105f, 0.105f, 0.105f, 0.105f, 0.120f, 0.120f };
             float loadoutLeft = -RowWidth(loadoutWidth) * 0.5f;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Loadouts.SlotCount; i++)
             {
                 // Copied into a per-iteration local so each slot's lambda keeps its own number
                 // instead of the loop's final i.

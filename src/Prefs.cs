@@ -122,22 +122,22 @@ namespace BoneMenu
                 // their own index. A stored -1 colour clamps to 0 here and only returns to -1
                 // through skin 1 or 3.
                 Theme.Index = Mathf.Clamp(_color.Value, 0, Theme.Colors.Length - 1);
-                int skinValue = Mathf.Clamp(_skin.Value, -1, 5);
-                if (skinValue == 2)
+                int skinValue = Mathf.Clamp(_skin.Value, -1, Theme.LastSkin);
+                if (skinValue == Theme.RetiredVioletSkin)
                 {
                     // Skin 2 is loaded as SkinIndex -1 with Index 12, so the next Save writes -1,
                     // not 2, for the skin.
                     Theme.SkinIndex = -1;
-                    Theme.Index = 12;
+                    Theme.Index = Theme.VioletColorIndex;
                 }
                 else
                 {
                     Theme.SkinIndex = skinValue;
                     if (skinValue == 0) Theme.Index = 0;
-                    else if (skinValue == 1) Theme.Index = -1;
-                    else if (skinValue == 4) Theme.Index = 13;
-                    else if (skinValue == 5) Theme.Index = 14;
-                    else if (skinValue >= 3) Theme.Index = -1;
+                    else if (skinValue == Theme.SoloDreadSkin) Theme.Index = -1;
+                    else if (skinValue == Theme.BubbleGumSkin) Theme.Index = Theme.BubbleGumColorIndex;
+                    else if (skinValue == Theme.LightYellowSkin) Theme.Index = Theme.LightYellowColorIndex;
+                    else if (skinValue >= Theme.RenzoSkin) Theme.Index = -1;
                 }
                 ThreeMenus = _three.Value;
                 LeftHanded = _leftHanded.Value;
