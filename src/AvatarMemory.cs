@@ -46,7 +46,7 @@ public static class AvatarMemory
             _rig = rig;
             // Example: a rig seen at t=10 restores at 12.5, again at 15.5, and polling resumes at
             // 17.5.
-            _restoreAt = now + 2.5f;
+            _restoreAt = now + Settings.AvatarRestoreDelay;
             _retried = false;
             // Polling stays off until both restores have run, so the game's reset avatar is never
             // recorded as the last one worn.

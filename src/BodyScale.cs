@@ -44,7 +44,7 @@ namespace BoneMenu
                 {
                     // Example: 1.76 m gives 1.0 and 0.88 m gives 0.5. Anything above 10.56 m
                     // clamps to 6.
-                    _target = Mathf.Clamp(h / 1.76f, 0.25f, 6f);
+                    _target = Mathf.Clamp(h / Settings.ReferenceHeight, 0.25f, 6f);
                 }
 
                 // Frame-rate independent smoothing toward the target.

@@ -63,7 +63,7 @@ namespace BoneMenu
             bool flashing = flash >= 0f && flash < 0.35f;
             // Example at factor 1: the sphere is 0.09 across and varies between 0.081 and 0.099.
             // During a flash it reaches about 0.18.
-            float pulse = 0.09f * BodyScale.Factor * (1f + 0.1f * Mathf.Sin(Time.time * 4f));
+            float pulse = Settings.ChestBallSize * BodyScale.Factor * (1f + 0.1f * Mathf.Sin(Time.time * 4f));
             if (flashing) pulse *= 1.8f;
             _root.transform.localScale = Vector3.one * pulse;
 

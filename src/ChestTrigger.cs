@@ -48,7 +48,7 @@ namespace BoneMenu
                 float dl = phys.leftHand != null ? Vector3.Distance(HandPosition(phys.leftHand), chest) : -1f;
                 float dr = phys.rightHand != null ? Vector3.Distance(HandPosition(phys.rightHand), chest) : -1f;
                 Melon<Main>.Logger.Msg("[debug] hand distance to chest (m): left " + dl.ToString("F2")
-                    + ", right " + dr.ToString("F2") + "  (touch needs <= " + 0.14f.ToString("F2") + ")");
+                    + ", right " + dr.ToString("F2") + "  (touch needs <= " + Settings.ChestTouchRadius.ToString("F2") + ")");
             }
 
             bool touched = false;
@@ -62,7 +62,7 @@ namespace BoneMenu
                 float t = Time.time;
                 LastTouchTime = t;
                 Melon<Main>.Logger.Msg("[debug] chest touch detected");
-                if (t - _lastTouchTime <= 1f)
+                if (t - _lastTouchTime <= Settings.DoubleTouchWindowSeconds)
                 {
                     _lastTouchTime = -100f; // so a third quick tap isn't missed
                     return true;
@@ -77,7 +77,7 @@ namespace BoneMenu
             if (hand == null) return false;
             Vector3 relative = HandPosition(hand) - chest;
             float distance = relative.magnitude;
-            float enterDistance = 0.14f * BodyScale.Factor;
+            float enterDistance = Settings.ChestTouchRadius * BodyScale.Factor;
             // Squared distance, compared against the square of enterDistance.
             float minDistance = relative.sqrMagnitude;
 
@@ -105,7 +105,7 @@ namespace BoneMenu
             }
             // Hysteresis: the hand enters at 0.14 and leaves at 0.19 (both scaled), so jitter at
             // the edge does not retrigger. Leaving uses only the current distance.
-            if (inside && distance >= 0.19f * BodyScale.Factor) inside = false;
+            if (inside && distance >= Settings.ChestLeaveRadius * BodyScale.Factor) inside = false;
             return false;
         }
 
@@ -113,8 +113,8 @@ namespace BoneMenu
         {
             Vector3 forward = FloatingMenu.TorsoForward(phys);
             // Example at factor 1: 0.28 below the head and 0.08 along the torso forward.
-            return phys.m_head.position + Vector3.down * (0.28f * BodyScale.Factor)
-                + forward * (0.08f * BodyScale.Factor);
+            return phys.m_head.position + Vector3.down * (Settings.ChestBelowHead * BodyScale.Factor)
+                + forward * (Settings.ChestForwardOfHead * BodyScale.Factor);
         }
 
         public static Vector3 HandPosition(Hand hand)

@@ -110,10 +110,10 @@ namespace BoneMenu
 
             float vy  = rig.physicsRig.wholeBodyVelocity.y;
             // Scales with body size. For example, a factor of 2 gives a cap of 5 m/s.
-            float cap = 2.5f * BodyScale.Factor;
+            float cap = Settings.JetpackMaxRiseSpeed * BodyScale.Factor;
             // With gravity at -9.81, 13 leaves about 3.19 m/s² of net climb. At the cap, lift
             // equals gravity, so speed holds.
-            float lift = vy < cap ? 13f : -Physics.gravity.y;       // below cap: power; cap: hover
+            float lift = vy < cap ? Settings.JetpackAcceleration : -Physics.gravity.y;       // below cap: power; cap: hover
             AbilityHands.AddAcceleration(_body, Vector3.up * lift, false);
         }
     }
