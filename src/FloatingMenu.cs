@@ -198,7 +198,7 @@ namespace BoneMenu
             // The tabbed panel starts on avatars; a pinned panel stays on its own tab.
             _tab = fixedTab >= 0 ? fixedTab : 0;
             // Pinned panels use a smaller base scale (0.7) than the tabbed panel (0.8).
-            _baseScale = fixedTab >= 0 ? 0.7f : 0.8f;
+            _baseScale = fixedTab >= 0 ? Settings.MultiMenuScale : Settings.MenuScale;
             _rotationOffsetDegrees = Prefs.PanelYaw(fixedTab);
         }
 
@@ -416,18 +416,18 @@ namespace BoneMenu
             }
             Vector3 forward = TorsoForward(phys);
             Vector3 dir = forward;
-            float distance = 0.55f;
+            float distance = Settings.MenuDistanceInFront;
             if (_fixedTab >= 0)
             {
                 // Pinned panels fan out around the torso at 45 degrees per slot (slot 2 sits at 90
                 // degrees) and stand 0.9 m out instead of 0.55 m.
-                dir = Quaternion.AngleAxis(_slot * 45f, Vector3.up) * forward;
-                distance = 0.9f;
+                dir = Quaternion.AngleAxis(_slot * Settings.MultiMenuAngle, Vector3.up) * forward;
+                distance = Settings.MultiMenuDistance;
             }
             Vector3 chest = ChestTrigger.UpperBodyPoint(phys);
             // With body scale 1 and the chest panel, this is 0.55 m ahead of the upper-body point
             // and 0.02 m above it. Both distances grow with body scale.
-            Vector3 target2 = chest + dir * (distance * body) + Vector3.up * (0.02f * body);
+            Vector3 target2 = chest + dir * (distance * body) + Vector3.up * (Settings.MenuHeightOffset * body);
 
             // The base rotation leaves out the user's yaw. The drag offset and drag deltas use
             // these body axes, so turning a panel does not shift where it sits.
@@ -438,7 +438,7 @@ namespace BoneMenu
             Vector3 animatedPos = target2 + (_baseRotation * _placementOffset);
             // Exponential smoothing that is independent of frame rate. At 90 fps, dt is about
             // 0.0111, so blend is 1 - e^-0.089, about 0.085 of the gap closed per frame.
-            float blend = Prefs.MenuFollowInstant ? 1f : 1f - Mathf.Exp(-8f * dt);
+            float blend = Prefs.MenuFollowInstant ? 1f : 1f - Mathf.Exp(-Settings.FollowSpeed * dt);
             _root.transform.position = Vector3.Lerp(_root.transform.position, animatedPos, blend);
             _root.transform.rotation = Quaternion.Slerp(_root.transform.rotation, targetRot, blend);
         }
@@ -452,7 +452,7 @@ namespace BoneMenu
             // The wrist panel's body factor is held between 0.7 and 1.25. At factor 1 and UI size
             // 100% its scale is 0.42.
             float body = Mathf.Clamp(BodyScale.Factor, 0.7f, 1.25f);
-            float target = 0.42f * Prefs.MenuScaleFactor * body;
+            float target = Settings.WristMenuScale * Prefs.MenuScaleFactor * body;
             if (Mathf.Abs(target - _appliedScale) > 0.00001f)
             {
                 _appliedScale = target;
@@ -467,7 +467,7 @@ namespace BoneMenu
             outward.y = 0f;
             outward.Normalize();
             // 18 cm outward and 16 cm up from the wrist at body scale 1.
-            Vector3 pos = wrist.position + outward * (0.18f * body) + Vector3.up * (0.16f * body);
+            Vector3 pos = wrist.position + outward * (Settings.WristMenuDistance * body) + Vector3.up * (Settings.WristMenuLift * body);
             Vector3 toChest = pos - phys.m_head.position;
             if (toChest.sqrMagnitude < 0.0001f) toChest = -phys.m_head.forward;  // coincidence guard
             // The panel is placed directly with no smoothing, and its base rotation is updated to
@@ -486,7 +486,7 @@ namespace BoneMenu
             // Tablet scale ignores UI sizes outside 75% to 115%: a 150% setting gives 0.42 × 1.15
             // = 0.483 at body scale 1.
             float userScale = Mathf.Clamp(Prefs.MenuScaleFactor, 0.75f, 1.15f);
-            float target = 0.42f * userScale * body;
+            float target = Settings.TabletMenuScale * userScale * body;
             if (Mathf.Abs(target - _appliedScale) > 0.00001f)
             {
                 _appliedScale = target;
@@ -656,7 +656,7 @@ namespace BoneMenu
         {
             // 0.5 world units expressed in panel-local units: at scale 0.8 that is 0.625. The
             // floor of 0.05 caps the result at 10.
-            return 0.5f / Mathf.Max(0.05f, _appliedScale);
+            return Settings.TriggerClickRange / Mathf.Max(0.05f, _appliedScale);
         }
 
         // Drag-to-move: hold trigger on the strip by the header title to move the panel; the
@@ -685,7 +685,7 @@ namespace BoneMenu
                 Vector3 nowLocal = Quaternion.Inverse(_baseRotation)
                     * (_cursorWorld[_dragHand] - headPos);
                 Vector3 next = _dragStartOffset + (nowLocal - _dragStartHandLocal);
-                const float limit = 0.75f;
+                const float limit = Settings.MultiMenuDragLimit;
                 next.x = Mathf.Clamp(next.x, -limit, limit);
                 next.y = Mathf.Clamp(next.y, -limit, limit);
                 next.z = Mathf.Clamp(next.z, -limit, limit);
@@ -737,7 +737,7 @@ namespace BoneMenu
                     _ballOn[hand] = show;
                 }
                 // Constant physical size: the sphere lives under _root, so invert the root's scale.
-                float ballScale = 0.014f / Mathf.Max(0.05f, _appliedScale);
+                float ballScale = Settings.CursorSize / Mathf.Max(0.05f, _appliedScale);
                 _cursorBall[hand].transform.localScale = Vector3.one * ballScale;
                 Vector3 lo = local[hand];
                 float reach = _reach;
@@ -790,7 +790,7 @@ namespace BoneMenu
                 StripCollider(ball);
                 ball.transform.SetParent(_root.transform, false);
                 // Initial value is overwritten in UpdateCursors by the panel-relative expression.
-                ball.transform.localScale = Vector3.one * (0.014f / (_baseScale * Prefs.MenuScaleFactor));
+                ball.transform.localScale = Vector3.one * (Settings.CursorSize / (_baseScale * Prefs.MenuScaleFactor));
                 // Queue 3020 puts the ball above the text (3010) and the disc (3019).
                 _cursorBallMat[hand] = MenuShaders.Make(MenuShaders.Solid, CursorColor, 3020);
                 Renderer ballRend = ball.GetComponent<Renderer>();
@@ -1281,7 +1281,7 @@ namespace BoneMenu
             if (palm == null) { SpawnInFrontOfPlayer(barcode); return; }
             float scale = Mathf.Max(0.01f, BodyScale.Factor);
             // 10 cm out along the palm at body scale 1, oriented with the palm's forward and up.
-            Vector3 position = palm.position + palm.forward * (0.1f * scale);
+            Vector3 position = palm.position + palm.forward * (Settings.SpawnInHandOffset * scale);
             Quaternion rotation = Quaternion.LookRotation(palm.forward, palm.up);
             // The chosen side is copied into a local that the spawn callback captures.
             bool useLeft = spawnLeft;
@@ -1301,7 +1301,7 @@ namespace BoneMenu
             Transform head = rig.physicsRig.m_head;
             if (head == null) { try { head = Player.Head; } catch { } }
             float scale = Mathf.Max(0.01f, BodyScale.Factor);
-            float range = 10f * scale;
+            float range = Settings.SpawnRayRange * scale;
             RaycastHit hit;
             Vector3 origin;
             Vector3 direction;
@@ -1315,7 +1315,7 @@ namespace BoneMenu
                 if (normal.sqrMagnitude < 0.001f) normal = -direction;
                 normal.Normalize();
                 if (Vector3.Dot(normal, -direction) < 0f) normal = -normal;
-                Vector3 pos = hit.point + normal * (0.12f * scale);
+                Vector3 pos = hit.point + normal * (Settings.SpawnSurfaceOffset * scale);
                 // The item faces back toward the aimer along the surface plane. When the ray hits
                 // the surface head-on, that projection is near zero, so world forward is projected
                 // instead.
@@ -1338,7 +1338,7 @@ namespace BoneMenu
                 dir.Normalize();
                 // With no surface in range, the item goes 3 m along the unflattened head direction
                 // at body scale 1; the range searched was 10 m.
-                Vector3 pos = anchor + dir * (3f * scale);
+                Vector3 pos = anchor + dir * (Settings.SpawnRayFallbackDistance * scale);
                 Melon<Main>.Logger.Msg("[debug] AIM spawn found no surface within " + range.ToString("F1") + " m; spawning in front instead.");
                 Actions.Spawn(barcode, pos, Quaternion.LookRotation(dir, Vector3.up));
             }
@@ -1356,7 +1356,7 @@ namespace BoneMenu
             if (Time.time < _nextSpawnPointerUpdate) return;
             // The pointer re-casts at most 20 times a second. After a miss it waits 0.15 s before
             // trying again.
-            _nextSpawnPointerUpdate = Time.time + 0.05f;
+            _nextSpawnPointerUpdate = Time.time + Settings.SpawnPointerUpdateInterval;
             Hand hand = HandFor(rig, Prefs.LeftHanded);
             Transform palm = HandPalm(hand);
             Transform head = rig.physicsRig.m_head;
@@ -1366,11 +1366,11 @@ namespace BoneMenu
             Vector3 origin;
             Vector3 direction;
             string source;
-            if (!TryAimSpawn(rig, hand, palm, head, 10f * scale, scale, false,
+            if (!TryAimSpawn(rig, hand, palm, head, Settings.SpawnRayRange * scale, scale, false,
                              out hit, out origin, out direction, out source))
             {
                 SetSpawnPointerVisible(false);
-                _nextSpawnPointerUpdate = Time.time + 0.15f;
+                _nextSpawnPointerUpdate = Time.time + Settings.SpawnPointerMissRetryInterval;
                 return;
             }
             EnsureSpawnPointer();
@@ -1538,7 +1538,7 @@ namespace BoneMenu
             }
             // A 6 cm radius at body scale 1, never below 1 cm. It catches thin or small surfaces
             // that a zero-width ray slips past.
-            float radius = Mathf.Max(0.01f, 0.06f * scale);
+            float radius = Mathf.Max(0.01f, Settings.SpawnAimRadius * scale);
             count = Physics.SphereCastNonAlloc(origin, radius, direction, _spawnHits, range, ~0,
                                                QueryTriggerInteraction.Ignore);
             if (SelectSpawnHit(rig, held, _spawnHits, count, ref hit)) return true;
@@ -2741,7 +2741,7 @@ namespace BoneMenu
                 Show = show,
                 Box = go,
                 Shown = Theme.IsVelrinex ? Theme.VelrinexButton : MenuColor(color),
-                Cooldown = cooldown > 0f ? cooldown : 0.35f,
+                Cooldown = cooldown > 0f ? cooldown : Settings.ButtonCooldown,
                 Role = RoleOf(color),
             };
             Color labelColor = Theme.IsVelrinex ? Theme.VelrinexText : Color.white;
