@@ -94,8 +94,8 @@ namespace BoneMenu
 			// Grabbing needs a rising edge: grip crosses 0.55 this frame but was below it last
 			// frame. A grip already squeezed while reaching never grabs. Left is tested first and
 			// wins when both hands rise together.
-			bool leftDown = AbilityHands.Grip(true) >= 0.55f;
-			bool rightDown = AbilityHands.Grip(false) >= 0.55f;
+			bool leftDown = AbilityHands.Grip(true) >= Settings.TabletGripThreshold;
+			bool rightDown = AbilityHands.Grip(false) >= Settings.TabletGripThreshold;
 
 			if (_heldHand != null)
 			{
@@ -173,7 +173,7 @@ namespace BoneMenu
 			_shownThemeVersion = Theme.Version;
 
 			Transform parent = _root.transform;
-			float w = 0.44f, h = 0.38f, d = 0.028f;
+			float w = Settings.TabletWidth, h = Settings.TabletHeight, d = Settings.TabletDepth;
 
 			AddTabletBox(parent, "Body", Vector3.zero, new Vector3(w, h, d), _bodyMaterial);
 			AddTabletBox(
@@ -323,7 +323,7 @@ namespace BoneMenu
 
 			Vector3 grip = GrabPoint();
 			// Reach scales with the body, for example factor 1.5 gives 0.54 m.
-			float reach = 0.36f * BodyScale.Factor;
+			float reach = Settings.TabletGrabRange * BodyScale.Factor;
 			if (Vector3.Distance(hp, grip) > reach)
 			{
 				return false;
@@ -476,7 +476,7 @@ namespace BoneMenu
 			DockPose(phys, out Vector3 dockPos, out _);
 			float scale = Mathf.Max(0.01f, BodyScale.Factor);
 			float nearBack = Vector3.Distance(_root.transform.position, dockPos);
-			bool nearBody = nearBack <= 0.46f * scale;
+			bool nearBody = nearBack <= Settings.TabletReattachRange * scale;
 			bool handOnBack = false;
 
 			if (hand != null && TryHandPosition(hand, out Vector3 hp))
@@ -577,8 +577,8 @@ namespace BoneMenu
 
 			// Flat against the mid/upper back, below the head, screen facing the back.
 			position = phys.m_head.position
-				- Vector3.up * (0.46f * scale)
-				- fwd * (0.23f * scale);
+				- Vector3.up * (Settings.TabletBelowHead * scale)
+				- fwd * (Settings.TabletBehindHead * scale);
 			rotation = Quaternion.LookRotation(-fwd, Vector3.up);
 		}
 
@@ -660,7 +660,7 @@ namespace BoneMenu
 			// Positive when the hand is behind the chest point along the torso's forward. It must
 			// be at least 2 cm × scale behind.
 			float depth = -Vector3.Dot(handPoint - chestPoint, forward);
-			return depth >= 0.02f * BodyScale.Factor;
+			return depth >= Settings.TabletReachBehind * BodyScale.Factor;
 		}
 
 		/// <summary>
