@@ -101,7 +101,7 @@ public class LaserEyesAbility : Ability
         }
 
         // The cooldown starts before any damage is sent, so a failed send still waits 0.85 s.
-        _nextFireAt = Time.time + 0.85f;
+        _nextFireAt = Time.time + Settings.LaserEyesCooldown;
         LaserEyesBeams.EyePositions(rig.physicsRig.m_head, out Vector3 leftEye, out Vector3 rightEye);
         LaserEyesBeams.Spawn(leftEye, rightEye, target.Point);
         Vector3 origin = (leftEye + rightEye) * 0.5f;
@@ -132,7 +132,7 @@ public class LaserEyesAbility : Ability
         Hand l = rig.physicsRig.leftHand, r = rig.physicsRig.rightHand;
         if (l == null || r == null) return false;
         // A trigger counts as held from 65% pull.
-        return AbilityHands.Trigger(l) >= 0.65f && AbilityHands.Trigger(r) >= 0.65f;
+        return AbilityHands.Trigger(l) >= Settings.LaserEyesTriggerThreshold && AbilityHands.Trigger(r) >= Settings.LaserEyesTriggerThreshold;
     }
 
     private static bool HandsEmpty(RigManager rig)
@@ -163,7 +163,7 @@ public class LaserEyesAbility : Ability
         if (gaze.sqrMagnitude < 0.001f) return false;
         gaze.Normalize();
 
-        const float maxAngle = 12f;
+        const float maxAngle = Settings.LaserEyesAimAngle;
         float bestAngle = maxAngle;
         LaserTarget best = null;
 
@@ -179,7 +179,7 @@ public class LaserEyesAbility : Ability
                     Transform playerHead = player.RigRefs.Head;
                     if (playerHead == null || !playerHead.gameObject.activeInHierarchy) continue;
                     // The aim point is 0.22 m below the head. SendDamage reports the hit as CHEST.
-                    Vector3 point = playerHead.position - Vector3.up * 0.22f;
+                    Vector3 point = playerHead.position - Vector3.up * Settings.LaserEyesChestOffset;
                     if (!TryGetAngle(point, eye, gaze, out float angle)) continue;
                     if (angle > bestAngle) continue;
                     RigManager trgReference = player.RigRefs.RigManager;
@@ -257,7 +257,7 @@ public class LaserEyesAbility : Ability
             try
             {
                 // 35 m is the same range limit that TryGetAngle applies to the cone scans.
-                RaycastHit[] hits = Physics.RaycastAll(eye, gaze, 35f, ~0, QueryTriggerInteraction.Ignore);
+                RaycastHit[] hits = Physics.RaycastAll(eye, gaze, Settings.LaserEyesRange, ~0, QueryTriggerInteraction.Ignore);
                 RaycastHit nearest = default;
                 float nearestDistance = float.MaxValue;
                 if (hits != null)
@@ -313,7 +313,7 @@ public class LaserEyesAbility : Ability
         float dist = toPoint.magnitude;
         // Points closer than 0.25 m or farther than 35 m are rejected. In that case the angle
         // stays 0 and must not be used.
-        if (dist < 0.25f || dist > 35f) return false;
+        if (dist < 0.25f || dist > Settings.LaserEyesRange) return false;
         angle = Vector3.Angle(gaze, toPoint);
         return true;
     }
@@ -367,7 +367,7 @@ public class LaserEyesAbility : Ability
         {
             // This is a single 10000-damage bullet attack. The exception is logged and not
             // rethrown, so Tick still broadcasts the beam.
-            PlayerSender.SendPlayerDamage(targetId, BuildAttack(origin, direction, 10000f), PlayerDamageReceiver.BodyPart.CHEST);
+            PlayerSender.SendPlayerDamage(targetId, BuildAttack(origin, direction, Settings.LaserEyesDamage), PlayerDamageReceiver.BodyPart.CHEST);
         }
         catch (Exception ex) { Melon<Main>.Logger.Warning("Laser eyes: damage send failed: " + ex.Message); }
     }
@@ -396,7 +396,7 @@ public class LaserEyesAbility : Ability
             if (target.Legacy != null)
             {
                 // Legacy enemies are damaged locally, with no ownership check.
-                target.Legacy.TAKEDAMAGE(10000f, true);
+                target.Legacy.TAKEDAMAGE(Settings.LaserEyesDamage, true);
                 return;
             }
 
@@ -432,9 +432,9 @@ public class LaserEyesAbility : Ability
                     if (target.Brain != null && target.Brain.behaviour != null &&
                         target.Brain.behaviour.health == npcHealth)
                     {
-                        target.Brain.DealDamage(10000f);
+                        target.Brain.DealDamage(Settings.LaserEyesDamage);
                     }
-                    else npcHealth.TakeDamage(1, new Attack { damage = 10000f });
+                    else npcHealth.TakeDamage(1, new Attack { damage = Settings.LaserEyesDamage });
                 }
                 catch (Exception ex) { Melon<Main>.Logger.Warning("Laser eyes: NPC health hit failed: " + ex.Message); }
             }
@@ -508,9 +508,9 @@ internal static class LaserEyesBeams
 
         // The eyes sit 7.5 cm in front of the head centre and 1.5 cm above it, 3.2 cm to either
         // side, which puts them 6.4 cm apart.
-        Vector3 center = head.position + forward * 0.075f + up * 0.015f;
-        left = center - side * 0.032f;
-        right = center + side * 0.032f;
+        Vector3 center = head.position + forward * Settings.LaserEyesEyeForward + up * 0.015f;
+        left = center - side * Settings.LaserEyesEyeSpacing;
+        right = center + side * Settings.LaserEyesEyeSpacing;
     }
 
     public static void Spawn(Transform head, Vector3 target)
@@ -560,7 +560,7 @@ internal static class LaserEyesBeams
 
             // A beam lives 0.28 s and age is the fraction of that time used. At 0.14 s, age is 0.5
             // and the fade is 0.5.
-            float age = (now - beam.StartedAt) / 0.28f;
+            float age = (now - beam.StartedAt) / Settings.LaserEyesBeamDuration;
             if (age >= 1f)
             {
                 UnityEngine.Object.Destroy(beam.Root);

@@ -44,7 +44,7 @@ namespace BoneMenu
                 // An endpoint within about 0.03 units of the origin (squared length under 0.001)
                 // counts as "no endpoint", so the beam is drawn 35 units straight ahead of the
                 // head.
-                if (point.sqrMagnitude < 0.001f) point = head.position + head.forward * 35f;
+                if (point.sqrMagnitude < 0.001f) point = head.position + head.forward * Settings.LaserEyesRange;
                 LaserEyesBeams.Spawn(head, point);
             }
             catch (System.Exception ex) { Melon<Main>.Logger.Warning("Laser eyes sync receive failed: " + ex.Message); }
