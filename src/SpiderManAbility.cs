@@ -139,7 +139,7 @@ namespace BoneMenu
             Vector3 toward = _web.Anchor - chest;
             float distance = toward.magnitude;
             // Within 0.9 m of the anchor no velocity is added at all.
-            if (distance < 0.9f) { return; }
+            if (distance < Settings.SpiderManStopDistance) { return; }
             Vector3 direction = toward / distance;
 
             // This is the speed along the rope only, and it is negative when moving away from the
@@ -155,7 +155,7 @@ namespace BoneMenu
                 _web.Boosted = true;
                 // Example: at 18 m/s toward the anchor the burst is 4 m/s; at -5 m/s it is the
                 // full 7 m/s.
-                float burst = Mathf.Min(7f, SwingSpeedCap - current);
+                float burst = Mathf.Min(Settings.SpiderManLaunchBoost, SwingSpeedCap - current);
                 if (burst > 0f)
                 {
                     AbilityHands.AddVelocity(_body, direction * burst, true);
@@ -194,7 +194,7 @@ namespace BoneMenu
             bool holding = false;
             // If the holding query throws, the hand counts as empty, so it can still shoot.
             try { holding = hand.HasAttachedObject(); } catch { holding = false; }
-            return !holding && AbilityHands.Trigger(hand) >= 0.6f;
+            return !holding && AbilityHands.Trigger(hand) >= Settings.SpiderManTriggerThreshold;
         }
 
         /// <summary>Either hand armed, for the first-frame snapshot at OnEnable.</summary>
@@ -211,7 +211,7 @@ namespace BoneMenu
             // One timer serves both hands, so there is at most one busy message per second in
             // total.
             if (hand == null || Time.time < _nextBusyLog) { return; }
-            if (AbilityHands.Trigger(hand) < 0.6f) { return; }
+            if (AbilityHands.Trigger(hand) < Settings.SpiderManTriggerThreshold) { return; }
             bool holding = false;
             // If the holding query throws, nothing is logged, whereas Armed treats the same case
             // as empty.
@@ -325,7 +325,7 @@ namespace BoneMenu
 
             if (Cast(rig, origin, direction, 0f, out point, out distance)) { return true; }
             // The 0.12 m sphere is used only if every ray-based cast missed.
-            return Cast(rig, origin, direction, 0.12f, out point, out distance);
+            return Cast(rig, origin, direction, Settings.SpiderManAimRadius, out point, out distance);
         }
 
         /// <summary>Tries each cast in turn until one finds a surface that is
