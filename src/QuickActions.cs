@@ -297,13 +297,13 @@ namespace BoneMenu
             float heldFor = Time.time - downAt;
             if (!suppressed)
             {
-                if (heldFor >= 1.1f)
+                if (heldFor >= Settings.QuickActionReplaceSeconds)
                 {
                     CloseMenuForQuickAction();
                     if (avatar) SaveAvatarNow();
                     else SaveSpawnNow(rig);
                 }
-                else if (heldFor >= 0.30f)
+                else if (heldFor >= Settings.QuickActionHoldSeconds)
                 {
                     CloseMenuForQuickAction();
                     if (avatar) UseAvatar(rig);
@@ -450,7 +450,7 @@ namespace BoneMenu
             if (head == null) return "";
             // Direct ray first, then a tiny sphere cast so small parts
             // do not need pixel-perfect aim.
-            string near = NearestSpawnable(head.position, head.forward, 4.0f, rig);
+            string near = NearestSpawnable(head.position, head.forward, Settings.QuickSpawnRayRange, rig);
             if (!string.IsNullOrEmpty(near)) return near;
             return "";
         }
@@ -516,18 +516,18 @@ namespace BoneMenu
 
             float radius = ClearanceFor(barcode);
             float[] distanceOffsets = new float[] { 0.0f, -0.25f, 0.30f, 0.60f, -0.45f };
-            float[] sideOffsets = new float[] { 0.0f, 0.20f, -0.15f };
+            float[] heightOffsets = new float[] { 0.0f, 0.20f, -0.15f };
             for (int d = 0; d < distanceOffsets.Length; d++)
             {
                 // Distances tried are 1.15, 0.90, 1.45, 1.75 and 0.70 m.
-                float distance = 1.15f + distanceOffsets[d];
+                float distance = Settings.QuickSpawnDistance + distanceOffsets[d];
                 // Keeps spots at least 0.65 m out.
-                if (distance < 0.65f) continue;
-                for (int s = 0; s < sideOffsets.Length; s++)
+                if (distance < Settings.QuickSpawnMinDistance) continue;
+                for (int s = 0; s < heightOffsets.Length; s++)
                 {
                     // The second offsets move the spot vertically: 0.25, 0.05 and 0.40 m below the
                     // head.
-                    Vector3 candidate = head.position + (forward * distance) + (Vector3.up * (sideOffsets[s] - 0.25f));
+                    Vector3 candidate = head.position + (forward * distance) + (Vector3.up * (heightOffsets[s] - Settings.QuickSpawnBelowHead));
                     if (!PathClear(head.position, candidate, rig)) continue;
                     if (!SpaceClear(candidate, radius)) continue;
                     position = candidate;
@@ -580,16 +580,16 @@ namespace BoneMenu
         private static float ClearanceFor(string barcode)
         {
             CatalogEntry entry = FindSpawnEntry(barcode);
-            if (entry == null || entry.Crate == null) return 0.28f;
+            if (entry == null || entry.Crate == null) return Settings.QuickSpawnClearance;
             try
             {
                 Mesh mesh = entry.Crate.PreviewMesh != null ? entry.Crate.PreviewMesh.Asset : null;
-                if (mesh == null) return 0.28f;
+                if (mesh == null) return Settings.QuickSpawnClearance;
                 Vector3 extents = mesh.bounds.extents;
                 float max = Mathf.Max(Mathf.Abs(extents.x), Mathf.Abs(extents.y), Mathf.Abs(extents.z));
-                return Mathf.Clamp(max, 0.28f, 0.65f);
+                return Mathf.Clamp(max, Settings.QuickSpawnClearance, Settings.QuickSpawnMaxClearance);
             }
-            catch { return 0.28f; }
+            catch { return Settings.QuickSpawnClearance; }
         }
 
         private static CatalogEntry FindSpawnEntry(string barcode)
