@@ -51,11 +51,11 @@ namespace BoneMenu {
       Il2CppSLZ.VRMK.Avatar a = rig != null ? rig.avatar : null;
       // Without an avatar nothing is written, and the next tick tries again.
       if (a == null) return;
-      // All three strengths are driven toward the same value of 10.
-      const float target = 10f;
-      a._strengthUpper = _upper.Next(a._strengthUpper, target);
-      a._strengthLower = _lower.Next(a._strengthLower, target);
-      a._strengthGrip = _grip.Next(a._strengthGrip, target);
+      // All three strengths are scaled by the same multiplier of 10.
+      const float multiplier = Settings.SuperStrengthMultiplier;
+      a._strengthUpper = _upper.Next(a._strengthUpper, multiplier);
+      a._strengthLower = _lower.Next(a._strengthLower, multiplier);
+      a._strengthGrip = _grip.Next(a._strengthGrip, multiplier);
     }
   }
 

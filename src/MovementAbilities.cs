@@ -91,14 +91,14 @@ namespace BoneMenu
             float along = Vector3.Dot(phys.wholeBodyVelocity, fwd);
             // Example: at 5 m/s along fwd, add = min(7.5, 6) = 6, for 11 in total. At 2 m/s, 7.5
             // is added, giving 9.5. At 11 m/s or more, nothing is added.
-            float add = Mathf.Min(7.5f, 11f - along);
+            float add = Mathf.Min(Settings.DashVelocity, Settings.DashMaxSpeed - along);
             if (add <= 0f)
             {
                 return;
             }
             AbilityHands.AddVelocity(_body, fwd * add, overallOnly: true);
             // The 0.3 s cooldown starts only when velocity was actually added.
-            _nextDashTime = Time.time + 0.3f;
+            _nextDashTime = Time.time + Settings.DashCooldown;
             Melon<Main>.Logger.Msg("Dash: added " + add.ToString("F1") + " m/s forward velocity.");
         }
     }
@@ -347,8 +347,8 @@ namespace BoneMenu
             Vector3 vel = phys.wholeBodyVelocity;
             // Tops up to 9 m/s backward and 5.5 m/s up, without ever slowing existing motion.
             // Example: 3 m/s already backward adds 6; falling at -2 m/s adds 7.5 up.
-            float addBack = Mathf.Max(0f, 9f - Vector3.Dot(vel, backward));
-            float addUp = Mathf.Max(0f, 5.5f - vel.y);
+            float addBack = Mathf.Max(0f, Settings.BackfilpBackSpeed - Vector3.Dot(vel, backward));
+            float addUp = Mathf.Max(0f, Settings.BackfilpUpSpeed - vel.y);
             Vector3 impulse = backward * addBack + Vector3.up * addUp;
 
             Recover();
@@ -360,7 +360,7 @@ namespace BoneMenu
             if (_spinAxis.sqrMagnitude > 0.0001f) { _spinAxis.Normalize(); } else { _spinAxis = Vector3.right; }
             _flipSpin = true;
             // The spin window matches the 1.1 s ragdoll.
-            _spinUntil = Time.time + 1.1f;
+            _spinUntil = Time.time + Settings.BackfilpRagdollDuration;
             bool fusion = false;
             try
             {
@@ -377,9 +377,9 @@ namespace BoneMenu
                 {
                     // _ragdollRig stays null on this path. Tick only clears the flag at _recoverAt
                     // and never calls UnRagdollRig for it.
-                    LocalRagdoll.Knockout(1.1f, false);
+                    LocalRagdoll.Knockout(Settings.BackfilpRagdollDuration, false);
                     _usedFusionRagdoll = true;
-                    _recoverAt = Time.time + 1.1f;
+                    _recoverAt = Time.time + Settings.BackfilpRagdollDuration;
                 }
                 catch (Exception e)
                 {
@@ -398,7 +398,7 @@ namespace BoneMenu
             ApplyFlipSpin(rig);
 
             // The 1.5 s cooldown is longer than the 1.1 s ragdoll.
-            _nextFlipTime = Time.time + 1.5f;
+            _nextFlipTime = Time.time + Settings.BackfilpCooldown;
             Melon<Main>.Logger.Msg("Backfilp: " + (fusion ? "Fusion" : "local") + " ragdoll, backward " +
                 addBack.ToString("F1") + " m/s, up " + addUp.ToString("F1") + " m/s.");
         }
@@ -466,7 +466,7 @@ namespace BoneMenu
         {
             phys.RagdollRig();
             _ragdollRig = phys;
-            _recoverAt = Time.time + 1.1f;
+            _recoverAt = Time.time + Settings.BackfilpRagdollDuration;
         }
 
         private void Recover()
@@ -547,7 +547,7 @@ namespace BoneMenu
             _spinning = false; _spinUntil = 0f;
             // Squared compare: 0.3² = 0.09. The launch is armed only if the stick is centred at
             // enable, so a push already held does not fire.
-            const float Deadzone = 0.3f;
+            const float Deadzone = Settings.StickRagdollDeadZone;
             Vector2 cur = AbilityInput.Thumbstick(_launchLeft);
             _armed = cur.sqrMagnitude < Deadzone * Deadzone;
             Melon<Main>.Logger.Msg("Stick ragdoll ready: push the " + (_launchLeft ? "left" : "right") +
@@ -596,7 +596,7 @@ namespace BoneMenu
                 return;
             }
             // Deadzone / latch / recenter logic.
-            const float Deadzone = 0.3f;
+            const float Deadzone = Settings.StickRagdollDeadZone;
             Vector2 stick = AbilityInput.Thumbstick(useLeft);
             if (stick.sqrMagnitude < Deadzone * Deadzone)
             {
@@ -628,7 +628,7 @@ namespace BoneMenu
             // Use the stick value captured in Tick, and clear it so it is consumed once.
             Vector2 stick = _launchStick;
             _launchStick = Vector2.zero;
-            const float Deadzone = 0.3f;
+            const float Deadzone = Settings.StickRagdollDeadZone;
             if (stick.sqrMagnitude < Deadzone * Deadzone)
             {
                 return;
@@ -677,8 +677,8 @@ namespace BoneMenu
             float along = Vector3.Dot(vel, dir);
             // Tops up to 7.5 m/s along dir and 2.8 m/s up, never slowing. Example: 2 m/s along dir
             // adds 5.5; standing still adds 2.8 up.
-            float add = Mathf.Max(0f, 7.5f - along);
-            float addUp = Mathf.Max(0f, 2.8f - vel.y);
+            float add = Mathf.Max(0f, Settings.StickRagdollSpeed - along);
+            float addUp = Mathf.Max(0f, Settings.StickRagdollUpSpeed - vel.y);
             Vector3 impulse = dir * add + Vector3.up * addUp;
 
             Recover();
@@ -687,7 +687,7 @@ namespace BoneMenu
             _spinAxis = Vector3.Cross(Vector3.up, dir);
             if (_spinAxis.sqrMagnitude > 0.0001f) { _spinAxis.Normalize(); } else { _spinAxis = Vector3.right; }
             _spinning = true;
-            _spinUntil = Time.time + 1.2f;
+            _spinUntil = Time.time + Settings.StickRagdollDuration;
             bool fusion = false;
             try
             {
@@ -702,9 +702,9 @@ namespace BoneMenu
                 {
                     // As with the backfilp, the Fusion path sets no _ragdollRig; Tick only clears
                     // the flag at _recoverAt.
-                    LocalRagdoll.Knockout(1.2f, false);
+                    LocalRagdoll.Knockout(Settings.StickRagdollDuration, false);
                     _usedFusionRagdoll = true;
-                    _recoverAt = Time.time + 1.2f;
+                    _recoverAt = Time.time + Settings.StickRagdollDuration;
                 }
                 catch (Exception e)
                 {
@@ -719,7 +719,7 @@ namespace BoneMenu
             AbilityHands.AddVelocity(_body, impulse, overallOnly: true);
             ApplySpin(rig);
             // The 1.5 s cooldown is longer than the 1.2 s ragdoll.
-            _nextLaunchTime = Time.time + 1.5f;
+            _nextLaunchTime = Time.time + Settings.StickRagdollCooldown;
             Melon<Main>.Logger.Msg("Stick ragdoll: " + (fusion ? "Fusion" : "local") + " launch, stick " +
                 stick.x.ToString("F2") + "," + stick.y.ToString("F2") + ", speed " + add.ToString("F1") + " m/s.");
         }
@@ -779,7 +779,7 @@ namespace BoneMenu
         {
             phys.RagdollRig();
             _ragdollRig = phys;
-            _recoverAt = Time.time + 1.2f;
+            _recoverAt = Time.time + Settings.StickRagdollDuration;
         }
 
         private void Recover()
@@ -884,7 +884,7 @@ namespace BoneMenu
             float grav = -Physics.gravity.y;
             // Example: with gravity at -9.81, the offset is about 6.38 up, leaving a net -3.43
             // m/s².
-            float offset = grav * 0.65f;
+            float offset = grav * Settings.LowGravityReduction;
             AbilityHands.AddAcceleration(_body, Vector3.up * offset, overallOnly: false);
         }
     }
@@ -1080,7 +1080,7 @@ namespace BoneMenu
             {
                 return;
             }
-            remap.maxVelocity = _speed.Next(remap.maxVelocity, 2.5f);
+            remap.maxVelocity = _speed.Next(remap.maxVelocity, Settings.SuperSpeedMultiplier);
         }
     }
 }
