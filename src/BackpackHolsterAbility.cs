@@ -961,8 +961,8 @@ namespace BoneMenu
                 ring.useWorldSpace = false;
                 ring.loop = true;
                 ring.positionCount = 24;
-                ring.startWidth = 0.006f;
-                ring.endWidth = 0.006f;
+                ring.startWidth = Settings.BackpackHolsterRingWidth;
+                ring.endWidth = Settings.BackpackHolsterRingWidth;
                 ring.numCapVertices = 2;
                 for (int p = 0; p < 24; p++)
                 {

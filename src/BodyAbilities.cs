@@ -97,7 +97,7 @@ namespace BoneMenu
             Vector3 holsterPoint = WristPoint(wrist);
             // The candidate is kept while the hand is within 0.22 m of the holster point. Leaving
             // range clears it only if it is still this same object.
-            if (Vector3.Distance(ownHand != null ? ownHand.transform.position : attached.transform.position, holsterPoint) <= 0.22f)
+            if (Vector3.Distance(ownHand != null ? ownHand.transform.position : attached.transform.position, holsterPoint) <= Settings.WristHolsterRange)
                 slot.Candidate = attached;
             else if (slot.Candidate == attached)
                 slot.Candidate = null;
@@ -159,13 +159,13 @@ namespace BoneMenu
                 RestoreSlot(slot);
                 return;
             }
-            if (slot.DrawBlocked && AbilityHands.Grip(true) < 0.55f && AbilityHands.Grip(false) < 0.55f)
+            if (slot.DrawBlocked && AbilityHands.Grip(true) < HolsterDraw.GripThreshold && AbilityHands.Grip(false) < HolsterDraw.GripThreshold)
                 slot.DrawBlocked = false;
 
             if (!slot.DrawBlocked)
             {
                 Hand drawHand = HolsterDraw.FindHand(
-                    leftHand, rightHand, slot.Grips, !slot.Left, slot.Left, 0.22f, out Grip grip);
+                    leftHand, rightHand, slot.Grips, !slot.Left, slot.Left, Settings.WristHolsterRange, out Grip grip);
                 if (drawHand != null && grip != null)
                 {
                     Melon<Main>.Logger.Msg("Wrist holster: drew with the " +
@@ -235,7 +235,7 @@ namespace BoneMenu
             up.Normalize();
             // Holster point: 0.045 m along the wrist's up axis and 0.055 m back along its forward
             // axis. MakeRing uses the same offset locally, so the two must change together.
-            position = wrist.position + up * 0.045f - forward * 0.055f;
+            position = wrist.position + up * Settings.WristHolsterUpOffset - forward * Settings.WristHolsterBackOffset;
             // The stored item faces back along the forearm.
             rotation = Quaternion.LookRotation(-forward, up);
         }
@@ -253,20 +253,20 @@ namespace BoneMenu
         {
             GameObject go = new GameObject("AlphaClip_WristHolster_" + (slot.Left ? "L" : "R"));
             go.transform.SetParent(wrist, false);
-            go.transform.localPosition = new Vector3(0.0f, 0.045f, -0.055f);
+            go.transform.localPosition = new Vector3(0.0f, Settings.WristHolsterUpOffset, -Settings.WristHolsterBackOffset);
 
             LineRenderer ring = go.AddComponent<LineRenderer>();
             ring.useWorldSpace = false;
             ring.loop = true;
             ring.positionCount = 24;
-            ring.startWidth = 0.008f;
-            ring.endWidth = 0.008f;
+            ring.startWidth = Settings.WristHolsterRingWidth;
+            ring.endWidth = Settings.WristHolsterRingWidth;
             ring.numCapVertices = 2;
             for (int i = 0; i < 24; i++)
             {
                 // 24 points at 15° steps make a 0.045 m circle in the ring's local XY plane.
                 float angle = i * Mathf.PI * 2.0f / 24;
-                ring.SetPosition(i, new Vector3(Mathf.Cos(angle) * 0.045f, Mathf.Sin(angle) * 0.045f, 0.0f));
+                ring.SetPosition(i, new Vector3(Mathf.Cos(angle) * Settings.WristHolsterRingRadius, Mathf.Sin(angle) * Settings.WristHolsterRingRadius, 0.0f));
             }
 
             Shader shader = Shader.Find("Sprites/Default");
@@ -680,7 +680,7 @@ namespace BoneMenu
         {
             bool held = AbilityInput.IsHeld(JetpackButton.RightA);
             // Only the press edge jumps. Holding the button adds the 4.5 upward velocity once.
-            if (held && !_wasHeld) AbilityHands.AddVelocity(_body, Vector3.up * 4.5f, false);
+            if (held && !_wasHeld) AbilityHands.AddVelocity(_body, Vector3.up * Settings.SuperJumpVelocity, false);
             _wasHeld = held;
         }
     }
