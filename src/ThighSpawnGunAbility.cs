@@ -1561,11 +1561,11 @@ namespace BoneMenu
 
             float leftGrip = AbilityHands.Grip(true);
             float rightGrip = AbilityHands.Grip(false);
-            bool leftGripDown = leftGrip >= 0.55f;
-            bool rightGripDown = rightGrip >= 0.55f;
+            bool leftGripDown = leftGrip >= Settings.ThighSpawnGunGripThreshold;
+            bool rightGripDown = rightGrip >= Settings.ThighSpawnGunGripThreshold;
 
-            bool leftSqueeze = leftGrip >= 0.20f;
-            bool rightSqueeze = rightGrip >= 0.20f;
+            bool leftSqueeze = leftGrip >= Settings.ThighSpawnGunGripReleaseThreshold;
+            bool rightSqueeze = rightGrip >= Settings.ThighSpawnGunGripReleaseThreshold;
 
             if (_heldHand != null)
             {
@@ -1607,7 +1607,7 @@ namespace BoneMenu
             if (BackpackHeldBy(hand)) return false;
             Vector3 palm;
             if (!TryHandPosition(hand, out palm)) return false;
-            float reach = 0.24f * Mathf.Max(0.01f, BodyScale.Factor);
+            float reach = Settings.ThighSpawnGunGrabRange * Mathf.Max(0.01f, BodyScale.Factor);
             return Vector3.Distance(palm, GrabPoint()) <= reach;
         }
 
@@ -1753,7 +1753,7 @@ namespace BoneMenu
 
             float scale = Mathf.Max(0.01f, BodyScale.Factor);
             // Fallback thigh: 72 cm below the head, 18 cm left and 3 cm back, scaled by body size.
-            Vector3 thigh = physicsRig.m_head.position - Vector3.up * (0.72f * scale) - right * (0.18f * scale) + forward * (-0.03f * scale);
+            Vector3 thigh = physicsRig.m_head.position - Vector3.up * (Settings.ThighSpawnGunBelowHead * scale) - right * (Settings.ThighSpawnGunSideOffset * scale) + forward * (Settings.ThighSpawnGunForwardOffset * scale);
 
             try
             {
@@ -1763,7 +1763,7 @@ namespace BoneMenu
                 Transform leftUpperLeg = animator != null ? animator.GetBoneTransform(HumanBodyBones.LeftUpperLeg) : null;
                 Transform leftLowerLeg = animator != null ? animator.GetBoneTransform(HumanBodyBones.LeftLowerLeg) : null;
                 if (leftUpperLeg != null && leftLowerLeg != null)
-                    thigh = Vector3.Lerp(leftUpperLeg.position, leftLowerLeg.position, 0.42f) - right * (0.18f * scale) + forward * (-0.03f * scale);
+                    thigh = Vector3.Lerp(leftUpperLeg.position, leftLowerLeg.position, 0.42f) - right * (Settings.ThighSpawnGunSideOffset * scale) + forward * (Settings.ThighSpawnGunForwardOffset * scale);
             }
             catch { }
 
@@ -1784,14 +1784,14 @@ namespace BoneMenu
                 // 1.18 m ahead of the head along the flattened forward and 6 cm lower. At body and
                 // user scale 1 the root scale is 1.85, so the 0.62 card is about 1.15 m wide. User
                 // scale is clamped to 0.75..1.15.
-                Vector3 panelPosition = physicsRig.m_head.position + forward * (1.18f * scale) - Vector3.up * (0.06f * scale);
+                Vector3 panelPosition = physicsRig.m_head.position + forward * (Settings.ThighSpawnGunHeldPanelDistance * scale) - Vector3.up * (Settings.ThighSpawnGunHeldPanelBelowHead * scale);
                 Vector3 lookDirection = panelPosition - physicsRig.m_head.position;
                 if (lookDirection.sqrMagnitude < 0.0001f) lookDirection = forward;
 
                 float userScale = Mathf.Clamp(Prefs.MenuScaleFactor, 0.75f, 1.15f);
                 _panelRoot.transform.position = panelPosition;
                 _panelRoot.transform.rotation = Quaternion.LookRotation(lookDirection.normalized, Vector3.up);
-                _panelRoot.transform.localScale = Vector3.one * (1.85f * scale * userScale);
+                _panelRoot.transform.localScale = Vector3.one * (Settings.ThighSpawnGunPanelScale * scale * userScale);
             }
         }
 
@@ -2372,7 +2372,7 @@ namespace BoneMenu
             RaycastHit hit;
             // Non-allocating cast only, since this runs every frame; actions redo the cast with
             // the allocating path.
-            bool hitWorld = TryWorldRay(rig, hand, origin, direction, 10f * Mathf.Max(0.01f, BodyScale.Factor), false, out hit);
+            bool hitWorld = TryWorldRay(rig, hand, origin, direction, Settings.ThighSpawnGunRayRange * Mathf.Max(0.01f, BodyScale.Factor), false, out hit);
             _lastWorldHit = hit;
             _lastWorldHitValid = hitWorld;
             if (hitWorld)
@@ -2427,7 +2427,7 @@ namespace BoneMenu
 
         private bool CurrentTriggerHeld()
         {
-            return AbilityHands.Trigger(PointerHand(_gunRig)) >= 0.55f;
+            return AbilityHands.Trigger(PointerHand(_gunRig)) >= Settings.ThighSpawnGunTriggerThreshold;
         }
 
         private static bool ThumbstickUsesLeft()
@@ -2457,7 +2457,7 @@ namespace BoneMenu
             }
 
             float x = AbilityInput.Thumbstick(ThumbstickUsesLeft()).x;
-            const float engage = 0.55f;
+            const float engage = Settings.ThighSpawnGunThumbstickDeadZone;
             float release = engage * 0.55f;
 
             if (Mathf.Abs(x) <= release)
@@ -2473,7 +2473,7 @@ namespace BoneMenu
 
             bool continuing = _stickScrolling;
             _stickScrolling = true;
-            _nextStickScroll = Time.time + (continuing ? 0.16f : 0.30f);
+            _nextStickScroll = Time.time + (continuing ? Settings.ThighSpawnGunThumbstickRepeatInterval : 0.30f);
             PlayMenuClick();
             StepCategory(x > 0f ? 1 : -1);
         }
@@ -2485,7 +2485,7 @@ namespace BoneMenu
         private void UpdateClosedTrigger(RigManager rig)
         {
             Hand hand = PointerHand(rig);
-            _triggerWasDown = AbilityHands.Trigger(hand) >= 0.55f;
+            _triggerWasDown = AbilityHands.Trigger(hand) >= Settings.ThighSpawnGunTriggerThreshold;
             _hover = null;
             _panelRayHit = false;
             _repeatButton = null;
@@ -2499,7 +2499,7 @@ namespace BoneMenu
         private void UpdateTrigger(RigManager rig)
         {
             Hand hand = PointerHand(rig);
-            bool triggerDown = AbilityHands.Trigger(hand) >= 0.55f;
+            bool triggerDown = AbilityHands.Trigger(hand) >= Settings.ThighSpawnGunTriggerThreshold;
             bool pressed = triggerDown && !_triggerWasDown;
             _triggerWasDown = triggerDown;
 
@@ -2534,7 +2534,7 @@ namespace BoneMenu
 
             // World actions need a fresh press and are at least 0.35 s apart.
             if (!pressed || Time.time < _nextAction) return;
-            _nextAction = Time.time + 0.35f;
+            _nextAction = Time.time + Settings.ThighSpawnGunCooldown;
             if (_searchTyping) return;
 
             // The cast is redone with the allocating path, so more than 32 hits along the ray are
@@ -2589,9 +2589,9 @@ namespace BoneMenu
                 // Presses closer than 0.10 s apart are dropped.
                 if (Time.time < _nextMenuAction) return;
                 ClickHoveredButton();
-                _nextMenuAction = Time.time + 0.10f;
+                _nextMenuAction = Time.time + Settings.ThighSpawnGunMenuCooldown;
                 _repeatButton = _hover;
-                _repeatAt = Time.time + 0.30f;
+                _repeatAt = Time.time + Settings.ThighSpawnGunScrollRepeatDelay;
                 return;
             }
 
@@ -2604,14 +2604,14 @@ namespace BoneMenu
             if (!ReferenceEquals(_repeatButton, _hover))
             {
                 _repeatButton = _hover;
-                _repeatAt = Time.time + 0.30f;
+                _repeatAt = Time.time + Settings.ThighSpawnGunScrollRepeatDelay;
                 return;
             }
 
             if (Time.time >= _repeatAt)
             {
                 ClickHoveredButton();
-                _repeatAt = Time.time + 0.10f;
+                _repeatAt = Time.time + Settings.ThighSpawnGunScrollRepeatInterval;
             }
         }
 
@@ -2748,7 +2748,7 @@ namespace BoneMenu
             }
             Vector3 origin = palm.position;
             Vector3 direction = AimDirection(rig, hand, palm);
-            float worldRange = 10f * Mathf.Max(0.01f, BodyScale.Factor);
+            float worldRange = Settings.ThighSpawnGunRayRange * Mathf.Max(0.01f, BodyScale.Factor);
             RaycastHit hit;
             bool hitWorld = TryWorldRay(rig, hand, origin, direction, worldRange, true, out hit);
             _lastWorldHit = hit;
@@ -2787,7 +2787,7 @@ namespace BoneMenu
                 if (Vector3.Dot(normal, -direction) < 0f) normal = -normal;
 
                 float scale = Mathf.Max(0.01f, BodyScale.Factor);
-                position = hit.point + normal * (0.10f * scale);
+                position = hit.point + normal * (Settings.ThighSpawnGunSurfaceOffset * scale);
                 Vector3 projected = Vector3.ProjectOnPlane(-direction, normal);
                 // Aiming square at a surface makes the projection vanish; world forward, then
                 // plain forward, stand in.
