@@ -40,7 +40,7 @@ namespace BoneMenu {
         // presses add up.
         float current = LabFusion.Player.LocalAvatar.HeightOverride ?? LabFusion.Player.LocalAvatar.AvatarHeight;
         // Kept within 0.4 to 6.0 m. For example, 1.80 with a delta of -2 gives 0.40, not -0.20.
-        float target = Mathf.Clamp(current + delta, 0.4f, 6.0f);
+        float target = Mathf.Clamp(current + delta, Settings.SizeMin, Settings.SizeMax);
         LabFusion.Player.LocalAvatar.HeightOverride = target;
         LabFusion.Player.LocalAvatar.RefreshAvatar();
         Melon<Main>.Logger.Msg("Height override set to " + target.ToString("F2") + " m (was " + current.ToString("F2") + ")");

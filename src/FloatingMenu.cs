@@ -2427,14 +2427,14 @@ namespace BoneMenu
             float[] bodyWidth = { 0.080f, 0.080f, 0.220f, 0.080f, 0.080f, 0.140f };
             float bodyLeft = -RowWidth(bodyWidth) * 0.5f;
             MakeButton("-0.5", RowCenter(bodyLeft, bodyWidth, 0), 0.111f, bodyWidth[0], 0.044f, NavColor,
-                () => { Actions.ChangeHeight(-0.5f); RefreshSizeText(); }, show);
+                () => { Actions.ChangeHeight(-Settings.SizeBigStep); RefreshSizeText(); }, show);
             MakeButton("-0.1", RowCenter(bodyLeft, bodyWidth, 1), 0.111f, bodyWidth[1], 0.044f, NavColor,
-                () => { Actions.ChangeHeight(-0.1f); RefreshSizeText(); }, show);
+                () => { Actions.ChangeHeight(-Settings.SizeStep); RefreshSizeText(); }, show);
             _sizeText = MakeLabelOnly("? m", RowCenter(bodyLeft, bodyWidth, 2), 0.111f, bodyWidth[2], 0.044f, show);
             MakeButton("+0.1", RowCenter(bodyLeft, bodyWidth, 3), 0.111f, bodyWidth[3], 0.044f, NavColor,
-                () => { Actions.ChangeHeight(0.1f); RefreshSizeText(); }, show);
+                () => { Actions.ChangeHeight(Settings.SizeStep); RefreshSizeText(); }, show);
             MakeButton("+0.5", RowCenter(bodyLeft, bodyWidth, 4), 0.111f, bodyWidth[4], 0.044f, NavColor,
-                () => { Actions.ChangeHeight(0.5f); RefreshSizeText(); }, show);
+                () => { Actions.ChangeHeight(Settings.SizeBigStep); RefreshSizeText(); }, show);
             MakeButton("RESET", RowCenter(bodyLeft, bodyWidth, 5), 0.111f, bodyWidth[5], 0.044f, DespawnColor,
                 () => { Actions.ResetHeight(); RefreshSizeText(); }, show);
             _loadoutTitle = MakeSectionHeader("LOADOUT", 0.074f, show);

@@ -61,7 +61,7 @@ namespace BoneMenu
             if (down && other) _chord = true;
             // Hold threshold is 0.3 s. A press starting at 10.00 s becomes a hold on the first
             // polled frame at or after 10.30 s.
-            if (down && !_hold && Time.time - _downAt >= 0.3f) _hold = true;
+            if (down && !_hold && Time.time - _downAt >= Settings.SpawnGunHoldSeconds) _hold = true;
 
             // Release edge. The duration is measured between polled frames, so it is accurate to
             // one frame.

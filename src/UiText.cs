@@ -126,7 +126,7 @@ namespace BoneMenu
                 _tmp.enableAutoSizing = true;
                 _tmp.fontStyle = Il2CppTMPro.FontStyles.Bold;
                 _tmp.characterSpacing = 1.35f;
-                _tmp.fontSizeMin = 0.01f;
+                _tmp.fontSizeMin = Settings.LabelMinFontSize;
                 _tmp.fontSizeMax = 2.0f;
                 _tmp.enableWordWrapping = false;
                 _tmp.overflowMode = Il2CppTMPro.TextOverflowModes.Ellipsis;
@@ -226,10 +226,10 @@ namespace BoneMenu
             float s = Mathf.Clamp(h / 0.062f, 0.4f, 1.5f);
             _maxChars = MaxCharsFor(w, h);
             _tm = Go.AddComponent<TextMesh>();
-            _tm.fontSize = 100;
+            _tm.fontSize = Settings.LabelFontSize;
             // A large font size with a small character size gives sharper glyphs. With h=0.062,
             // the character size is 0.0035.
-            _tm.characterSize = 0.0035f * s;
+            _tm.characterSize = Settings.LabelCharacterSize * s;
             _tm.anchor = TextAnchor.MiddleCenter;
             _tm.alignment = TextAlignment.Center;
             _tm.fontStyle = FontStyle.Bold;
@@ -259,7 +259,7 @@ namespace BoneMenu
                     // Tracking is updated before the equality check, so it is applied even when
                     // the text is unchanged. Example: with a budget of 20, a 25-character text
                     // gets spacing 0.65.
-                    _tmp.characterSpacing = tight ? 0.65f : 1.35f;
+                    _tmp.characterSpacing = tight ? Settings.LongLabelCharacterSpacing : 1.35f;
                     if (t == _current) return;
                     _current = t;
                     _tmp.text = t;

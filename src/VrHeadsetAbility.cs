@@ -367,11 +367,11 @@ namespace BoneMenu
                 plane.transform.SetParent(_overlayRoot.transform, false);
                 RemoveCollider(plane);
                 plane.layer = _overlayLayer;
-                float height = 7.2f;
+                float height = Settings.VrHeadsetPosterHeight;
                 // Keeps the image's aspect ratio. A 1200x800 image gives 10.8 x 7.2. The Max
                 // guards against a zero height.
                 float width = height * poster.width / Mathf.Max(1f, poster.height);
-                plane.transform.localPosition = new Vector3(0f, 0f, 12f);
+                plane.transform.localPosition = new Vector3(0f, 0f, Settings.VrHeadsetPosterDistance);
                 plane.transform.localRotation = Quaternion.identity;
                 plane.transform.localScale = new Vector3(width, height, 1f);
                 Renderer renderer = plane.GetComponent<Renderer>();
