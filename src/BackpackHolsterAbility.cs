@@ -163,8 +163,8 @@ namespace BoneMenu
             {
                 // The grip still being down means the pack stays held. It is released when the
                 // grip opens or when the hand becomes attached to some other object.
-                bool releaseHeldArm = _heldLeft ? leftGripDown : rightGripDown;
-                if (!releaseHeldArm || !CanStillHold(_heldHand))
+                bool stillDown = _heldLeft ? leftGripDown : rightGripDown;
+                if (!stillDown || !CanStillHold(_heldHand))
                     ReleasePack(phys, _heldHand);
                 else
                     ApplyHeldPose(_heldHand);
@@ -499,16 +499,16 @@ namespace BoneMenu
 
         private static void DockPose(PhysicsRig phys, out Vector3 position, out Quaternion rotation)
         {
-            Vector3 back = TorsoForward(phys);
+            Vector3 forward = TorsoForward(phys);
             float bodyScale = Mathf.Max(0.01f, BodyScale.Factor);
             // At body scale 1 the dock point is 0.44 m below the head and 0.15 m behind it along
             // the torso forward.
             position = phys.m_head.position +
                        Vector3.down * (PackDockDownFromHead * bodyScale) -
-                       back * (PackDockBackOffsetBase * bodyScale);
+                       forward * (PackDockBackOffsetBase * bodyScale);
             // The pack faces away from the torso forward, so its local +Z front, where the slots
             // and rings sit, points out behind the player where a reaching hand finds it.
-            rotation = Quaternion.LookRotation(-back, Vector3.up);
+            rotation = Quaternion.LookRotation(-forward, Vector3.up);
         }
 
         private static Vector3 LocalSlotPoint(int index)

@@ -69,7 +69,7 @@ namespace BoneMenu
         }
 
         private void TickSlot(
-            WristSlot slot, Hand ownHand, WristSlot other,
+            WristSlot slot, Hand storingHand, WristSlot other,
             Hand leftHand, Hand rightHand, Transform wrist)
         {
             if (slot.Held != null)
@@ -78,7 +78,7 @@ namespace BoneMenu
                 return;
             }
 
-            GameObject attached = HandObject(ownHand);
+            GameObject attached = HandObject(storingHand);
             if (attached == null)
             {
                 // An item becomes stored when the hand lets go while it is still a candidate, that
@@ -97,7 +97,7 @@ namespace BoneMenu
             Vector3 holsterPoint = WristPoint(wrist);
             // The candidate is kept while the hand is within 0.22 m of the holster point. Leaving
             // range clears it only if it is still this same object.
-            if (Vector3.Distance(ownHand != null ? ownHand.transform.position : attached.transform.position, holsterPoint) <= Settings.WristHolsterRange)
+            if (Vector3.Distance(storingHand != null ? storingHand.transform.position : attached.transform.position, holsterPoint) <= Settings.WristHolsterRange)
                 slot.Candidate = attached;
             else if (slot.Candidate == attached)
                 slot.Candidate = null;
@@ -195,13 +195,13 @@ namespace BoneMenu
 
         private static bool HandHolding(Hand hand, GameObject item)
         {
-            GameObject a = HandObject(hand);
-            if (a == null || item == null) return false;
+            GameObject attached = HandObject(hand);
+            if (attached == null || item == null) return false;
             try
             {
-                return a == item ||
-                       a.transform.IsChildOf(item.transform) ||
-                       item.transform.IsChildOf(a.transform);
+                return attached == item ||
+                       attached.transform.IsChildOf(item.transform) ||
+                       item.transform.IsChildOf(attached.transform);
             }
             catch { return false; }
         }

@@ -69,20 +69,20 @@ namespace BoneMenu
             rotation = Quaternion.LookRotation(aim, palm.up);
         }
 
-        public static void AddVelocity(List<Rigidbody> body, Vector3 delta, bool overallOnly)
+        public static void AddVelocity(List<Rigidbody> body, Vector3 delta, bool skipKinematic)
         {
             foreach (Rigidbody rb in body)
-                if (rb != null && (!overallOnly || !rb.isKinematic)) rb.velocity += delta;
+                if (rb != null && (!skipKinematic || !rb.isKinematic)) rb.velocity += delta;
         }
 
         /// <summary>
         /// Acceleration mode ignores mass, so every part gets the same acceleration and the body
         /// keeps its shape.
         /// </summary>
-        public static void AddAcceleration(List<Rigidbody> body, Vector3 acceleration, bool overallOnly)
+        public static void AddAcceleration(List<Rigidbody> body, Vector3 acceleration, bool skipKinematic)
         {
             foreach (Rigidbody rb in body)
-                if (rb != null && (!overallOnly || !rb.isKinematic))
+                if (rb != null && (!skipKinematic || !rb.isKinematic))
                     rb.AddForce(acceleration, ForceMode.Acceleration);
         }
     }

@@ -96,7 +96,7 @@ namespace BoneMenu
             {
                 return;
             }
-            AbilityHands.AddVelocity(_body, fwd * add, overallOnly: true);
+            AbilityHands.AddVelocity(_body, fwd * add, skipKinematic: true);
             // The 0.3 s cooldown starts only when velocity was actually added.
             _nextDashTime = Time.time + Settings.DashCooldown;
             Melon<Main>.Logger.Msg("Dash: added " + add.ToString("F1") + " m/s forward velocity.");
@@ -200,7 +200,7 @@ namespace BoneMenu
             phys.RagdollRig();
             _ragdollRig = phys;
             _recoverAt = Time.time + RagdollDuration;
-            AbilityHands.AddVelocity(_body, fwd * add, overallOnly: true);
+            AbilityHands.AddVelocity(_body, fwd * add, skipKinematic: true);
             _nextDashTime = Time.time + Cooldown;
             Melon<Main>.Logger.Msg("Super dash: ragdolled burst at " + (along + add).ToString("F1") + " m/s.");
         }
@@ -394,7 +394,7 @@ namespace BoneMenu
 
             // Velocity goes on after the ragdoll starts, and the spin is applied in this same
             // step.
-            AbilityHands.AddVelocity(_body, impulse, overallOnly: true);
+            AbilityHands.AddVelocity(_body, impulse, skipKinematic: true);
             ApplyFlipSpin(rig);
 
             // The 1.5 s cooldown is longer than the 1.1 s ragdoll.
@@ -716,7 +716,7 @@ namespace BoneMenu
             {
                 RagdollLocally(phys);
             }
-            AbilityHands.AddVelocity(_body, impulse, overallOnly: true);
+            AbilityHands.AddVelocity(_body, impulse, skipKinematic: true);
             ApplySpin(rig);
             // The 1.5 s cooldown is longer than the 1.2 s ragdoll.
             _nextLaunchTime = Time.time + Settings.StickRagdollCooldown;
@@ -854,7 +854,7 @@ namespace BoneMenu
                 // Vertical velocity is kept.
                 if (vel.sqrMagnitude >= 0.0625f)
                 {
-                    AbilityHands.AddVelocity(_body, -vel, overallOnly: false);
+                    AbilityHands.AddVelocity(_body, -vel, skipKinematic: false);
                 }
             }
             // Updated on every physics step, so a held X brakes only once.
@@ -885,7 +885,7 @@ namespace BoneMenu
             // Example: with gravity at -9.81, the offset is about 6.38 up, leaving a net -3.43
             // m/s².
             float offset = grav * Settings.LowGravityReduction;
-            AbilityHands.AddAcceleration(_body, Vector3.up * offset, overallOnly: false);
+            AbilityHands.AddAcceleration(_body, Vector3.up * offset, skipKinematic: false);
         }
     }
 
@@ -925,12 +925,12 @@ namespace BoneMenu
             // Captured before the turn so OnDisable can undo it.
             _originalRigRotation = rig.transform.rotation;
             _originalRigPosition = rig.transform.position;
-            Vector3 anchor = rig.physicsRig.m_head.right;
-            if (anchor.sqrMagnitude < 0.001f)
+            Vector3 axis = rig.physicsRig.m_head.right;
+            if (axis.sqrMagnitude < 0.001f)
             {
-                anchor = rig.transform.right;
+                axis = rig.transform.right;
             }
-            Quaternion q = Quaternion.AngleAxis(180f, anchor.normalized);
+            Quaternion q = Quaternion.AngleAxis(180f, axis.normalized);
             var headPos = rig.physicsRig.m_head.position;
             // Turning the root about the head keeps the head where it is: the position becomes
             // head + q·(position - head).
@@ -949,7 +949,7 @@ namespace BoneMenu
             }
             // With useGravity off, adding -gravity gives a net upward pull of the same size.
             // Example: (0,-9.81,0) gives +9.81 m/s² up.
-            AbilityHands.AddAcceleration(_body, -Physics.gravity, overallOnly: true);
+            AbilityHands.AddAcceleration(_body, -Physics.gravity, skipKinematic: true);
         }
 
         public override void OnDisable(RigManager rig)
@@ -1004,7 +1004,7 @@ namespace BoneMenu
     {
         private float _base;
         private float _lastSet;
-        private bool _have;
+        private bool _hasBase;
 
         /// <summary>
         /// Multiplier example: current 4 and multiplier 2.5 store a base of 4 and return 10. A
@@ -1016,10 +1016,10 @@ namespace BoneMenu
         {
             // The 0.001 tolerance lets a float that was written and read back still count as our
             // own value rather than as a new vanilla value.
-            if (!_have || Mathf.Abs(current - _lastSet) > 0.001f)
+            if (!_hasBase || Mathf.Abs(current - _lastSet) > 0.001f)
             {
                 _base = current;
-                _have = true;
+                _hasBase = true;
             }
             _lastSet = _base * multiplier;
             return _lastSet;
@@ -1030,12 +1030,12 @@ namespace BoneMenu
         {
             // OnDisable writes this back. If Next was never called, it returns current, so the
             // write changes nothing.
-            return _have ? _base : current;
+            return _hasBase ? _base : current;
         }
 
         public void Forget()
         {
-            _have = false;
+            _hasBase = false;
         }
     }
 
