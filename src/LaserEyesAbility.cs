@@ -182,11 +182,11 @@ public class LaserEyesAbility : Ability
                     Vector3 point = playerHead.position - Vector3.up * Settings.LaserEyesChestOffset;
                     if (!TryGetAngle(point, eye, gaze, out float angle)) continue;
                     if (angle > bestAngle) continue;
-                    RigManager trgReference = player.RigRefs.RigManager;
+                    RigManager targetRig = player.RigRefs.RigManager;
                     // The rig root, or the head if there is no rig, marks colliders that belong to
                     // the target, so the target's own body does not block the shot.
-                    Transform trg = trgReference != null ? trgReference.transform : playerHead;
-                    if (!ClearShot(eye, point, trg, rig)) continue;
+                    Transform targetRoot = targetRig != null ? targetRig.transform : playerHead;
+                    if (!ClearShot(eye, point, targetRoot, rig)) continue;
                     bestAngle = angle;
                     best = new LaserTarget { Player = player, Point = point };
                 }
@@ -219,8 +219,8 @@ public class LaserEyesAbility : Ability
 
                     if (!TryGetAngle(point, eye, gaze, out float angle)) continue;
                     if (angle > bestAngle) continue;
-                    Transform trg = puppet != null ? puppet.transform : brain.transform;
-                    if (!ClearShot(eye, point, trg, rig)) continue;
+                    Transform targetRoot = puppet != null ? puppet.transform : brain.transform;
+                    if (!ClearShot(eye, point, targetRoot, rig)) continue;
                     bestAngle = angle;
                     best = new LaserTarget { Brain = brain, Puppet = puppet, Health = health, Point = point };
                 }

@@ -273,11 +273,11 @@ namespace BoneMenu
                 // A faint tilted band of stars. With height 256 its center is 0.62 of the sky
                 // above the horizon, row 207. It slopes 19.2 rows each way from the middle, from
                 // about row 188 at the left edge to 226 at the right, with ±9 rows of jitter.
-                int horizonY = (int)(horizon + (height - horizon) * 0.62f +
+                int bandY = (int)(horizon + (height - horizon) * 0.62f +
                     ((x / (float)width) - 0.5f) * (height - horizon) * 0.30f +
                     (float)(rng.NextDouble() * 18.0 - 9.0));
                 // Keeps band stars inside the sky and off the top row.
-                int y = Mathf.Clamp(horizonY, horizon + 2, height - 2);
+                int y = Mathf.Clamp(bandY, horizon + 2, height - 2);
                 int b = 100 + rng.Next(80);
                 SetStar(pixels, width, height, x, y,
                     new Color32((byte)b, (byte)b, (byte)Mathf.Min(255, b + 10), 255), 0);

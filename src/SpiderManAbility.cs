@@ -12,9 +12,9 @@ namespace BoneMenu
     {
         private const float LineSpeed = 110f;
         private const float SwingSpeedCap = 22f;
-        private const float BoostAccel = 45f;
+        private const float PullAccel = 45f;
         private const float MaxRange = 35f;
-        private const float RopeOffset = 0.02f;
+        private const float MinRopeDistance = 0.02f;
 
         public override string Name { get { return "Spider-man"; } }
 
@@ -114,16 +114,16 @@ namespace BoneMenu
             _web.Start = hand.position;
             // The visible rope grows at 110 m/s from the moment of the shot. A 33 m rope lands
             // after 0.3 s.
-            float shot = (Time.time - _web.ShotAt) * LineSpeed;
+            float shotLength = (Time.time - _web.ShotAt) * LineSpeed;
             // A rope of 0.01 m or less lands at once, without waiting for the growth.
-            if (!_web.Landed && (_web.Distance <= 0.01f || shot >= _web.Distance))
+            if (!_web.Landed && (_web.Distance <= 0.01f || shotLength >= _web.Distance))
             {
                 _web.Landed = true;
                 Melon<Main>.Logger.Msg("Spider-man: rope landed, pulling.");
             }
             float progress = _web.Landed
                 ? 1f
-                : Mathf.Clamp01(shot / Mathf.Max(0.01f, _web.Distance));
+                : Mathf.Clamp01(shotLength / Mathf.Max(0.01f, _web.Distance));
             Vector3 end = Vector3.Lerp(_web.Start, _web.Anchor, progress);
             Draw(_web.Start, end);
         }
@@ -135,8 +135,8 @@ namespace BoneMenu
             if (_body.Count == 0) { AbilityInput.CacheBody(rig, _body); }
 
             Transform head = rig.physicsRig.m_head;
-            Vector3 chest = head != null ? head.position : rig.transform.position;
-            Vector3 toward = _web.Anchor - chest;
+            Vector3 headPosition = head != null ? head.position : rig.transform.position;
+            Vector3 toward = _web.Anchor - headPosition;
             float distance = toward.magnitude;
             // Within 0.9 m of the anchor no velocity is added at all.
             if (distance < Settings.SpiderManStopDistance) { return; }
@@ -172,7 +172,7 @@ namespace BoneMenu
                 float step = Mathf.Max(Time.fixedDeltaTime, 0.001f);
                 // With a 0.02 s step this adds up to 0.9 m/s per step. Going from 7 to 22 m/s then
                 // takes about 17 steps.
-                added = Mathf.Min(SwingSpeedCap - current, BoostAccel * step);
+                added = Mathf.Min(SwingSpeedCap - current, PullAccel * step);
                 AbilityHands.AddVelocity(_body, direction * added, true);
             }
 
@@ -273,10 +273,10 @@ namespace BoneMenu
                 if (forward.sqrMagnitude > 0.001f)
                 {
                     forward.Normalize();
-                    Vector3 chest = rig.physicsRig.m_head != null
+                    Vector3 headPosition = rig.physicsRig.m_head != null
                         ? rig.physicsRig.m_head.position
                         : rig.transform.position;
-                    found = TryAim(rig, chest + forward * 0.2f, forward, out point, out distance);
+                    found = TryAim(rig, headPosition + forward * 0.2f, forward, out point, out distance);
                 }
             }
             if (!found)
@@ -373,25 +373,25 @@ namespace BoneMenu
             PhysicsScene physics;
             try { physics = scene.GetPhysicsScene(); } catch { return false; }
             if (!physics.IsValid()) { return false; }
-            int hits = radius > 0f
+            int hitCount = radius > 0f
                 ? physics.SphereCast(origin, radius, direction, _hits, MaxRange, ~0, QueryTriggerInteraction.Ignore)
                 : physics.Raycast(origin, direction, _hits, MaxRange, ~0, QueryTriggerInteraction.Ignore);
             // The raw count includes player colliders, which is why the miss log can report hits
             // while nothing was hooked.
-            _rawHits = Mathf.Max(_rawHits, hits);
-            return SelectHit(rig, _hits, hits, ref point, ref distance);
+            _rawHits = Mathf.Max(_rawHits, hitCount);
+            return SelectHit(rig, _hits, hitCount, ref point, ref distance);
         }
 
         private bool CastGlobal(RigManager rig, Vector3 origin, Vector3 direction,
             float radius, ref Vector3 point, ref float distance)
         {
-            int hits = radius > 0f
+            int hitCount = radius > 0f
                 ? Physics.SphereCastNonAlloc(origin, radius, direction, _hits, MaxRange, ~0, QueryTriggerInteraction.Ignore)
                 : Physics.RaycastNonAlloc(origin, direction, _hits, MaxRange, ~0, QueryTriggerInteraction.Ignore);
             // The buffer holds 48 results, so any further hits are dropped. The results are not
             // sorted, so SelectHit scans them all.
-            _rawHits = Mathf.Max(_rawHits, hits);
-            return SelectHit(rig, _hits, hits, ref point, ref distance);
+            _rawHits = Mathf.Max(_rawHits, hitCount);
+            return SelectHit(rig, _hits, hitCount, ref point, ref distance);
         }
 
         /// <summary>The cast-all variants: triggers ignored first, then
@@ -426,7 +426,7 @@ namespace BoneMenu
                 ? Physics.SphereCast(origin, radius, direction, out RaycastHit result, MaxRange, ~0, QueryTriggerInteraction.Ignore)
                 : Physics.Raycast(origin, direction, out result, MaxRange, ~0, QueryTriggerInteraction.Ignore);
             if (!hit || result.collider == null || IsPlayerPart(rig, result.collider)) { return false; }
-            distance = Mathf.Max(RopeOffset, result.distance);
+            distance = Mathf.Max(MinRopeDistance, result.distance);
             point = result.point;
             return true;
         }
@@ -457,17 +457,17 @@ namespace BoneMenu
                 if (col == null || IsPlayerPart(rig, col)) { continue; }
                 Vector3 closest = col.ClosestPoint(origin);
                 Vector3 offset = closest - origin;
-                float get = offset.magnitude;
+                float closestDistance = offset.magnitude;
                 // Closest points under 0.1 m are skipped, which includes colliders the origin sits
                 // inside.
-                if (get < 0.1f || get > MaxRange) { continue; }
+                if (closestDistance < 0.1f || closestDistance > MaxRange) { continue; }
                 float deviation = Vector3.Angle(direction, offset);
                 if (deviation > best) { continue; }
                 // A smaller angle always wins. Within 0.01 degrees of the current best, the nearer
                 // collider wins instead.
-                if (found && deviation > best - 0.01f && get >= distance) { continue; }
+                if (found && deviation > best - 0.01f && closestDistance >= distance) { continue; }
                 point = closest;
-                distance = get;
+                distance = closestDistance;
                 best = deviation;
                 found = true;
             }
@@ -492,7 +492,7 @@ namespace BoneMenu
                 if (IsPlayerPart(rig, hit.collider)) { continue; }
                 // The stored distance is floored at 0.02 m, and later hits are compared against
                 // this floored value.
-                distance = Mathf.Max(RopeOffset, hit.distance);
+                distance = Mathf.Max(MinRopeDistance, hit.distance);
                 point = hit.point;
                 found = true;
             }

@@ -454,10 +454,10 @@ namespace BoneMenu
 			Quaternion rot = Quaternion.LookRotation(toFace, Vector3.up);
 			// The root sits below the palm so the top handle rests in it. At scale 1 the root is
 			// 0.225 m below the palm and 0.02 m further out from the head.
-			Vector3 worldTopGrip = palm.position
+			Vector3 rootPosition = palm.position
 				- Vector3.up * (0.225f * scale)
 				+ toFace * (0.02f * scale);
-			_root.transform.position = worldTopGrip;
+			_root.transform.position = rootPosition;
 			_root.transform.rotation = rot;
 		}
 
@@ -475,8 +475,8 @@ namespace BoneMenu
 
 			DockPose(phys, out Vector3 dockPos, out _);
 			float scale = Mathf.Max(0.01f, BodyScale.Factor);
-			float nearBack = Vector3.Distance(_root.transform.position, dockPos);
-			bool nearBody = nearBack <= Settings.TabletReattachRange * scale;
+			float dockDistance = Vector3.Distance(_root.transform.position, dockPos);
+			bool nearBody = dockDistance <= Settings.TabletReattachRange * scale;
 			bool handOnBack = false;
 
 			if (hand != null && TryHandPosition(hand, out Vector3 hp))
@@ -487,7 +487,7 @@ namespace BoneMenu
 			// Release docks when within 0.46 × scale of the dock pose. If the hand is behind the
 			// chest, the range grows to 0.736 × scale (1.6 times as far). Otherwise the tablet
 			// drops.
-			if (nearBody || (handOnBack && nearBack <= 0.736f * scale))
+			if (nearBody || (handOnBack && dockDistance <= 0.736f * scale))
 			{
 				Dock(phys);
 				Melon<Main>.Logger.Msg("Tablet: put away on your back.");
