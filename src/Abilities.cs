@@ -32,11 +32,11 @@ namespace BoneMenu {
     /// either way.
     /// </summary>
     public override void OnDisable(RigManager rig) {
-      Il2CppSLZ.VRMK.Avatar a = rig != null ? rig.avatar : null;
-      if (a != null) {
-        a._strengthUpper = _upper.Original(a._strengthUpper);
-        a._strengthLower = _lower.Original(a._strengthLower);
-        a._strengthGrip = _grip.Original(a._strengthGrip);
+      Il2CppSLZ.VRMK.Avatar avatar = rig != null ? rig.avatar : null;
+      if (avatar != null) {
+        avatar._strengthUpper = _upper.Original(avatar._strengthUpper);
+        avatar._strengthLower = _lower.Original(avatar._strengthLower);
+        avatar._strengthGrip = _grip.Original(avatar._strengthGrip);
       }
       _upper.Forget();
       _lower.Forget();
@@ -48,14 +48,14 @@ namespace BoneMenu {
     }
 
     private void Apply(RigManager rig) {
-      Il2CppSLZ.VRMK.Avatar a = rig != null ? rig.avatar : null;
+      Il2CppSLZ.VRMK.Avatar avatar = rig != null ? rig.avatar : null;
       // Without an avatar nothing is written, and the next tick tries again.
-      if (a == null) return;
+      if (avatar == null) return;
       // All three strengths are scaled by the same multiplier of 10.
       const float multiplier = Settings.SuperStrengthMultiplier;
-      a._strengthUpper = _upper.Next(a._strengthUpper, multiplier);
-      a._strengthLower = _lower.Next(a._strengthLower, multiplier);
-      a._strengthGrip = _grip.Next(a._strengthGrip, multiplier);
+      avatar._strengthUpper = _upper.Next(avatar._strengthUpper, multiplier);
+      avatar._strengthLower = _lower.Next(avatar._strengthLower, multiplier);
+      avatar._strengthGrip = _grip.Next(avatar._strengthGrip, multiplier);
     }
   }
 

@@ -57,10 +57,10 @@ namespace BoneMenu
             _root.transform.position = ChestTrigger.UpperBodyPoint(phys);
 
             // Gentle always-on pulse, brighter flash on a toggle.
-            float flash = Time.time - lastTouchTime;
+            float sinceTouch = Time.time - lastTouchTime;
             // A flash lasts 0.35 s after the last touch. The -100 start value means no flash at
             // load.
-            bool flashing = flash >= 0f && flash < 0.35f;
+            bool flashing = sinceTouch >= 0f && sinceTouch < 0.35f;
             // Example at factor 1: the sphere is 0.09 across and varies between 0.081 and 0.099.
             // During a flash it reaches about 0.18.
             float pulse = Settings.ChestBallSize * BodyScale.Factor * (1f + 0.1f * Mathf.Sin(Time.time * 4f));

@@ -45,10 +45,10 @@ namespace BoneMenu
             if (Time.time >= _nextDebugTime)
             {
                 _nextDebugTime = Time.time + 4f;
-                float dl = phys.leftHand != null ? Vector3.Distance(HandPosition(phys.leftHand), chest) : -1f;
-                float dr = phys.rightHand != null ? Vector3.Distance(HandPosition(phys.rightHand), chest) : -1f;
-                Melon<Main>.Logger.Msg("[debug] hand distance to chest (m): left " + dl.ToString("F2")
-                    + ", right " + dr.ToString("F2") + "  (touch needs <= " + Settings.ChestTouchRadius.ToString("F2") + ")");
+                float leftDistance = phys.leftHand != null ? Vector3.Distance(HandPosition(phys.leftHand), chest) : -1f;
+                float rightDistance = phys.rightHand != null ? Vector3.Distance(HandPosition(phys.rightHand), chest) : -1f;
+                Melon<Main>.Logger.Msg("[debug] hand distance to chest (m): left " + leftDistance.ToString("F2")
+                    + ", right " + rightDistance.ToString("F2") + "  (touch needs <= " + Settings.ChestTouchRadius.ToString("F2") + ")");
             }
 
             bool touched = false;
@@ -79,7 +79,7 @@ namespace BoneMenu
             float distance = relative.magnitude;
             float enterDistance = Settings.ChestTouchRadius * BodyScale.Factor;
             // Squared distance, compared against the square of enterDistance.
-            float minDistance = relative.sqrMagnitude;
+            float minSqrDistance = relative.sqrMagnitude;
 
             if (hasPrevious)
             {
@@ -91,14 +91,14 @@ namespace BoneMenu
                     // Closest point on the segment travelled since last frame, so a fast hand that
                     // passes through the zone between frames still counts.
                     float t = Mathf.Clamp01(-Vector3.Dot(previousRelative, displacement) / denominator);
-                    minDistance = Mathf.Min(minDistance, (previousRelative + displacement * t).sqrMagnitude);
+                    minSqrDistance = Mathf.Min(minSqrDistance, (previousRelative + displacement * t).sqrMagnitude);
                 }
             }
             previousRelative = relative;
             hasPrevious = true;
 
             // An entry counts once and does not count again until the hand has left.
-            if (!inside && minDistance <= enterDistance * enterDistance)
+            if (!inside && minSqrDistance <= enterDistance * enterDistance)
             {
                 inside = true;
                 return true;
