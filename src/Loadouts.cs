@@ -302,19 +302,19 @@ namespace BoneMenu
             {
                 foreach (var encoded in slots[s].Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    int split = encoded.IndexOf(':');
-                    int split2 = split >= 0 ? encoded.IndexOf(':', split + 1) : -1;
+                    int firstColon = encoded.IndexOf(':');
+                    int secondColon = firstColon >= 0 ? encoded.IndexOf(':', firstColon + 1) : -1;
                     // Requires a non-empty numeric index and a non-empty name field. ContainerName
                     // never returns an empty name, so entries saved by Encode pass this check.
-                    if (split <= 0 || split2 <= split + 1 || !int.TryParse(encoded.Substring(0, split), out int parsedIndex)) continue;
+                    if (firstColon <= 0 || secondColon <= firstColon + 1 || !int.TryParse(encoded.Substring(0, firstColon), out int parsedIndex)) continue;
                     try
                     {
-                        string parsedName = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(encoded.Substring(split + 1, split2 - split - 1)));
-                        string parsed = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(encoded.Substring(split2 + 1)));
+                        string parsedName = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(encoded.Substring(firstColon + 1, secondColon - firstColon - 1)));
+                        string parsedBarcode = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(encoded.Substring(secondColon + 1)));
                         // Bad base64 drops only that entry. Entries with an empty barcode are
                         // dropped as well.
-                        if (!string.IsNullOrEmpty(parsed))
-                            Data[s].Add(new Entry { SlotIndex = parsedIndex, SlotName = parsedName, Barcode = parsed });
+                        if (!string.IsNullOrEmpty(parsedBarcode))
+                            Data[s].Add(new Entry { SlotIndex = parsedIndex, SlotName = parsedName, Barcode = parsedBarcode });
                     }
                     catch { }
                 }

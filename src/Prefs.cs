@@ -50,7 +50,7 @@ namespace BoneMenu
         private static MelonPreferences_Category _category;
         private static MelonPreferences_Entry<int> _color;
         private static MelonPreferences_Entry<int> _skin;
-        private static MelonPreferences_Entry<bool> _three;
+        private static MelonPreferences_Entry<bool> _threeMenus;
         private static MelonPreferences_Entry<bool> _leftHanded;
         private static MelonPreferences_Entry<bool> _panicButtonEnabled;
         private static MelonPreferences_Entry<bool> _menuEnabled;
@@ -88,7 +88,7 @@ namespace BoneMenu
                 _category = MelonPreferences.CreateCategory("telvania");
                 _color = _category.CreateEntry("MenuColor", 0);
                 _skin = _category.CreateEntry("MenuSkin", -1);
-                _three = _category.CreateEntry("ThreeMenus", false);
+                _threeMenus = _category.CreateEntry("ThreeMenus", false);
                 _leftHanded = _category.CreateEntry("LeftHanded", false);
                 _panicButtonEnabled = _category.CreateEntry("PanicButtonEnabled", false);
                 _menuEnabled = _category.CreateEntry("MenuEnabled", true);
@@ -139,7 +139,7 @@ namespace BoneMenu
                     else if (skinValue == Theme.LightYellowSkin) Theme.Index = Theme.LightYellowColorIndex;
                     else if (skinValue >= Theme.RenzoSkin) Theme.Index = -1;
                 }
-                ThreeMenus = _three.Value;
+                ThreeMenus = _threeMenus.Value;
                 LeftHanded = _leftHanded.Value;
                 PanicButtonEnabled = _panicButtonEnabled.Value;
                 MenuEnabled = _menuEnabled.Value;
@@ -193,7 +193,7 @@ namespace BoneMenu
             {
                 // If Load failed partway, the entries after the failing call stay null. This guard
                 // then returns without writing, so defaults never overwrite the stored file.
-                if (_color == null || _skin == null || _three == null || _leftHanded == null ||
+                if (_color == null || _skin == null || _threeMenus == null || _leftHanded == null ||
                     _panicButtonEnabled == null || _menuEnabled == null || _showModTags == null ||
                     _showRedacted == null || _instantFollow == null || _favoriteAvatars == null ||
                     _favoriteSpawnables == null || _recentAvatars == null || _recentSpawnables == null ||
@@ -206,7 +206,7 @@ namespace BoneMenu
                     return;
                 _color.Value = Theme.Index;
                 _skin.Value = Theme.SkinIndex;
-                _three.Value = ThreeMenus;
+                _threeMenus.Value = ThreeMenus;
                 _leftHanded.Value = LeftHanded;
                 _panicButtonEnabled.Value = PanicButtonEnabled;
                 _menuEnabled.Value = MenuEnabled;

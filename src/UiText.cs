@@ -117,11 +117,11 @@ namespace BoneMenu
         {
             try
             {
-                var fa = ResolveSharpFont();
+                var fontAsset = ResolveSharpFont();
                 // With no font asset the label falls back to TextMesh.
-                if (fa == null) return false;
+                if (fontAsset == null) return false;
                 _tmp = Go.AddComponent<Il2CppTMPro.TextMeshPro>();
-                _tmp.font = fa;
+                _tmp.font = fontAsset;
                 _tmp.rectTransform.sizeDelta = new Vector2(w, h);
                 _tmp.enableAutoSizing = true;
                 _tmp.fontStyle = Il2CppTMPro.FontStyles.Bold;
@@ -141,7 +141,7 @@ namespace BoneMenu
                 if (!_loggedMode)
                 {
                     _loggedMode = true;
-                    Melon<Main>.Logger.Msg("Menu text: TextMeshPro, font '" + fa.name + "'");
+                    Melon<Main>.Logger.Msg("Menu text: TextMeshPro, font '" + fontAsset.name + "'");
                 }
                 return true;
             }
@@ -212,10 +212,10 @@ namespace BoneMenu
             // The built-in font is looked up once and shared by every TextMesh label.
             if (_font == null)
             {
-                var b = Resources.GetBuiltinResource(Il2CppInterop.Runtime.Il2CppType.Of<Font>(), "LegacyRuntime.ttf");
+                var builtinFont = Resources.GetBuiltinResource(Il2CppInterop.Runtime.Il2CppType.Of<Font>(), "LegacyRuntime.ttf");
                 // Second built-in font name, tried when the first is not found.
-                if (b == null) b = Resources.GetBuiltinResource(Il2CppInterop.Runtime.Il2CppType.Of<Font>(), "Arial.ttf");
-                _font = b != null ? b.TryCast<Font>() : null;
+                if (builtinFont == null) builtinFont = Resources.GetBuiltinResource(Il2CppInterop.Runtime.Il2CppType.Of<Font>(), "Arial.ttf");
+                _font = builtinFont != null ? builtinFont.TryCast<Font>() : null;
             }
             if (!_loggedMode)
             {

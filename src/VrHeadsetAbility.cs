@@ -155,11 +155,11 @@ namespace BoneMenu
                 // Destroy only takes effect later in the frame.
                 RemoveCollider(sphere);
                 sphere.layer = _overlayLayer;
-                float radius = 100f;
+                float diameter = 100f;
                 // A Unity sphere primitive has a 0.5 radius, so this scale gives a 50-unit shell
                 // around the eye, inside the 125 minimum far clip from ApplyOverlayCamera. The
                 // negative X mirrors the mesh because the panorama is seen from the inside.
-                sphere.transform.localScale = new Vector3(-radius, radius, radius);
+                sphere.transform.localScale = new Vector3(-diameter, diameter, diameter);
                 Renderer sphereRenderer = sphere.GetComponent<Renderer>();
                 if (sphereRenderer != null)
                 {
