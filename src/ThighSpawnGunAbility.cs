@@ -70,7 +70,7 @@ namespace BoneMenu
                 _despawnMode = false;
                 _notice = "";
                 _noticeUntil = 0f;
-                _topWasHeld = false;
+                _panelWasOpen = false;
                 _triggerWasDown = false;
                 _nextAction = 0f;
                 _nextMenuAction = 0f;
@@ -114,7 +114,7 @@ namespace BoneMenu
                 HidePanel();
                 DestroyVisuals();
                 _selectedBarcode = null;
-                _topWasHeld = false;
+                _panelWasOpen = false;
                 _triggerWasDown = false;
                 _heldHand = null;
                 _heldLeft = false;
@@ -171,15 +171,15 @@ namespace BoneMenu
                 bool gripOpen = _panelFromGrab && _heldHand != null;
                 // The hold path yields to any open chest menu. The grab path does not, because
                 // GrabGun closes that menu itself.
-                bool bHeld = SpawnGunButton.HoldActive && !MenuSet.IsAnyOpen;
+                bool yHeld = SpawnGunButton.HoldActive && !MenuSet.IsAnyOpen;
                 // Holding the right B button forces the panel shut, whichever way it was opened.
-                bool open = (gripOpen || bHeld) && !rightTop;
+                bool open = (gripOpen || yHeld) && !rightTop;
                 if (!open)
                 {
                     // HidePanel runs only on the open-to-closed edge, so a preview is cancelled
                     // once rather than every closed frame.
-                    if (_topWasHeld) HidePanel();
-                    _topWasHeld = false;
+                    if (_panelWasOpen) HidePanel();
+                    _panelWasOpen = false;
                     // The trigger is still tracked while closed, so a trigger already held when
                     // the panel opens is not read as a fresh press.
                     UpdateClosedTrigger(rig);
@@ -187,10 +187,10 @@ namespace BoneMenu
                 }
 
                 // Rising edge of the open state.
-                if (!_topWasHeld)
+                if (!_panelWasOpen)
                 {
                     OpenPanel(rig);
-                    _topWasHeld = true;
+                    _panelWasOpen = true;
                     Melon<Main>.Logger.Msg("[debug] Thigh spawn gun: panel opened by " + (gripOpen ? "grab" : "Y hold") + ".");
                 }
 
@@ -644,11 +644,11 @@ namespace BoneMenu
             {
                 try
                 {
-                    GameObject t = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                    t.SetActive(false);
-                    MeshFilter filter = t.GetComponent<MeshFilter>();
+                    GameObject template = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                    template.SetActive(false);
+                    MeshFilter filter = template.GetComponent<MeshFilter>();
                     _previewFallbackMesh = filter != null ? filter.sharedMesh : null;
-                    UnityEngine.Object.Destroy(t);
+                    UnityEngine.Object.Destroy(template);
                 }
                 catch { }
             }
@@ -726,13 +726,13 @@ namespace BoneMenu
                 // Centre of the first key so the row is centred. Row width is n·0.045 +
                 // (n-1)·0.004; take minus half of that and add half a key. For a ten-key row this
                 // gives -0.243 + 0.0225 = -0.2205, and the last key lands at +0.2205.
-                float keyW = -(row.Length * 0.045f + (row.Length - 1) * 0.004f) * 0.5f + 0.0225f;
+                float firstKeyX = -(row.Length * 0.045f + (row.Length - 1) * 0.004f) * 0.5f + 0.0225f;
                 for (int c = 0; c < row.Length; c++)
                 {
                     // ch is declared inside the loop body, so each key's delegate keeps its own
                     // character.
                     char ch = row[c];
-                    GunButton key = AddPanelButton(ch.ToString(), keyW + c * (0.045f + 0.004f), rowY[r], 0.045f, 0.032f,
+                    GunButton key = AddPanelButton(ch.ToString(), firstKeyX + c * (0.045f + 0.004f), rowY[r], 0.045f, 0.032f,
                         ButtonColor(GunButtonKind.Nav), delegate { TypeSearchKey(ch.ToString()); }, GunButtonKind.Nav, true);
                     key.Active = false;
                     SetButtonVisible(key, false);
@@ -946,9 +946,9 @@ namespace BoneMenu
             // stable, so entries with the same score and title may swap places between refreshes.
             _searchResults.Sort(delegate(CatalogEntry a, CatalogEntry b)
             {
-                int ah = SearchScore(a, query);
-                int bh = SearchScore(b, query);
-                if (ah != bh) return ah.CompareTo(bh);
+                int aScore = SearchScore(a, query);
+                int bScore = SearchScore(b, query);
+                if (aScore != bScore) return aScore.CompareTo(bScore);
                 return string.Compare(a.Title ?? "", b.Title ?? "", StringComparison.OrdinalIgnoreCase);
             });
         }
@@ -2797,8 +2797,8 @@ namespace BoneMenu
             }
             else
             {
-                Vector3 hand_pos = palm != null ? palm.position : (_gunRoot != null ? _gunRoot.transform.position : Vector3.zero);
-                position = hand_pos + direction * (3f * Mathf.Max(0.01f, BodyScale.Factor));
+                Vector3 handPosition = palm != null ? palm.position : (_gunRoot != null ? _gunRoot.transform.position : Vector3.zero);
+                position = handPosition + direction * (3f * Mathf.Max(0.01f, BodyScale.Factor));
                 rotation = Quaternion.LookRotation(direction, Vector3.up);
             }
             return true;
@@ -2942,14 +2942,14 @@ namespace BoneMenu
             // the rig's scene first. closest is shared, so the nearest hit over all of them wins.
             if (best.collider == null && rig != null && rig.gameObject != null)
             {
-                Scene activeScene = rig.gameObject.scene;
-                TryWorldScene(activeScene, rig, hand, origin, direction, range, ref best, ref closest);
+                Scene rigScene = rig.gameObject.scene;
+                TryWorldScene(rigScene, rig, hand, origin, direction, range, ref best, ref closest);
 
                 int count = SceneManager.sceneCount;
                 for (int i = 0; i < count; i++)
                 {
                     Scene scene = SceneManager.GetSceneAt(i);
-                    if (scene == activeScene) continue;
+                    if (scene == rigScene) continue;
                     TryWorldScene(scene, rig, hand, origin, direction, range, ref best, ref closest);
                 }
             }
@@ -3184,7 +3184,7 @@ namespace BoneMenu
             _panelFromGrab = false;
             _leftGripWasDown = false;
             _rightGripWasDown = false;
-            _topWasHeld = false;
+            _panelWasOpen = false;
             _triggerWasDown = false;
             _hover = null;
             _panelRayHit = false;
@@ -3330,7 +3330,7 @@ namespace BoneMenu
         private bool _despawnMode;
         private string _notice = "", _searchQuery = "";
         private float _noticeUntil;
-        private bool _topWasHeld;
+        private bool _panelWasOpen;
         private bool _triggerWasDown, _stickArmed, _stickScrolling;
         private float _nextAction;
         private float _nextStickScroll;
