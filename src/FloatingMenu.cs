@@ -163,7 +163,7 @@ namespace BoneMenu
         private readonly List<Material> _sectionRules = new List<Material>();
         private readonly List<UiText> _texts = new List<UiText>();
 
-        private static Color Purple => Theme.Accent;
+        private static Color AccentColor => Theme.Accent;
         private static Color BgColor => Theme.Background;
         private static Color CardColor => Theme.Panel;
         private static readonly Color AvatarColor = new Color(0.12f, 0.31f, 0.52f, 1f);
@@ -427,7 +427,7 @@ namespace BoneMenu
             Vector3 chest = ChestTrigger.UpperBodyPoint(phys);
             // With body scale 1 and the chest panel, this is 0.55 m ahead of the upper-body point
             // and 0.02 m above it. Both distances grow with body scale.
-            Vector3 target2 = chest + dir * (distance * body) + Vector3.up * (Settings.MenuHeightOffset * body);
+            Vector3 targetPosition = chest + dir * (distance * body) + Vector3.up * (Settings.MenuHeightOffset * body);
 
             // The base rotation leaves out the user's yaw. The drag offset and drag deltas use
             // these body axes, so turning a panel does not shift where it sits.
@@ -435,7 +435,7 @@ namespace BoneMenu
             Quaternion targetRot = _baseRotation *
                                    Quaternion.Euler(0f, _rotationOffsetDegrees, 0f);
 
-            Vector3 animatedPos = target2 + (_baseRotation * _placementOffset);
+            Vector3 animatedPos = targetPosition + (_baseRotation * _placementOffset);
             // Exponential smoothing that is independent of frame rate. At 90 fps, dt is about
             // 0.0111, so blend is 1 - e^-0.089, about 0.085 of the gap closed per frame.
             float blend = Prefs.MenuFollowInstant ? 1f : 1f - Mathf.Exp(-Settings.FollowSpeed * dt);
@@ -458,8 +458,8 @@ namespace BoneMenu
                 _appliedScale = target;
                 _root.transform.localScale = Vector3.one * target;
             }
-            Vector3 chest = phys.m_head.position;
-            Vector3 outward = wrist.position - chest;
+            Vector3 headPosition = phys.m_head.position;
+            Vector3 outward = wrist.position - headPosition;
             outward.y = 0f;
             // If the wrist is straight above or below the head, the horizontal direction is
             // undefined, so torso forward is used instead.
@@ -468,11 +468,11 @@ namespace BoneMenu
             outward.Normalize();
             // 18 cm outward and 16 cm up from the wrist at body scale 1.
             Vector3 pos = wrist.position + outward * (Settings.WristMenuDistance * body) + Vector3.up * (Settings.WristMenuLift * body);
-            Vector3 toChest = pos - phys.m_head.position;
-            if (toChest.sqrMagnitude < 0.0001f) toChest = -phys.m_head.forward;  // coincidence guard
+            Vector3 away = pos - phys.m_head.position;
+            if (away.sqrMagnitude < 0.0001f) away = -phys.m_head.forward;  // coincidence guard
             // The panel is placed directly with no smoothing, and its base rotation is updated to
             // match.
-            Quaternion rot = Quaternion.LookRotation(toChest.normalized, Vector3.up);
+            Quaternion rot = Quaternion.LookRotation(away.normalized, Vector3.up);
             _root.transform.position = pos;
             _root.transform.rotation = rot;
             _baseRotation = rot;
@@ -678,12 +678,12 @@ namespace BoneMenu
                     _dragHand = -1;
                     return true;
                 }
-                Vector3 headPos = ChestTrigger.UpperBodyPoint(rig.physicsRig);
+                Vector3 bodyPoint = ChestTrigger.UpperBodyPoint(rig.physicsRig);
                 // The cursor's offset from the upper-body point, in the body's facing axes. Adding
                 // the change since the grab to the starting offset moves the panel one-to-one with
                 // the hand: reaching 0.2 m further right adds 0.2 to x.
                 Vector3 nowLocal = Quaternion.Inverse(_baseRotation)
-                    * (_cursorWorld[_dragHand] - headPos);
+                    * (_cursorWorld[_dragHand] - bodyPoint);
                 Vector3 next = _dragStartOffset + (nowLocal - _dragStartHandLocal);
                 const float limit = Settings.MultiMenuDragLimit;
                 next.x = Mathf.Clamp(next.x, -limit, limit);
@@ -714,9 +714,9 @@ namespace BoneMenu
                     _dragging = true;
                     _dragHand = hand;
                     _dragStartOffset = _placementOffset;
-                    Vector3 h0 = ChestTrigger.UpperBodyPoint(rig.physicsRig);
+                    Vector3 bodyPoint = ChestTrigger.UpperBodyPoint(rig.physicsRig);
                     _dragStartHandLocal = Quaternion.Inverse(_baseRotation)
-                        * (_cursorWorld[hand] - h0);
+                        * (_cursorWorld[hand] - bodyPoint);
                     return true;
                 }
             }
@@ -726,7 +726,7 @@ namespace BoneMenu
         private void UpdateCursors(Vector3[] local, bool[] has, bool[] hover)
         {
             // Until _flashUntil, both cursors show the poke colour whatever they hover.
-            bool dropFlash = Time.time < _flashUntil;
+            bool pokeFlash = Time.time < _flashUntil;
             for (int hand = 0; hand < 2; hand++)
             {
                 if (_cursorBall[hand] == null) continue;
@@ -753,7 +753,7 @@ namespace BoneMenu
                 }
                 if (show)
                 {
-                    Color color = dropFlash ? PokeColor : (hover[hand] ? HoverColor : CursorColor);
+                    Color color = pokeFlash ? PokeColor : (hover[hand] ? HoverColor : CursorColor);
                     _cursorBall[hand].transform.position = _cursorWorld[hand];
                     if (!SameRGBA(color, _ballColor[hand]))
                     {
@@ -1527,13 +1527,13 @@ namespace BoneMenu
                 if (SelectSpawnHit(rig, held, rayHits, rayHits != null ? rayHits.Length : 0,
                                    ref hit)) return true;
             }
-            RaycastHit highestHit;
+            RaycastHit nearestHit;
             // Physics.Raycast reports only the nearest collider. If that belongs to the rig, the
             // menu or the held object, this step fails and the sphere cast gets a turn.
-            if (Physics.Raycast(origin, direction, out highestHit, range, ~0,
-                                QueryTriggerInteraction.Ignore) && IsSpawnHit(rig, held, highestHit))
+            if (Physics.Raycast(origin, direction, out nearestHit, range, ~0,
+                                QueryTriggerInteraction.Ignore) && IsSpawnHit(rig, held, nearestHit))
             {
-                hit = highestHit;
+                hit = nearestHit;
                 return true;
             }
             // A 6 cm radius at body scale 1, never below 1 cm. It catches thin or small surfaces
@@ -1715,7 +1715,7 @@ namespace BoneMenu
             {
                 MenuButton b = _tabButtons[i];
                 if (b == null) continue;
-                b.Normal = i == _tab ? Purple : TabOff;
+                b.Normal = i == _tab ? AccentColor : TabOff;
                 Paint(b);
             }
             if (_searchBar != null && _searchBar.Text != null)
@@ -1906,7 +1906,7 @@ namespace BoneMenu
             }
             if (_capsButton != null)
             {
-                _capsButton.Normal = _caps ? Purple : NavColor;
+                _capsButton.Normal = _caps ? AccentColor : NavColor;
                 Paint(_capsButton);
             }
             if (_keepButton != null && _keepButton.Text != null)
@@ -2044,7 +2044,7 @@ namespace BoneMenu
                 Func<bool> categoryView = () => !_keyboard && _categoryPicker && _tab < 2;
                 Func<bool> keyView = () => _keyboard;
                 Func<bool> spawnTab = () => !_keyboard && _tab == 1;
-                Func<bool> suitView = () => _tab == 2 && !_keyboard;
+                Func<bool> toolsView = () => _tab == 2 && !_keyboard;
 
                 // Frame: outer and inner border layers, skin backgrounds, then the content card.
                 _frameOuter.Clear(); _frameInner.Clear(); _frameContent.Clear(); _themeAccents.Clear(); _sectionRules.Clear();
@@ -2061,10 +2061,10 @@ namespace BoneMenu
                 MakeLightYellowGradient();
                 MakeRounded("ContentCard", 0f, -0.015f, 0.82f, 0.66f, 0.025f, CardColor, 0.006f, QFrameContent, _frameContent);
                 // Accent tick and rule beside the header.
-                MakeBox("HeaderAccent", -0.416f, 0.255f, 0.006f, 0.036f, 0.003f, Theme.Accent, 0.003f, QFrameContent, out Material tabletAccent);
-                _themeAccents.Add(tabletAccent);
-                MakeBox("HeaderRule", 0f, 0.224f, 0.78f, 0.003f, 0.003f, Theme.Shade(0.28f), 0.003f, QFrameContent, out Material tabletHeaderRule);
-                _themeAccents.Add(tabletHeaderRule);
+                MakeBox("HeaderAccent", -0.416f, 0.255f, 0.006f, 0.036f, 0.003f, Theme.Accent, 0.003f, QFrameContent, out Material headerAccent);
+                _themeAccents.Add(headerAccent);
+                MakeBox("HeaderRule", 0f, 0.224f, 0.78f, 0.003f, 0.003f, Theme.Shade(0.28f), 0.003f, QFrameContent, out Material headerRule);
+                _themeAccents.Add(headerRule);
 
                 // Header: title, clock, battery, then the tabs and close button.
                 Func<bool> chestPanel = () => _fixedTab < 0 && _tab != 3;
@@ -2084,9 +2084,9 @@ namespace BoneMenu
                     () => !_tabletFollow, -1f);
 
                 // Fixed panels show their own title; settings has its own title.
-                string gunTitle = _fixedTab == 0 ? "AVATARS" : _fixedTab == 1 ? "SPAWNER"
+                string pinnedTitle = _fixedTab == 0 ? "AVATARS" : _fixedTab == 1 ? "SPAWNER"
                                  : _fixedTab == 2 ? "ABILITIES" : "";
-                if (_fixedTab >= 0) MakeLabelOnly(gunTitle, 0.08f, 0.255f, 0.36f, 0.06f, () => _tab != 3);
+                if (_fixedTab >= 0) MakeLabelOnly(pinnedTitle, 0.08f, 0.255f, 0.36f, 0.06f, () => _tab != 3);
                 _settingsTitle = MakeLabelOnly("SETTINGS", 0.08f, 0.255f, 0.36f, 0.06f, () => _tab == 3);
 
                 // Shown only where dragging works: pinned panels outside settings.
@@ -2171,7 +2171,7 @@ namespace BoneMenu
                 MakeButton("Settings", RowCenter(actionLeft, actionWidth, 3), -0.270f, actionWidth[3], 0.055f,
                     NavColor, OpenSettings, () => !_keyboard && _tab != 3);
 
-                BuildAbilitiesTab(suitView);
+                BuildAbilitiesTab(toolsView);
 
                 BuildSettingsTab(isSettings);
 
@@ -2624,23 +2624,23 @@ namespace BoneMenu
         private void MakeGradientBands(string prefix, Func<bool> show, Color bottom, Color top)
         {
             const int bands = 24;
-            // 24 strips, each 0.03 high, covering the 0.72 inner frame height. The x variable is
-            // passed as the y position, so the strips stack bottom to top.
+            // 24 strips, each 0.03 high, covering the 0.72 inner frame height, stacked bottom to
+            // top.
             float step = 0.72f / bands;
             for (int i = 0; i < bands; i++)
             {
-                float x = -0.36f + step * (i + 0.5f);
-                float ax = Mathf.Abs(x);
+                float y = -0.36f + step * (i + 0.5f);
+                float ay = Mathf.Abs(y);
                 // Bands near the ends narrow along a rounded corner.
                 float hw = 0.43f;
                 // Within 5 cm of the top or bottom, strips narrow along a 0.05-radius arc matching
                 // the inner frame's corners. The last strip, at 0.345, is 0.832 wide instead of
                 // 0.86.
-                if (ax > 0.31f) { float q = ax - 0.31f; hw = 0.380f + Mathf.Sqrt(Mathf.Max(0f, 0.05f * 0.05f - q * q)); }
-                float t = Mathf.InverseLerp(-0.36f, 0.36f, x);
+                if (ay > 0.31f) { float q = ay - 0.31f; hw = 0.380f + Mathf.Sqrt(Mathf.Max(0f, 0.05f * 0.05f - q * q)); }
+                float t = Mathf.InverseLerp(-0.36f, 0.36f, y);
                 Color color = Color.Lerp(bottom, top, t);
                 // Each strip is 1 mm taller than its step so neighbours overlap and leave no seam.
-                GameObject go = MakeBox(prefix + "_" + i, 0f, x, hw * 2f, step + 0.001f, 0.003f, color,
+                GameObject go = MakeBox(prefix + "_" + i, 0f, y, hw * 2f, step + 0.001f, 0.003f, color,
                     0.008f, QFrameInner, out _);
                 Register(go, show);
             }
@@ -2796,10 +2796,10 @@ namespace BoneMenu
         private UiText MakeLabelOnly(string text, float x, float y, float w, float h, Func<bool> show)
         {
             Color labelColor = Theme.IsVelrinex ? Theme.VelrinexText : Color.white;
-            UiText tmp = UiText.Create(_root.transform, text, x, y, w, h, -0.012f, QText, labelColor);
-            if (tmp != null) _texts.Add(tmp);
-            Register(tmp.Go, show);
-            return tmp;
+            UiText label = UiText.Create(_root.transform, text, x, y, w, h, -0.012f, QText, labelColor);
+            if (label != null) _texts.Add(label);
+            Register(label.Go, show);
+            return label;
         }
 
         private enum ButtonRole
