@@ -376,8 +376,7 @@ namespace BoneMenu
             AddGunCylinder(t, "HoloFanRing", new Vector3(-0.061f, 0.015f, 0.062f), new Vector3(0.046f, 0.003f, 0.046f), Quaternion.Euler(0f, 0f, 90f), _holoEdgeMaterial);
 
             // Starts as the scan line; BuildImportedGun may swap it for one sized to the model.
-            GameObject holoScan = AddGunBox(t, "HoloScan", new Vector3(0f, -0.08f, 0.062f), new Vector3(0.102f, 0.004f, 0.086f), _holoEdgeMaterial);
-            _holoScan = holoScan.transform;
+            _holoScan = AddGunBox(t, "HoloScan", new Vector3(0f, -0.08f, 0.062f), new Vector3(0.102f, 0.004f, 0.086f), _holoEdgeMaterial).transform;
 
             // Order: the model must load before BuildOrbit, which places the orb from
             // _modelBounds. All holo materials must exist before ApplyGunTheme retints them.
